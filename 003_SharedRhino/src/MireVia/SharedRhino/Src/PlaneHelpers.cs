@@ -1,0 +1,67 @@
+namespace MireVia.SharedRhino.Src
+{
+    using Rhino.Geometry;
+
+    public static class PlaneHelpers
+    {
+        public static Plane LevelToGround(Plane plane, Plane ground, double tolerance)
+        {
+            // An invalid ground plane falls back to world XY.
+            if (!ground.IsValid) ground = Plane.WorldXY;
+
+            // The ground normal crossed with the plane normal is horizontal, so the new first axis
+            // lies level with the ground. It vanishes when the two planes are parallel, which
+            // triggers the fallbacks.
+            Vector3d planeYaxis = Vector3d.CrossProduct(ground.Normal, plane.Normal);
+            if (!planeYaxis.Unitize() || planeYaxis.IsTiny(tolerance))
+            {
+                planeYaxis = ground.XAxis;
+                // This removes the part of ground X along the plane normal, projecting it into the
+                // plane.
+                planeYaxis -= Vector3d.Multiply(planeYaxis, plane.Normal) * plane.Normal;
+                if (!planeYaxis.Unitize() || planeYaxis.IsTiny(tolerance))
+                {
+                    planeYaxis = ground.YAxis;
+                    planeYaxis -= Vector3d.Multiply(planeYaxis, plane.Normal) * plane.Normal;
+                    if (!planeYaxis.Unitize() || planeYaxis.IsTiny(tolerance))
+                        planeYaxis = plane.XAxis;
+                }
+            }
+            Vector3d planeXaxis = Vector3d.CrossProduct(plane.Normal, planeYaxis);
+            if (!planeXaxis.Unitize() || planeXaxis.IsTiny(tolerance))
+            {
+                planeXaxis = Vector3d.CrossProduct(plane.Normal, ground.YAxis);
+            }
+            if (!planeXaxis.Unitize() || planeXaxis.IsTiny(tolerance))
+            {
+                planeXaxis = plane.YAxis;
+            }
+            // planeYaxis is passed as the X direction and planeXaxis as Y. Their cross product, Y
+            // × (N × Y), gives back the original normal, so the plane is not flipped.
+            return new Plane(plane.Origin, planeYaxis, planeXaxis);
+        }
+
+        public static Plane SnapToPrimaryAxis(Plane p, Plane reference = default)
+        {
+            if (!p.IsValid) return p;
+            if (!reference.IsValid) reference = Plane.WorldXY;
+            Vector3d n = p.Normal; if (!n.Unitize()) return p;
+
+            double dotx = System.Math.Abs(Vector3d.Multiply(n, reference.XAxis));
+            double doty = System.Math.Abs(Vector3d.Multiply(n, reference.YAxis));
+            double dotz = System.Math.Abs(Vector3d.Multiply(n, reference.Normal));
+            Vector3d x, y, normal;
+            // The reference axis most aligned with the normal becomes the new normal. Ties go to
+            // X, then Y; the x and y pairs are cyclic so each cross product gives that axis.
+            if (dotx >= doty && dotx >= dotz) { x = reference.YAxis; y = reference.Normal; normal = reference.XAxis; }
+            else if (doty >= dotx && doty >= dotz) { x = reference.Normal; y = reference.XAxis; normal = reference.YAxis; }
+            else { x = reference.XAxis; y = reference.YAxis; normal = reference.Normal; }
+
+            Plane snapped = new Plane(p.Origin, x, y);
+            double sign = Vector3d.Multiply(n, normal) >= 0.0 ? 1.0 : -1.0;
+            // Negating X flips the normal to match the side the input normal faced.
+            if (sign < 0.0) snapped = new Plane(snapped.Origin, -snapped.XAxis, snapped.YAxis); // flip normal if needed
+            return snapped;
+        }
+    }
+}
