@@ -16,7 +16,7 @@ public static class DataHelpers
 	/// (case-insensitive, trimmed), and anything that TryConvertToDouble
 	/// accepts, numeric strings included (non-zero == true). Returns null for anything else.
 	/// </summary>
-	public static bool? TryConvertToBool(object? obj)
+	public static bool? TryConvertToBool(this object? obj)
 	{
 		if (obj == null) return null;
 		if (obj is bool b) return b;
@@ -38,7 +38,7 @@ public static class DataHelpers
 	/// Boxed numeric / numeric string -> double, or null if the value isn't coercible.
 	/// Uses InvariantCulture for all conversions so results are stable across regional settings.
 	/// </summary>
-	public static double? TryConvertToDouble(object? obj)
+	public static double? TryConvertToDouble(this object? obj)
 	{
 		try
 		{

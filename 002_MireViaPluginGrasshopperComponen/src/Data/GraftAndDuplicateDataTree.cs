@@ -1,5 +1,4 @@
 using MireVia.Shared.Src;
-using MireVia.Shared.Src.GrasshopperHelpers;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
