@@ -93,7 +93,7 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
             // downstream components still get data.
             if (validPolylines.Count == 0)
             {
-                DA.SetDataList(0, [mesh]);
+                DA.SetDataList(0, new[] { mesh });
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No valid polylines supplied.");
                 return;
             }
