@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Grasshopper.Kernel;
 using MireVia.PluginGrasshopper.Goos;
+using Rhino;
 using Rhino.Geometry;
 using MireVia.SharedRhino.Src;
 
