@@ -48,7 +48,7 @@ for (int i = 1; i < args.Length; i++)
     }
     string value = args[i][(eq + 1)..];
     IEnumerable<object> items = value.StartsWith('@')
-        ? File3dm.Read(value[1..]).Objects.Select(o => (object)o.Geometry.Duplicate()).ToList()
+        ? ReadGeometry(value[1..])
         : new[] { value };
     foreach (var item in items)
     {
@@ -83,6 +83,15 @@ if (bake is not null)
 return 0;
 
 static string Names(IEnumerable<IGH_Param> ps) => string.Join(", ", ps.Select(p => $"{p.NickName}:{p.Access}"));
+
+// Rhino3dm's object table hands out objects without geometry through its IList indexer, which
+// LINQ's Select uses, so the table is walked with foreach.
+static List<object> ReadGeometry(string path)
+{
+    var list = new List<object>();
+    foreach (var o in File3dm.Read(path).Objects) list.Add(o.Geometry.Duplicate());
+    return list;
+}
 
 static void Bake(File3dm file, object value)
 {

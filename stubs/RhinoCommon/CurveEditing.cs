@@ -71,16 +71,16 @@ namespace Rhino.Geometry
             }
 
             /// <summary>
-            /// Lines grow along themselves; arcs, unless the style is Line, along their circle (up to a
+            /// Straight curves grow as lines; arcs, unless the style is Line, along their circle (up to a
             /// full turn); other curves get a tangent line joined on. Closed curves are not extended.
             /// </summary>
             public Curve? Extend(CurveEnd side, double length, CurveExtensionStyle style)
             {
                 if (curve.IsClosed || side == CurveEnd.None || length <= 0) return null;
                 double s = side == CurveEnd.End ? 0 : length, e = side == CurveEnd.Start ? 0 : length;
-                if (curve is LineCurve lc)
+                if (curve.IsLinear())
                 {
-                    var line = lc.Line;
+                    var line = new Line(curve.PointAtStart, curve.PointAtEnd);
                     line.Extend(s, e);
                     return new LineCurve(line);
                 }

@@ -193,7 +193,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 // After the optional offset, the ends are still moved to the per-end points, so
                 // start and end distances may differ along the segment.
                 var ptsRespect = AdjustCurveEnds(adjSource, ptS, tanS, ptE, tanE,
-                    NurbsCurve.NurbsCurveEndConditionType.Position) ?? adjSource.DuplicateCurve();
+                    NurbsCurveEndConditionType.Position) ?? adjSource.DuplicateCurve();
 
                 builtSegs.Add(ptsRespect);
             }
@@ -397,14 +397,14 @@ namespace MireVia.PluginGrasshopper.Components.Curves
         }
 
         private Curve AdjustCurveEnds(Curve crv, Point3d pntStart, Vector3d vecStart,
-            Point3d pntEnd, Vector3d vecEnd, NurbsCurve.NurbsCurveEndConditionType endCondition)
+            Point3d pntEnd, Vector3d vecEnd, NurbsCurveEndConditionType endCondition)
         {
             if (crv == null) return null;
             var nc = crv.ToNurbsCurve();
             // Curves that are linear within 0.01 get position-only end conditions, so the tangents
             // cannot bend a straight segment.
-            NurbsCurve.NurbsCurveEndConditionType cond = nc.IsLinear(0.01) ?
-                NurbsCurve.NurbsCurveEndConditionType.Position : endCondition;
+            NurbsCurveEndConditionType cond = nc.IsLinear(0.01) ?
+                NurbsCurveEndConditionType.Position : endCondition;
 
             if (pntStart.IsValid)
             {

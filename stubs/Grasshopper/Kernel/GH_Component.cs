@@ -145,11 +145,12 @@ namespace Grasshopper.Kernel
     /// <summary>
     /// Item inputs give iteration i's item (the last one repeats), list inputs all their items,
     /// tree inputs the whole tree. Item outputs append to {0}, list outputs go to {i}, trees keep
-    /// their paths.
+    /// their paths. Setting an output again in the same iteration replaces what was set.
     /// </summary>
     internal class GH_DataAccess : IGH_DataAccess
     {
         private readonly GH_Component _owner;
+        private readonly Dictionary<int, int> _itemAt = new();
 
         internal GH_DataAccess(GH_Component owner, int iteration) { _owner = owner; Iteration = iteration; }
 
@@ -193,13 +194,16 @@ namespace Grasshopper.Kernel
 
         public bool SetData(int index, object? data)
         {
-            Output(index).VolatileData.Append(ToGoo(index, data)!, new GH_Path(0));
+            var branch = Output(index).VolatileData.EnsurePath(new GH_Path(0));
+            if (_itemAt.TryGetValue(index, out int at)) branch[at] = ToGoo(index, data)!;
+            else { _itemAt[index] = branch.Count; branch.Add(ToGoo(index, data)!); }
             return true;
         }
 
         public bool SetDataList(int index, System.Collections.IEnumerable? data)
         {
             var branch = Output(index).VolatileData.EnsurePath(new GH_Path(Iteration));
+            branch.Clear();
             if (data is not null) foreach (var item in data) branch.Add(ToGoo(index, item)!);
             return true;
         }
