@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
-using MireVia.Shared.Src.Foundations;
 using MireVia.SharedRhino.Src;
 
 namespace MireVia.PluginGrasshopper.Components.Meshes

@@ -1,0 +1,20 @@
+using MireVia.PluginGrasshopper.Components.Meshes;
+
+namespace MireVia.Tests;
+
+public partial class MeshesTests
+{
+    [Theory]
+    [InlineData("a", 2, 0, new[] { 0, 0 })]
+    [InlineData("b", 2, 0, new[] { 0, 1 })]
+    [InlineData("a", 1, 1, new[] { 0, 1 })]
+    public void JoinMeshesAdvanced_joins_touching_smooth_meshes_of_one_key(string keyB, double x1, double rise, int[] indices)
+    {
+        var c = new JoinMeshesAdvanced();
+        Gh.Set(c, 0, TopologyMeshes.Quad(0, 1), TopologyMeshes.Quad(1, x1, rise));
+        Gh.Set(c, 1, "a", keyB);
+        Gh.Solve(c);
+        Assert.Equal(indices.Max() + 1, Gh.Items(c, 0).Count);
+        Assert.Equal(indices, Gh.Items(c, 1).Cast<int>());
+    }
+}
