@@ -1,6 +1,4 @@
 using Grasshopper;
-using Grasshopper.GUI;
-using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Expressions;
 using Grasshopper.Kernel.Parameters;

@@ -7,7 +7,7 @@ using Grasshopper.Kernel.Expressions;
 using System.Linq;
 using Newtonsoft.Json;
 using MireVia.PluginGrasshopper.Components;
-using MireVia.PluginGrasshopper.Helpers;
+using Grasshopper;
 using MireVia.Shared.Src;
 
 namespace MireVia.PluginGrasshopper.Components.Data
