@@ -1,6 +1,5 @@
 // Stand-in for Grasshopper's GH_Variant: one value of the expression engine (integer, number,
 // boolean, text, point, vector or plane).
-using System;
 using System.Globalization;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
