@@ -4,7 +4,6 @@ using System.Drawing;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 using MireVia.SharedRhino.Src;
-using MireVia.Shared.Src.Foundations;
 
 namespace MireVia.PluginGrasshopper.Components.Meshes
 {

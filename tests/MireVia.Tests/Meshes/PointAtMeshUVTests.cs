@@ -1,0 +1,36 @@
+using Grasshopper.Kernel;
+using MireVia.PluginGrasshopper.Components.Meshes;
+using Rhino.Geometry;
+
+namespace MireVia.Tests;
+
+public partial class MeshesTests
+{
+    [Theory]
+    [InlineData(0.25, 0.75, false, 0.5, 1.5)]
+    [InlineData(1.5, 0.5, true, 2, 1)]
+    public void PointAtMeshUV_maps_a_uv_to_the_mesh_point_and_normal(double u, double v, bool closest, double x, double y)
+    {
+        var c = new PointAtMeshUV();
+        Gh.Set(c, 0, UvGrid());
+        Gh.Set(c, 1, u);
+        Gh.Set(c, 2, v);
+        Gh.Set(c, 3, closest);
+        Gh.Solve(c);
+        Assert.Equal(new Point3d(x, y, 0), Gh.Items(c, 0).Single());
+        Assert.Equal(Vector3d.ZAxis, Gh.Items(c, 1).Single());
+    }
+
+    [Theory]
+    [InlineData(typeof(PointAtMeshUV))]
+    [InlineData(typeof(OBSOLETE_260429_PointAtMeshUV))]
+    public void PointAtMeshUV_outside_the_texture_gives_Unset_without_Find_Closest(Type type)
+    {
+        var c = (GH_Component)Activator.CreateInstance(type)!;
+        Gh.Set(c, 0, UvGrid());
+        Gh.Set(c, 1, 1.5);
+        Gh.Set(c, 2, 0.5);
+        Gh.Solve(c);
+        Assert.Equal(Point3d.Unset, Gh.Items(c, 0).Single());
+    }
+}
