@@ -48,7 +48,7 @@ for (int i = 1; i < args.Length; i++)
     }
     string value = args[i][(eq + 1)..];
     IEnumerable<object> items = value.StartsWith('@')
-        ? File3dm.Read(value[1..]).Objects.Select(o => (object)o.Geometry.Duplicate()).ToList()
+        ? Read3dm(value[1..])
         : new[] { value };
     foreach (var item in items)
     {
@@ -97,4 +97,14 @@ static void Bake(File3dm file, object value)
         case Brep b: file.Objects.AddBrep(b); break;
         case IEnumerable<Grasshopper.Kernel.Types.IGH_GeometricGoo> group: foreach (var g in group) Bake(file, g.ScriptVariable()); break;
     }
+}
+
+// Rhino3dm's object table gives null through its list indexer (which LINQ's ToList uses), so it is
+// read with foreach.
+static List<object> Read3dm(string path)
+{
+    var file = File3dm.Read(path);
+    var items = new List<object>();
+    foreach (var o in file.Objects) items.Add(o.Geometry.Duplicate());
+    return items;
 }

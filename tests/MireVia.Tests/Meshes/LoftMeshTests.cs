@@ -10,9 +10,7 @@ public partial class MeshesTests
     {
         var c = new LoftMesh();
         for (int j = 0; j < 3; j++) Gh.Set(c, 0, new Polyline(Enumerable.Range(0, 4).Select(i => new Point3d(i, j, j * j))));
-        Gh.Set(c, 1, true);
-        Gh.Solve(c);
-        var m = (Mesh)Gh.Items(c, 0).Single()!;
+        var m = (Mesh)Gh.Items(SolveUv(c, null, true), 0).Single()!;
         Assert.Equal((12, 6, 12), (m.Vertices.Count, m.Faces.Count, m.TextureCoordinates.Count));
         Assert.Equal(new Point2f(1, 1), m.TextureCoordinates[11]);
     }

@@ -6,7 +6,7 @@ namespace MireVia.Tests;
 
 public partial class MeshesTests
 {
-    /// <summary>An n x n grid of unit quads on World XY, UVs 0..1 along x and y; hole leaves out the middle face.</summary>
+    // n x n unit quads on World XY, UV 0..1 along x and y; hole leaves out the middle face.
     private static Mesh UvGrid(int n = 2, bool hole = false)
     {
         var m = new Mesh();
@@ -19,16 +19,21 @@ public partial class MeshesTests
         return m;
     }
 
+    // Feeds input i with inputs[i] (null: left empty) and solves.
+    private static GH_Component SolveUv(GH_Component c, params object?[] inputs)
+    {
+        for (int i = 0; i < inputs.Length; i++) if (inputs[i] is not null) Gh.Set(c, i, inputs[i]);
+        Gh.Solve(c);
+        return c;
+    }
+
     [Theory]
     [InlineData(3, 1.5, 0)]
     [InlineData(9, 1.5, 1)]
     [InlineData(-1, 0.5, 1)]
     public void MeshFacePointAndNormal_gives_face_center_and_normal_clamping_the_index(int index, double xy, int warnings)
     {
-        var c = new MeshFacePointAndNormal();
-        Gh.Set(c, 0, UvGrid());
-        Gh.Set(c, 1, index);
-        Gh.Solve(c);
+        var c = SolveUv(new MeshFacePointAndNormal(), UvGrid(), index);
         Assert.Equal(new Point3d(xy, xy, 0), Gh.Items(c, 0).Single());
         Assert.Equal(Vector3d.ZAxis, Gh.Items(c, 1).Single());
         Assert.Equal(warnings, Gh.Messages(c, GH_RuntimeMessageLevel.Warning).Count);

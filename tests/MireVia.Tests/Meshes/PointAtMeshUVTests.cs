@@ -1,4 +1,3 @@
-using Grasshopper.Kernel;
 using MireVia.PluginGrasshopper.Components.Meshes;
 using Rhino.Geometry;
 
@@ -11,26 +10,15 @@ public partial class MeshesTests
     [InlineData(1.5, 0.5, true, 2, 1)]
     public void PointAtMeshUV_maps_a_uv_to_the_mesh_point_and_normal(double u, double v, bool closest, double x, double y)
     {
-        var c = new PointAtMeshUV();
-        Gh.Set(c, 0, UvGrid());
-        Gh.Set(c, 1, u);
-        Gh.Set(c, 2, v);
-        Gh.Set(c, 3, closest);
-        Gh.Solve(c);
+        var c = SolveUv(new PointAtMeshUV(), UvGrid(), u, v, closest);
         Assert.Equal(new Point3d(x, y, 0), Gh.Items(c, 0).Single());
         Assert.Equal(Vector3d.ZAxis, Gh.Items(c, 1).Single());
     }
 
-    [Theory]
-    [InlineData(typeof(PointAtMeshUV))]
-    [InlineData(typeof(OBSOLETE_260429_PointAtMeshUV))]
-    public void PointAtMeshUV_outside_the_texture_gives_Unset_without_Find_Closest(Type type)
+    [Fact]
+    public void PointAtMeshUV_outside_the_texture_gives_Unset_without_Find_Closest()
     {
-        var c = (GH_Component)Activator.CreateInstance(type)!;
-        Gh.Set(c, 0, UvGrid());
-        Gh.Set(c, 1, 1.5);
-        Gh.Set(c, 2, 0.5);
-        Gh.Solve(c);
-        Assert.Equal(Point3d.Unset, Gh.Items(c, 0).Single());
+        Assert.Equal(Point3d.Unset, Gh.Items(SolveUv(new PointAtMeshUV(), UvGrid(), 1.5, 0.5), 0).Single());
+        Assert.Equal(Point3d.Unset, Gh.Items(SolveUv(new OBSOLETE_260429_PointAtMeshUV(), UvGrid(), 1.5, 0.5), 0).Single());
     }
 }

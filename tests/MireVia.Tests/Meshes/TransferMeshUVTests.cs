@@ -12,10 +12,7 @@ public partial class MeshesTests
         var target = source.DuplicateMesh();
         target.Translate(new Vector3d(0, 0, 1));
         target.TextureCoordinates.Clear();
-        var c = new TransferMeshUV();
-        Gh.Set(c, 0, source);
-        Gh.Set(c, 1, target);
-        Gh.Solve(c);
+        var c = SolveUv(new TransferMeshUV(), source, target);
         Assert.Equal(source.TextureCoordinates, ((Mesh)Gh.Items(c, 0).Single()!).TextureCoordinates);
     }
 }

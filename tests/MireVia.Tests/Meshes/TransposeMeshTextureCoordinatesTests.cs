@@ -9,9 +9,7 @@ public partial class MeshesTests
     public void TransposeMeshTextureCoordinates_swaps_U_and_V()
     {
         var m = UvGrid();
-        var c = new TransposeMeshTextureCoordinates();
-        Gh.Set(c, 0, m);
-        Gh.Solve(c);
+        var c = SolveUv(new TransposeMeshTextureCoordinates(), m);
         Assert.Equal(m.TextureCoordinates.Select(uv => new Point2f(uv.Y, uv.X)), ((Mesh)Gh.Items(c, 0).Single()!).TextureCoordinates);
     }
 }
