@@ -48,7 +48,7 @@ for (int i = 1; i < args.Length; i++)
     }
     string value = args[i][(eq + 1)..];
     IEnumerable<object> items = value.StartsWith('@')
-        ? Read3dm(value[1..])
+        ? ReadGeometry(value[1..])
         : new[] { value };
     foreach (var item in items)
     {
@@ -84,6 +84,15 @@ return 0;
 
 static string Names(IEnumerable<IGH_Param> ps) => string.Join(", ", ps.Select(p => $"{p.NickName}:{p.Access}"));
 
+// Rhino3dm's object table hands out objects without geometry through its IList indexer, which
+// LINQ's Select uses, so the table is walked with foreach.
+static List<object> ReadGeometry(string path)
+{
+    var list = new List<object>();
+    foreach (var o in File3dm.Read(path).Objects) list.Add(o.Geometry.Duplicate());
+    return list;
+}
+
 static void Bake(File3dm file, object value)
 {
     switch (value)
@@ -97,14 +106,4 @@ static void Bake(File3dm file, object value)
         case Brep b: file.Objects.AddBrep(b); break;
         case IEnumerable<Grasshopper.Kernel.Types.IGH_GeometricGoo> group: foreach (var g in group) Bake(file, g.ScriptVariable()); break;
     }
-}
-
-// Rhino3dm's object table gives null through its list indexer (which LINQ's ToList uses), so it is
-// read with foreach.
-static List<object> Read3dm(string path)
-{
-    var file = File3dm.Read(path);
-    var items = new List<object>();
-    foreach (var o in file.Objects) items.Add(o.Geometry.Duplicate());
-    return items;
 }
