@@ -13,8 +13,8 @@ namespace MireVia.PluginGrasshopper.Components
         private static readonly Color BackgroundColour = Color.FromArgb(0x9c, 0x9f, 0xd5);
         private static readonly Color TextColour = Color.FromArgb(0xE6, 0xE7, 0xF8);
 
-        public DiversComponent(string name, string nickname, string description, string subCategory)
-            : base(name, nickname, description, "Divers", subCategory)
+        public DiversComponent(string componentName, string nickname, string description, string category)
+            : base(componentName, nickname, description, "Divers", category)
         {
         }
 

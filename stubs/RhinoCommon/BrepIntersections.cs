@@ -1,7 +1,8 @@
 // Stand-in for RhinoCommon's Intersection.CurveBrep, for breps with planar faces (boxes, planar
 // solids). The curve's polyline (exact for polylines) is tested against each face's plane; the
 // face's trimmed region, from its loops, is a NetTopologySuite polygon in plane coordinates.
-// Runs lying in a face's plane (within tolerance and 1 degree) are clipped to the region as overlaps; crossings are points.
+// Runs lying in a face's plane (within tolerance and 1 degree) are clipped to the region as
+// overlaps; crossings are points.
 // Curved faces are not handled and give nothing.
 using NetTopologySuite.Geometries;
 
@@ -65,15 +66,15 @@ namespace Rhino.Geometry.Intersect
                         if (Math.Abs(d[i]) <= tolerance && Nearer(i - 1) && Nearer(i + 1)) Hit(ts[i]);
                     }
                 }
+                bool Near(double a, double b) => curve.PointAt(a).DistanceTo(curve.PointAt(b)) <= tolerance;
                 var merged = new List<Interval>();
                 foreach (var o in overlaps.OrderBy(o => o.T0))
                 {
-                    if (merged.Count > 0 && (o.T0 <= merged[^1].T1 || curve.PointAt(merged[^1].T1).DistanceTo(curve.PointAt(o.T0)) <= tolerance))
+                    if (merged.Count > 0 && (o.T0 <= merged[^1].T1 || Near(merged[^1].T1, o.T0)))
                         merged[^1] = new Interval(merged[^1].T0, Math.Max(merged[^1].T1, o.T1));
                     else merged.Add(o);
                 }
                 merged.RemoveAll(o => curve.GetLength(o) <= tolerance);
-                bool Near(double a, double b) => curve.PointAt(a).DistanceTo(curve.PointAt(b)) <= tolerance;
                 var kept = new List<double>();
                 foreach (double t in hits.OrderBy(t => t))
                     if (!merged.Any(o => (t >= o.T0 && t <= o.T1) || Near(t, o.T0) || Near(t, o.T1)) && (kept.Count == 0 || !Near(kept[^1], t)))
