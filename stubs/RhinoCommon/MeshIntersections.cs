@@ -36,6 +36,9 @@ namespace Rhino.Geometry.Intersect
     {
         extension(Intersection)
         {
+            /// <summary>The factor mesh intersections scale the model tolerance by.</summary>
+            public static double MeshIntersectionsTolerancesCoefficient => 0.0001;
+
             /// <summary>Parameter of the first hit along the ray, negative on a miss.</summary>
             public static double MeshRay(Mesh mesh, Ray3d ray)
             {

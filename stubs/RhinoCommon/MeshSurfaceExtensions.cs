@@ -78,15 +78,3 @@ namespace Rhino.Geometry
         }
     }
 }
-
-namespace Rhino.Geometry.Intersect
-{
-    public static class MeshIntersectionExtensions
-    {
-        extension(Intersection)
-        {
-            /// <summary>The factor mesh intersections scale the model tolerance by.</summary>
-            public static double MeshIntersectionsTolerancesCoefficient => 0.0001;
-        }
-    }
-}
