@@ -23,7 +23,7 @@ namespace Rhino.Geometry
                 // Each polyline is projected along the mean normal of the faces nearest its vertices.
                 var segs = curves.Select(c => c.ToPolyline()).SelectMany(pl =>
                 {
-                    var d = pl.Skip(pl.IsClosed ? 1 : 0).Aggregate(Vector3d.Zero, (sum, p) => { MeshPull.ClosestPoint(m, p, out int f); return sum + (Vector3d)m.FaceNormals[f]; });
+                    var d = pl.Skip(pl.IsClosed ? 1 : 0).Aggregate(Vector3d.Zero, (sum, p) => sum + (Vector3d)m.FaceNormals[m.ClosestMeshPoint(p, 0)!.FaceIndex]);
                     return pl.GetSegments().Where(s => s.Length > tolerance).Select(s => (Line: s, Dir: d));
                 }).ToArray();
                 var top = m.TopologyVertices;
@@ -52,7 +52,7 @@ namespace Rhino.Geometry
                         foreach (var (t, p) in new[] { (0.0, s.From), (1.0, s.To) })
                         {
                             var q = p + d * ((a - p) * n / (d * n));
-                            if (MeshPull.IsLeft(n, a, b, q, eps) && MeshPull.IsLeft(n, b, c, q, eps) && MeshPull.IsLeft(n, c, a, q, eps))
+                            if (IsLeft(n, a, b, q, eps) && IsLeft(n, b, c, q, eps) && IsLeft(n, c, a, q, eps))
                                 hits.Add((t, q));
                         }
                         // In order along the segment, so that a cut through a corner meets its neighbours.
@@ -112,6 +112,10 @@ namespace Rhino.Geometry
             hit = (t, line.PointAt(Math.Clamp(u, 0, 1)));
             return true;
         }
+
+        /// <summary>Whether q lies left of a→b (seen along n), or within tolerance of that edge.</summary>
+        private static bool IsLeft(Vector3d n, Point3d a, Point3d b, Point3d q, double tolerance) =>
+            Vector3d.CrossProduct(b - a, q - a) * n / n.Length >= -tolerance * (b - a).Length;
 
         /// <summary>A face corner, else a cut point already made, else a new point.</summary>
         private static int VertexOf(Point3d p, int[] corners, List<Point3d> points, int firstNew, double tolerance)
