@@ -60,7 +60,7 @@ namespace Rhino.Geometry
                         for (int k = 1; k < hits.Count; k++)
                             if (hits[k - 1].P.DistanceTo(hits[k].P) > eps) chords.Add(new Line(hits[k - 1].P, hits[k].P));
                     }
-                    if (onEdges.Count == 0)
+                    if (onEdges.Count == 0 && chords.Count == 0)
                     {
                         tris.Add(v);
                         continue;
