@@ -149,7 +149,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
             // Work in counter-clockwise order so that the left perpendicular (-y, x) of every edge
             // points into the outline. The outputs are reversed again at the end so they follow
             // the caller's edge order.
-            bool wasClockWise = !poly.IsCounterClockwise();
+            bool wasClockWise = !PolylineHelpers.IsCounterClockwise(poly);
             if (wasClockWise)
             {
                 poly.Reverse();
