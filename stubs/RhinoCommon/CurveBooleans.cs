@@ -52,8 +52,7 @@ namespace Rhino.Geometry
 
         private static Coordinate[] Coords(Curve curve, Plane plane, double tolerance)
         {
-            return CurveSampling.Sample(curve, curve.Domain, tolerance).P
-                .Select(p => { plane.ClosestParameter(p, out double s, out double t); return new Coordinate(s, t); }).ToArray();
+            return CurveSampling.Sample(curve, curve.Domain, tolerance).P.Select(p => PlanarRegions.ToPlane(plane, p)).ToArray();
         }
 
         /// <summary>Each polygon of some area (slivers under the tolerance dropped) as its rings in 3d.</summary>
