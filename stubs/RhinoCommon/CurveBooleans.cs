@@ -63,7 +63,7 @@ namespace Rhino.Geometry
                 .Select(p => new[] { p.ExteriorRing }.Concat(p.InteriorRings).Select((r, i) => Ring(r.Coordinates, i == 0, plane)).ToArray());
         }
 
-        /// <summary>As in Rhino, the outer boundary runs counter-clockwise in the plane and holes clockwise.</summary>
+        /// <summary>Outer boundaries run counter-clockwise in the plane, holes clockwise.</summary>
         private static Curve Ring(Coordinate[] ring, bool outer, Plane plane)
         {
             if (Orientation.IsCCW(ring) != outer) ring = ring.Reverse().ToArray();
