@@ -1,5 +1,5 @@
-// Stand-in for RhinoCommon's mesh evaluation members that Rhino3dm lacks: the closest mesh point,
-// the normal at face weights, and Intersection's mesh tolerance coefficient. Faces are handled as
+// Stand-in for RhinoCommon's mesh evaluation members that Rhino3dm lacks: the closest mesh point
+// and the normal at face weights. Faces are handled as
 // triangles, a quad split into (A, B, C) and (A, C, D).
 using System.Reflection;
 using Rhino.Runtime.InteropWrappers;
