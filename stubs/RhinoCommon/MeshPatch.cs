@@ -24,7 +24,7 @@ namespace Rhino.Geometry
                 if (outerBoundary is not null)
                 {
                     var plane = BoundaryPlane(outerBoundary);
-                    to2d = p => plane.ClosestParameter(p, out double x, out double y) ? new Coordinate(x, y) : new Coordinate();
+                    to2d = p => PlanarRegions.ToPlane(plane, p);
                     to3d = c => pullbackSurface is null ? plane.PointAt(c.X, c.Y) : PatchSurface.Closest(pullbackSurface, plane.PointAt(c.X, c.Y));
                     outer = [.. outerBoundary];
                 }

@@ -29,7 +29,7 @@ namespace Rhino.Geometry
                 var top = m.TopologyVertices;
                 var points = Enumerable.Range(0, top.Count).Select(i => (Point3d)top[i]).ToList();
                 var tris = new List<int[]>();
-                var cut = new HashSet<(int, int)>();
+                var cut = new HashSet<long>();
                 var gf = new GeometryFactory();
                 // Points closer than eps are one; the noding snaps to a grid finer still.
                 double eps = tolerance / 100;
@@ -70,7 +70,7 @@ namespace Rhino.Geometry
                     // neighbour shares them), and its chords as lines in the face's plane, noded and
                     // polygonized.
                     var plane = new Plane(a, b - a, c - a);
-                    Coordinate Flat(Point3d p) => plane.ClosestParameter(p, out double x, out double y) ? new Coordinate(x, y) : new Coordinate();
+                    Coordinate Flat(Point3d p) => PlanarRegions.ToPlane(plane, p);
                     var outline = Enumerable.Range(0, 3).SelectMany(k => onEdges
                         .Where(p => new Line(corners[k], corners[k + 1]).DistanceTo(p, true) <= eps)
                         .OrderBy(p => p.DistanceTo(corners[k])).Prepend(corners[k])).Append(a);
@@ -90,7 +90,7 @@ namespace Rhino.Geometry
                             for (int k = 0; k < 3; k++)
                             {
                                 Point3d p0 = points[t[k]], p1 = points[t[(k + 1) % 3]];
-                                if (chords.Any(l => l.DistanceTo(p0, true) <= eps && l.DistanceTo(p1, true) <= eps)) cut.Add(Key(t[k], t[(k + 1) % 3]));
+                                if (chords.Any(l => l.DistanceTo(p0, true) <= eps && l.DistanceTo(p1, true) <= eps)) cut.Add(MeshTopologyExtensions.EdgeKey(t[k], t[(k + 1) % 3]));
                             }
                         }
                 }
@@ -128,23 +128,12 @@ namespace Rhino.Geometry
             return points.Count - 1;
         }
 
-        private static (int, int) Key(int a, int b) => (Math.Min(a, b), Math.Max(a, b));
-
         /// <summary>Triangles joined across uncut shared edges; one mesh per group.</summary>
-        private static Mesh[] Pieces(List<int[]> tris, List<Point3d> points, HashSet<(int, int)> cut)
+        private static Mesh[] Pieces(List<int[]> tris, List<Point3d> points, HashSet<long> cut)
         {
-            var root = Enumerable.Range(0, tris.Count).ToArray();
-            int Find(int i) => root[i] == i ? i : root[i] = Find(root[i]);
-            var byEdge = new Dictionary<(int, int), int>();
-            for (int i = 0; i < tris.Count; i++)
-                for (int k = 0; k < 3; k++)
-                {
-                    var key = Key(tris[i][k], tris[i][(k + 1) % 3]);
-                    if (cut.Contains(key)) continue;
-                    if (byEdge.TryGetValue(key, out int j)) root[Find(i)] = Find(j);
-                    else byEdge[key] = i;
-                }
-            return [.. Enumerable.Range(0, tris.Count).GroupBy(Find).Select(g =>
+            var group = MeshTopologyExtensions.Group(tris.Count, i =>
+                Enumerable.Range(0, 3).Select(k => MeshTopologyExtensions.EdgeKey(tris[i][k], tris[i][(k + 1) % 3])).Where(key => !cut.Contains(key)));
+            return [.. Enumerable.Range(0, tris.Count).GroupBy(i => group[i]).Select(g =>
             {
                 var piece = new Mesh();
                 var index = new Dictionary<int, int>();

@@ -35,7 +35,7 @@ namespace Rhino.Geometry
                     for (int k = 0; k < triangles; k++)
                     {
                         int b = k == 0 ? f.B : f.C, c = k == 0 ? f.C : f.D;
-                        var (d, w0, w1, w2) = ClosestOnTriangle(testPoint, mesh.Vertices[f.A], mesh.Vertices[b], mesh.Vertices[c]);
+                        var (d, w0, w1, w2) = MeshTriangles.ClosestOnTriangle(testPoint, mesh.Vertices[f.A], mesh.Vertices[b], mesh.Vertices[c]);
                         if (d >= bestDist) continue;
                         bestDist = d;
                         Point3d p = w0 * (Point3d)mesh.Vertices[f.A] + w1 * (Point3d)mesh.Vertices[b] + w2 * (Point3d)mesh.Vertices[c];
@@ -52,29 +52,6 @@ namespace Rhino.Geometry
                 var ctor = typeof(MeshPoint).GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, [typeof(Mesh), typeof(MeshPointDataStruct)])!;
                 return (MeshPoint)ctor.Invoke([mesh, best]);
             }
-        }
-
-        /// <summary>Distance to the closest point of triangle abc and its barycentric weights.</summary>
-        private static (double D, double W0, double W1, double W2) ClosestOnTriangle(Point3d p, Point3d a, Point3d b, Point3d c)
-        {
-            Vector3d ab = b - a, ac = c - a, ap = p - a;
-            double d00 = ab * ab, d01 = ab * ac, d11 = ac * ac, d20 = ap * ab, d21 = ap * ac;
-            double den = d00 * d11 - d01 * d01;
-            if (den > 1e-24)
-            {
-                double v = (d11 * d20 - d01 * d21) / den, w = (d00 * d21 - d01 * d20) / den;
-                if (v >= 0 && w >= 0 && v + w <= 1) return (p.DistanceTo(a + v * ab + w * ac), 1 - v - w, v, w);
-            }
-            // Outside (or degenerate): the closest point lies on an edge.
-            double Along(Point3d s, Point3d e) => s.DistanceToSquared(e) > 0 ? Math.Clamp(new Line(s, e).ClosestParameter(p), 0, 1) : 0;
-            double sab = Along(a, b), sbc = Along(b, c), sca = Along(c, a);
-            var candidates = new[]
-            {
-                (p.DistanceTo(a + sab * (b - a)), 1 - sab, sab, 0.0),
-                (p.DistanceTo(b + sbc * (c - b)), 0.0, 1 - sbc, sbc),
-                (p.DistanceTo(c + sca * (a - c)), sca, 0.0, 1 - sca),
-            };
-            return candidates.MinBy(x => x.Item1);
         }
     }
 }

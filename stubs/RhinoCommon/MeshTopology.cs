@@ -9,11 +9,11 @@ namespace Rhino.Geometry
             /// <summary>Faces joined through edges whose two faces use the same vertex indices stay together.</summary>
             public Mesh[] ExplodeAtUnweldedEdges()
             {
-                var group = GroupFaces(mesh, f =>
+                var group = Group(mesh.Faces.Count, f =>
                 {
                     var face = mesh.Faces[f];
                     int n = face.IsQuad ? 4 : 3;
-                    return Enumerable.Range(0, n).Select(k => ((long)Math.Min(face[k], face[(k + 1) % n]) << 32) | (uint)Math.Max(face[k], face[(k + 1) % n]));
+                    return Enumerable.Range(0, n).Select(k => EdgeKey(face[k], face[(k + 1) % n]));
                 });
                 return group.Distinct().Select(g =>
                 {
@@ -24,7 +24,7 @@ namespace Rhino.Geometry
             }
 
             /// <summary>Pieces that share no vertex position.</summary>
-            public int DisjointMeshCount => GroupFaces(mesh, f => mesh.TopologyVertices.IndicesFromFace(f).Select(tv => (long)tv)).Distinct().Count();
+            public int DisjointMeshCount => Group(mesh.Faces.Count, f => mesh.TopologyVertices.IndicesFromFace(f).Select(tv => (long)tv)).Distinct().Count();
 
             /// <summary>
             /// Each corner of faces meeting at an edge at less than the angle shares one vertex with
@@ -130,10 +130,13 @@ namespace Rhino.Geometry
             }
         }
 
-        /// <summary>Each face's group: faces that share any key are joined.</summary>
-        private static int[] GroupFaces(Mesh mesh, Func<int, IEnumerable<long>> keys)
+        /// <summary>The same key for the edge a-b and b-a.</summary>
+        internal static long EdgeKey(int a, int b) => ((long)Math.Min(a, b) << 32) | (uint)Math.Max(a, b);
+
+        /// <summary>Each item's group (of count items, faces say): items that share any key are joined.</summary>
+        internal static int[] Group(int count, Func<int, IEnumerable<long>> keys)
         {
-            var parent = Enumerable.Range(0, mesh.Faces.Count).ToArray();
+            var parent = Enumerable.Range(0, count).ToArray();
             int Find(int i) { while (parent[i] != i) i = parent[i] = parent[parent[i]]; return i; }
             var first = new Dictionary<long, int>();
             for (int f = 0; f < parent.Length; f++)

@@ -1,4 +1,5 @@
-// Triangle geometry under the mesh stand-ins (MeshIntersections, MeshClash, MeshTopology):
+// Triangle geometry under the mesh stand-ins (MeshIntersections, MeshClash, MeshTopology,
+// MeshSurfaceExtensions):
 // each face as one triangle, or two for a quad split along A-C.
 namespace Rhino.Geometry
 {
@@ -32,16 +33,29 @@ namespace Rhino.Geometry
             return u < 0 || v < 0 || u + v > 1 ? -1 : e2 * q / det;
         }
 
-        public static double Distance(Tri t, Point3d p)
+        public static double Distance(Tri t, Point3d p) => ClosestOnTriangle(p, t.A, t.B, t.C).D;
+
+        /// <summary>Distance to the closest point of triangle abc and its barycentric weights.</summary>
+        internal static (double D, double W0, double W1, double W2) ClosestOnTriangle(Point3d p, Point3d a, Point3d b, Point3d c)
         {
-            var n = Vector3d.CrossProduct(t.B - t.A, t.C - t.A);
-            if (n.Unitize())
+            Vector3d ab = b - a, ac = c - a, ap = p - a;
+            double d00 = ab * ab, d01 = ab * ac, d11 = ac * ac, d20 = ap * ab, d21 = ap * ac;
+            double den = d00 * d11 - d01 * d01;
+            if (den > 1e-24)
             {
-                var q = p - n * ((p - t.A) * n);
-                bool Left(Point3d a, Point3d b) => Vector3d.CrossProduct(b - a, q - a) * n >= 0;
-                if (Left(t.A, t.B) && Left(t.B, t.C) && Left(t.C, t.A)) return p.DistanceTo(q);
+                double v = (d11 * d20 - d01 * d21) / den, w = (d00 * d21 - d01 * d20) / den;
+                if (v >= 0 && w >= 0 && v + w <= 1) return (p.DistanceTo(a + v * ab + w * ac), 1 - v - w, v, w);
             }
-            return t.Edges.Min(e => e.DistanceTo(p, true));
+            // Outside (or degenerate): the closest point lies on an edge.
+            double Along(Point3d s, Point3d e) => s.DistanceToSquared(e) > 0 ? Math.Clamp(new Line(s, e).ClosestParameter(p), 0, 1) : 0;
+            double sab = Along(a, b), sbc = Along(b, c), sca = Along(c, a);
+            var candidates = new[]
+            {
+                (p.DistanceTo(a + sab * (b - a)), 1 - sab, sab, 0.0),
+                (p.DistanceTo(b + sbc * (c - b)), 0.0, 1 - sbc, sbc),
+                (p.DistanceTo(c + sca * (a - c)), sca, 0.0, 1 - sca),
+            };
+            return candidates.MinBy(x => x.Item1);
         }
 
         /// <summary>Least distance between two triangles, 0 where an edge of one passes through the other.</summary>
