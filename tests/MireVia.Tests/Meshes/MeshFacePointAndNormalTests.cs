@@ -7,7 +7,7 @@ namespace MireVia.Tests;
 public partial class MeshesTests
 {
     // n x n unit quads on World XY, UV 0..1 along x and y; hole leaves out the middle face.
-    private static Mesh UvGrid(int n = 2, bool hole = false)
+    internal static Mesh UvGrid(int n = 2, bool hole = false)
     {
         var m = new Mesh();
         for (int j = 0; j <= n; j++)

@@ -11,7 +11,7 @@ public partial class MeshesTests
     public void SplitMeshWithProjectedPolylines_splits_inside_from_outside(double a, double b, double z)
     {
         var c = new SplitMeshWithProjectedPolylines();
-        Gh.Set(c, 0, Grid(4));
+        Gh.Set(c, 0, UvGrid(4));
         Gh.Set(c, 1, Square(a, b, z));
         Gh.Solve(c);
         var areas = Gh.Items(c, 0).Select(m => Area((Mesh)m!)).Order().ToArray();
@@ -24,7 +24,7 @@ public partial class MeshesTests
     public void SplitMeshWithProjectedPolylines_without_polylines_passes_the_mesh_on()
     {
         var c = new SplitMeshWithProjectedPolylines();
-        Gh.Set(c, 0, Grid(4));
+        Gh.Set(c, 0, UvGrid(4));
         Gh.Solve(c);
         Assert.Equal(16, Area((Mesh)Assert.Single(Gh.Items(c, 0))!), 6);
     }
