@@ -1,9 +1,11 @@
 // The start: a console program that does Grasshopper's part with the plug-in. It loads the
 // assembly, runs its GH_AssemblyPriority, lists every component, or solves one component with
-// inputs given as text (or @file.3dm for the geometry of a Rhino file) and prints the outputs.
+// inputs given as text (or @file.3dm for the geometry of a Rhino file, @image for a bitmap) and
+// prints the outputs.
 using System.Reflection;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
 using Rhino.FileIO;
 using Rhino.Geometry;
 
@@ -36,6 +38,7 @@ if (component is null)
 
 string? bake = null;
 var counts = new Dictionary<IGH_Param, int>();
+var meshPoints = new List<(IGH_Param, string)>();
 for (int i = 1; i < args.Length; i++)
 {
     if (args[i] == "--bake") { bake = args[++i]; continue; }
@@ -47,14 +50,22 @@ for (int i = 1; i < args.Length; i++)
         return 1;
     }
     string value = args[i][(eq + 1)..];
+    // A mesh point comes from Mesh Closest Point on the component's mesh input, once all inputs are in.
+    if (input is SurfaceComponents.MeshComponents.GH_MeshPointParameter) { meshPoints.Add((input, value)); continue; }
     IEnumerable<object> items = value.StartsWith('@')
         ? ReadGeometry(value[1..])
         : new[] { value };
-    foreach (var item in items)
+    foreach (var item in items) Add(input, item);
+}
+foreach (var (input, value) in meshPoints)
+{
+    var mesh = component.Params.Input.SelectMany(p => p.VolatileData.AllData(true)).OfType<GH_Mesh>().FirstOrDefault()?.Value;
+    if (mesh is null || !GH_Convert.TryCast(value, typeof(Point3d), out var point))
     {
-        counts[input] = counts.GetValueOrDefault(input) + 1;
-        input.AddVolatileData(new GH_Path(0), counts[input] - 1, item);
+        Console.Error.WriteLine($"{input.NickName}={value}: a mesh point needs a point x,y,z and a mesh input.");
+        return 1;
     }
+    Add(input, mesh.ClosestMeshPoint((Point3d)point!, 0));
 }
 
 component.ComputeData();
@@ -82,14 +93,28 @@ if (bake is not null)
 }
 return 0;
 
+void Add(IGH_Param input, object item)
+{
+    counts[input] = counts.GetValueOrDefault(input) + 1;
+    input.AddVolatileData(new GH_Path(0), counts[input] - 1, item);
+}
+
 static string Names(IEnumerable<IGH_Param> ps) => string.Join(", ", ps.Select(p => $"{p.NickName}:{p.Access}"));
 
 // Rhino3dm's object table hands out objects without geometry through its IList indexer, which
-// LINQ's Select uses, so the table is walked with foreach.
+// LINQ's Select uses, so the table is walked with foreach. Meshes get their vertex and face normals,
+// as the document's meshes have them; a file that is not a .3dm is an image.
 static List<object> ReadGeometry(string path)
 {
+    if (!path.EndsWith(".3dm", StringComparison.OrdinalIgnoreCase)) return new List<object> { new System.Drawing.Bitmap(path) };
     var list = new List<object>();
-    foreach (var o in File3dm.Read(path).Objects) list.Add(o.Geometry.Duplicate());
+    foreach (var o in File3dm.Read(path).Objects)
+    {
+        var geometry = o.Geometry.Duplicate();
+        if (geometry is Mesh mesh && mesh.Normals.Count == 0) mesh.Normals.ComputeNormals();
+        if (geometry is Mesh withNormals) withNormals.FaceNormals.ComputeFaceNormals();
+        list.Add(geometry);
+    }
     return list;
 }
 
