@@ -78,41 +78,8 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 return;
             }
 
-            // JoinCurves gets no flag for simpleJoin, so that input is read but does not affect
-            // the result.
-            var joinedCurves = Curve.JoinCurves(validCurves, tolerance, preserveOrientation);
-
-            var joinedIndices = new int[validCurves.Count];
-            for (int i = 0; i < validCurves.Count; i++)
-            {
-                joinedIndices[i] = -1;
-                if (joinedCurves != null)
-                {
-                    Point3d startPt = validCurves[i].PointAtStart;
-                    Point3d endPt = validCurves[i].PointAtEnd;
-
-                    // Find which joined curve this original curve belongs to
-                    for (int j = 0; j < joinedCurves.Length; j++)
-                    {
-                        if (joinedCurves[j] != null)
-                        {
-                            // Membership is judged by endpoints only: an input counts when one of
-                            // its ends is within tolerance of an end of a joined curve. An input
-                            // whose ends were joined into the interior of a longer curve matches
-                            // no end and stays -1. Among several candidates the first joined curve
-                            // that matches wins.
-                            if (startPt.DistanceTo(joinedCurves[j].PointAtStart) <= tolerance ||
-                                startPt.DistanceTo(joinedCurves[j].PointAtEnd) <= tolerance ||
-                                endPt.DistanceTo(joinedCurves[j].PointAtStart) <= tolerance ||
-                                endPt.DistanceTo(joinedCurves[j].PointAtEnd) <= tolerance)
-                            {
-                                joinedIndices[i] = j;
-                                break;
-                            }
-                        }
-                    }
-                }
-            }
+            // joinedIndices[i] is the index of the joined curve that holds validCurves[i].
+            var joinedCurves = Curve.JoinCurves(validCurves, tolerance, preserveOrientation, simpleJoin, out int[] joinedIndices);
 
             // Map joined indices back to original inputCurves
             var finalIndices = new int[inputCurves.Count];
