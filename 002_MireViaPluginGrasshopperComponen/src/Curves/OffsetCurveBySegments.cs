@@ -225,8 +225,8 @@ namespace MireVia.PluginGrasshopper.Components.Curves
 
         /// <summary>
         /// Joins each segment to the next by trimming at an intersection, or by extending both and
-        /// trimming, or else by inserting a position blend. The index wraps, so for open input the
-        /// last and first segments are also tried.
+        /// trimming, or else by inserting a position blend. Only for closed input is the last
+        /// segment also joined to the first.
         /// </summary>
         private void ConnectSegments(int count, List<Curve> builtSegs, bool isClosedInput, Vector3d normal,
             Func<int, double> endMag, Func<int, double> startMag, double tolerance, double angleTol,
@@ -236,7 +236,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             int n = segs.Count;
             List<Tuple<int, Curve>> extras = new List<Tuple<int, Curve>>();
 
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < (isClosedInput ? n : n - 1); i++)
             {
                 int j = (i + 1) % n;
                 Curve curA = segs[i];
@@ -285,27 +285,6 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 if (segs[i] != null) pieces.Add(segs[i]);
                 foreach (var e in extras)
                     if (e.Item1 == i && e.Item2 != null) pieces.Add(e.Item2);
-            }
-
-            // For open input, a matching start and end means the wrap-around step joined first to
-            // last; the last short piece, under 10*tol, is taken to be that wrap blend and
-            // dropped.
-            if (!isClosedInput && pieces.Count >= 2)
-            {
-                Point3d start = pieces[0].PointAtStart;
-                Point3d end = pieces[pieces.Count - 1].PointAtEnd;
-                if (start.DistanceTo(end) <= tolerance)
-                {
-                    for (int i = pieces.Count - 1; i >= 0; i--)
-                    {
-                        Curve c = pieces[i];
-                        if (c != null && c.GetLength() < 10.0 * tolerance)
-                        {
-                            pieces.RemoveAt(i);
-                            break;
-                        }
-                    }
-                }
             }
 
             outPieces.AddRange(pieces);

@@ -16,15 +16,15 @@ public partial class CurvesTests
     }
 
     [Fact]
-    public void OffsetCurveBySegments_offsets_every_segment_and_reconnects_the_corners()
+    public void OffsetCurveBySegments_offsets_every_segment_and_reconnects_the_corners_of_an_open_curve()
     {
         var c = OffsetSegsOnU((1, [1.0]), (2, [1.0]), (3, [true]));
         var result = Assert.IsAssignableFrom<Curve>(Assert.Single(Gh.Items(c, 0)));
-        Assert.True(result.IsClosed);
+        Assert.False(result.IsClosed);
         Assert.True(result.TryGetPolyline(out Polyline pl));
-        var expected = new[] { new Point3d(0, -1, 0), new Point3d(11, -1, 0), new Point3d(11, 11, 0), new Point3d(0, 11, 0), new Point3d(0, -1, 0) };
+        var expected = new[] { new Point3d(0, -1, 0), new Point3d(11, -1, 0), new Point3d(11, 11, 0), new Point3d(0, 11, 0) };
         Assert.Equal(expected, pl.Select(p => new Point3d(Math.Round(p.X, 6), Math.Round(p.Y, 6), 0)));
-        Assert.Equal(4, Gh.Items(c, 1).Count);
+        Assert.Equal(3, Gh.Items(c, 1).Count);
     }
 
     [Theory]
