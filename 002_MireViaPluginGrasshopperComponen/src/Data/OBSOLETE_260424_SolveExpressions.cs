@@ -103,7 +103,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                        .Select(x => MireVia.Shared.Src.DataHelpers.CleanString(x));
 
             // Check for duplicate variable names
-            if (clean_vars.Where(x => x != null).GroupBy(x => x).Any(g => g.Count() > 1))
+            if (clean_vars.Where(x => x != null).GroupBy(x => x, StringComparer.OrdinalIgnoreCase).Any(g => g.Count() > 1))
             {
                 error_messages.Add("Variable names must be unique: case-insensitive, $->_, '->\"");
             }

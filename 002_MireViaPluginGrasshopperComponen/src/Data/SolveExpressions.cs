@@ -124,9 +124,9 @@ namespace MireVia.PluginGrasshopper.Components.Data
                     // var validation (branch-wise)
                     var nonNullVars = varItems.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => DataHelpers.CleanString(x)).ToList();
                     // CleanString runs before grouping, so names that differ only by '$' versus
-                    // '_' or by quote style count as duplicates. The comparison here is ordinal,
-                    // while the lookup dictionary ignores case.
-                    var dupNames = nonNullVars.Where(x => x != null).GroupBy(x => x!).Where(g => g.Count() > 1).ToList();
+                    // '_' or by quote style count as duplicates. Case is ignored, as in the lookup
+                    // dictionary.
+                    var dupNames = nonNullVars.Where(x => x != null).GroupBy(x => x!, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1).ToList();
 
                     bool branchError = false;
                     if (dupNames.Count != 0)
@@ -208,7 +208,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
             // Validate variable names
             var varErrors = new List<string>();
             var nonNullVarsBig = treeVars_flat.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => DataHelpers.CleanString(x)).ToList();
-            var dupNamesBig = nonNullVarsBig.Where(x => x != null).GroupBy(x => x!).Where(g => g.Count() > 1).ToList();
+            var dupNamesBig = nonNullVarsBig.Where(x => x != null).GroupBy(x => x!, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1).ToList();
             if (dupNamesBig.Count != 0)
                 varErrors.Add("Variable names must be unique: case-insensitive, $->_, '->\"");
 

@@ -57,4 +57,15 @@ public partial class DataTests
         var r = SolveExpr(new OBSOLETE_260424_SolveExpressions(), ["a", "d", "arr"], ["2", "1978-2011", "[a, 2*a]"]);
         Assert.Equal(new object?[] { 2, "1978-2011", "[2,4]" }, r);
     }
+
+    [Fact]
+    public void SolveExpressions_flags_names_differing_only_in_case()
+    {
+        GH_Component[] cs = [new SolveExpressions(), new SolveExpressions(), new OBSOLETE_260424_SolveExpressions()];
+        for (int i = 0; i < cs.Length; i++)
+        {
+            Assert.Equal(new object?[] { "1", "2" }, SolveExpr(cs[i], ["a", "A"], ["1", "2"], vals: i == 1 ? ["1", "2"] : null));
+            Assert.Contains(cs[i].RuntimeMessages(i < 2 ? GH_RuntimeMessageLevel.Warning : GH_RuntimeMessageLevel.Error), m => m.Contains("unique"));
+        }
+    }
 }
