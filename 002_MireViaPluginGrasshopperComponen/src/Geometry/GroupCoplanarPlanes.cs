@@ -184,7 +184,7 @@ namespace MireVia.PluginGrasshopper.Components.Geometry
 
                         // Each plane is tested only against the first plane of each group, so
                         // grouping depends on input order and is not transitive.
-                        if (representativePlanes[j].IsCoplanar(plane, tolerance))
+                        if (Vector3d.VectorAngle(representativePlanes[j].Normal, plane.Normal) <= angleTolerance && Math.Abs(representativePlanes[j].DistanceTo(plane.Origin)) <= tolerance)
                         {
                             matchIndex = j;
                             break;

@@ -35,6 +35,19 @@ public class GeometryTests
     }
 
     [Theory]
+    [InlineData(0.005, 0, 0.001, 0.01, 2)]
+    [InlineData(0.1, 5, 0.5, 0.2, 1)]
+    public void GroupCoplanarPlanes_compares_normals_within_the_angle_tolerance(double tilt, double x, double at, double t, int groups)
+    {
+        var c = new GroupCoplanarPlanes();
+        Gh.Set(c, 0, Plane.WorldXY, new Plane(new Point3d(x, 0, 0), new Vector3d(Math.Sin(tilt), 0, Math.Cos(tilt))));
+        Gh.Set(c, 2, t);
+        Gh.Set(c, 3, at);
+        Gh.Solve(c);
+        Assert.Equal(groups, Gh.Branches(c, 1).Count);
+    }
+
+    [Theory]
     [InlineData(1, 0, 1)]
     [InlineData(0, 0, 1)]
     public void LevelPlaneToGround_keeps_origin_and_normal_with_a_level_X_axis(double nx, double ny, double nz)
