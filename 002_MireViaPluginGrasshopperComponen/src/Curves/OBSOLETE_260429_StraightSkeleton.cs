@@ -133,6 +133,8 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             Line[] initialSegLines = poly.GetSegments();
             List<Vector3d> initialSegDirs = [.. initialSegLines.Select(s => s.UnitTangent)];
             int segCount = initialSegLines.Length;
+            // Reversed edge i is input edge segCount - 1 - i: its angle, the last repeating, goes with it.
+            if (wasClockWise) angles = [.. Enumerable.Range(0, segCount).Select(i => angles[Math.Min(segCount - 1 - i, angles.Count - 1)])];
 
             // Output histories and tracking arrays
             var history = new List<Polyline>();

@@ -157,6 +157,8 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
             Line[] segments = poly.GetSegments();
             List<Vector3d> directions = segments.Select(s => s.UnitTangent).ToList();
             int segCount = segments.Length;
+            // Reversed edge i is input edge segCount - 1 - i: its angle, the last repeating, goes with it.
+            if (wasClockWise) angles = Enumerable.Range(0, segCount).Select(i => angles[Math.Min(segCount - 1 - i, angles.Count - 1)]).ToList();
 
             // History of offset line segments over time steps
             List<Polyline> segmentHistories = new List<Polyline>();

@@ -1,4 +1,5 @@
 using Grasshopper.Kernel;
+using MireVia.PluginGrasshopper.Components.Curves;
 using MireVia.PluginGrasshopper.Components.Polylines;
 using Rhino.Geometry;
 
@@ -38,6 +39,20 @@ public partial class PolylinesTests
         // Roof i stands on input edge i, whichever way the input runs.
         for (int i = 0; i < 4; i++)
             Assert.Equal(new[] { input[i], input[i + 1] }.OrderBy(p => p.X + 10 * p.Y), ((Polyline)roofs[i]!).Take(2).OrderBy(p => p.X + 10 * p.Y));
+    }
+
+    [Fact]
+    public void StraightSkeleton_and_its_obsolete_twin_keep_the_angles_of_a_clockwise_outline_on_their_edges()
+    {
+        // The steep first angle belongs to the first edge, x = 0; the last angle repeats on the rest.
+        var outline = Outline(0, 0, 0, 2, 6, 2, 6, 0);
+        var expected = new[] { new Point3d(0.5, 1, 1), new Point3d(5, 1, 1) };
+        Assert.Equal(expected, Ridge(Skeleton(new Polyline(outline), Math.Atan(2), Math.PI / 4)));
+        var c = new OBSOLETE_260429_StraightSkeleton();
+        Gh.Set(c, 0, outline.ToPolylineCurve());
+        Gh.Set(c, 1, Math.Atan(2), Math.PI / 4);
+        Gh.Solve(c);
+        Assert.Equal(expected, Ridge(Gh.Items(c, 0)));
     }
 
     [Fact]
