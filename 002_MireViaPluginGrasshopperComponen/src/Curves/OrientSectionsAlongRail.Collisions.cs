@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 
@@ -13,19 +11,17 @@ namespace MireVia.PluginGrasshopper.Components.Curves
         /// other along the rail segment between them, so the sections overlap. Such vertex pairs
         /// are merged onto the line where the two section planes meet, which trims both sections
         /// there without leaving a gap. Neighbours are consecutive sections, and the last and first
-        /// ones when the gap between them is one of the rail's segment lengths (a closed rail).
+        /// ones on a closed rail.
         /// </summary>
-        private static void ResolveLocalCollisions(List<Curve> sections, List<Plane> planes, double[] segmentLengths, Plane railPlane, double tol)
+        private static void ResolveLocalCollisions(List<Curve> sections, List<Plane> planes, bool isClosed, double tol)
         {
             int n = sections.Count;
-            for (int i = 0; i < (n > 2 ? n : n - 1); i++)
+            for (int i = 0; i < (isClosed && n > 2 ? n : n - 1); i++)
             {
                 int j = (i + 1) % n;
                 if (!(sections[i] is PolylineCurve a) || !(sections[j] is PolylineCurve b) || a.PointCount != b.PointCount) continue;
 
                 Vector3d along = planes[j].Origin - planes[i].Origin;
-                double gap = along.Length;
-                if (!segmentLengths.Any(L => Math.Abs(L - gap) < tol)) continue;
                 // Parallel planes (a straight run) never cross.
                 if (!along.Unitize() || !Intersection.PlanePlane(planes[i], planes[j], out Line meet)) continue;
 

@@ -107,10 +107,6 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             int pointsCount = railPolyline.Count;
             int segmentsCount = railPolyline.SegmentCount;
 
-            // Section width table based on unique segment lengths
-            double[] sectionWidthTable = railPolyline.GetSegments().Select(s => Math.Round(s.Length, 5)).Where(L => L > tol).Distinct().OrderBy(L => L).ToArray();
-            if (sectionWidthTable.Length == 0) sectionWidthTable = new double[] { 1.0 };
-
             List<Curve> oriented = new List<Curve>();
             List<Plane> outPlanes = new List<Plane>();
             List<double> outParams = new List<double>();
@@ -197,7 +193,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 outParams.Add(param);
             }
 
-            ResolveLocalCollisions(oriented, outPlanes, sectionWidthTable, refRailPlane, tol);
+            ResolveLocalCollisions(oriented, outPlanes, isClosed, tol);
 
             if (isClosed && oriented.Count > 0)
             {

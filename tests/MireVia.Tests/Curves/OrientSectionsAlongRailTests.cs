@@ -52,6 +52,14 @@ public partial class CurvesTests
     }
 
     [Fact]
+    public void OrientSectionsAlongRail_keeps_the_ends_of_an_open_rail_apart_when_their_gap_equals_a_segment()
+    {
+        // The ends lie 1.5 apart, the length of the last segment; only the last corner trims the last section.
+        var (sections, _, _) = OrientRectangle(XyPolyline(0, 0, 3, 0, 3, 3, 0, 3, 0, 1.5), 2);
+        Assert.Equal(new[] { 10, 11.899, 11.899, 11.899, 9 }, sections.Select(s => Math.Round(s.Length, 3)));
+    }
+
+    [Fact]
     public void OrientSectionsAlongRail_closes_a_square_rail_with_a_copy_of_the_first_section()
     {
         var (sections, planes, ts) = OrientRectangle(XyPolyline(0, 0, 10, 0, 10, 10, 0, 10, 0, 0), 1);
