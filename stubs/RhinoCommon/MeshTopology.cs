@@ -27,8 +27,8 @@ namespace Rhino.Geometry
             public int DisjointMeshCount => Group(mesh.Faces.Count, f => mesh.TopologyVertices.IndicesFromFace(f).Select(tv => (long)tv)).Distinct().Count();
 
             /// <summary>
-            /// Each corner of faces meeting at an edge at less than the angle shares one vertex with
-            /// the other face; corners across sharper edges get vertices of their own.
+            /// Each corner of faces meeting at an edge at no more than the angle shares one vertex
+            /// with the other face; corners that already share a vertex keep sharing it.
             /// </summary>
             public void Weld(double angleToleranceRadians)
             {
@@ -36,7 +36,7 @@ namespace Rhino.Geometry
                 var tvs = mesh.TopologyVertices;
                 var edges = mesh.TopologyEdges;
                 int nf = mesh.Faces.Count;
-                var parent = Enumerable.Range(0, 4 * nf).ToArray();
+                var parent = Group(4 * nf, c => [mesh.Faces[c / 4][c % 4]]);
                 int Find(int i) { while (parent[i] != i) i = parent[i] = parent[parent[i]]; return i; }
                 int Corner(int f, int tv) => 4 * f + Array.IndexOf(tvs.IndicesFromFace(f), tv);
                 for (int e = 0; e < edges.Count; e++)
@@ -44,7 +44,7 @@ namespace Rhino.Geometry
                     var faces = edges.GetConnectedFaces(e);
                     var ends = edges.GetTopologyVertices(e);
                     foreach (int f in faces.Skip(1))
-                        if (Vector3d.VectorAngle(mesh.FaceNormals[faces[0]], mesh.FaceNormals[f]) < angleToleranceRadians)
+                        if (Vector3d.VectorAngle(mesh.FaceNormals[faces[0]], mesh.FaceNormals[f]) <= angleToleranceRadians)
                             foreach (int tv in new[] { ends.I, ends.J }) parent[Find(Corner(f, tv))] = Find(Corner(faces[0], tv));
                 }
                 bool uv = mesh.TextureCoordinates.Count == mesh.Vertices.Count, colours = mesh.VertexColors.Count == mesh.Vertices.Count;

@@ -1,4 +1,5 @@
 using MireVia.PluginGrasshopper.Components.Meshes;
+using Rhino.Geometry;
 
 namespace MireVia.Tests;
 
@@ -16,5 +17,18 @@ public partial class MeshesTests
         Gh.Solve(c);
         Assert.Equal(indices.Max() + 1, Gh.Items(c, 0).Count);
         Assert.Equal(indices, Gh.Items(c, 1).Cast<int>());
+    }
+
+    [Fact]
+    public void JoinMeshesAdvanced_joins_a_welded_box_with_a_quad_that_continues_its_top()
+    {
+        var quad = TopologyMeshes.Quad(1, 2);
+        quad.Translate(0, 0, 1);
+        var c = new JoinMeshesAdvanced();
+        Gh.Set(c, 0, TopologyMeshes.Cube(0, 1), quad);
+        Gh.Solve(c);
+        var mesh = Assert.IsType<Mesh>(Assert.Single(Gh.Items(c, 0)));
+        Assert.Equal((10, 7), (mesh.Vertices.Count, mesh.Faces.Count));
+        Assert.Equal([0, 0], Gh.Items(c, 1).Cast<int>());
     }
 }
