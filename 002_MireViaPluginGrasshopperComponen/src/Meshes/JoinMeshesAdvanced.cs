@@ -321,7 +321,7 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
                     }
                 }
 
-                if (foundPairs < 3) return foundPairs > 0;
+                if (foundPairs < 3) return false;
 
                 PruneOutliersByMedianError(srcUV, dstUV, 2.5);
                 return srcUV.Count >= 3;

@@ -31,4 +31,18 @@ public partial class MeshesTests
         Assert.Equal((10, 7), (mesh.Vertices.Count, mesh.Faces.Count));
         Assert.Equal([0, 0], Gh.Items(c, 1).Cast<int>());
     }
+
+    [Fact]
+    public void JoinMeshesAdvanced_translates_the_UVs_of_a_mesh_meeting_at_one_vertex()
+    {
+        var cand = UvGrid(1);
+        cand.Translate(1, 1, 0);
+        var c = new JoinMeshesAdvanced();
+        Gh.Set(c, 0, UvGrid(1), cand);
+        Gh.Set(c, 2, 0.0);
+        Gh.Solve(c);
+        var mesh = Assert.IsType<Mesh>(Assert.Single(Gh.Items(c, 0)));
+        int far = Enumerable.Range(0, mesh.Vertices.Count).Single(i => mesh.Vertices[i] == new Point3f(2, 2, 0));
+        Assert.Equal(new Point2f(2, 2), mesh.TextureCoordinates[far]);
+    }
 }
