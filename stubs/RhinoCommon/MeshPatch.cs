@@ -1,9 +1,11 @@
 // Stand-in for RhinoCommon's Mesh.CreatePatch: the region of the outer boundary (or, without one,
 // of the pullback surface's parameter rectangle) triangulated in 2D by NetTopologySuite's
 // conforming Delaunay triangulation: holes left open, inner curves as constraints, inner points
-// as vertices. Input vertices keep their 3D places; other vertices are pulled to the surface.
+// as vertices. Input vertices keep their 3D places; vertices added on the boundary, holes or inner
+// curves lie on the 3D segment they split; other vertices are pulled to the surface.
 using NetTopologySuite.Algorithm.Locate;
 using NetTopologySuite.Geometries;
+using NetTopologySuite.Geometries.Utilities;
 using NetTopologySuite.Triangulate;
 using NtsGeometry = NetTopologySuite.Geometries.Geometry;
 using NtsOrientation = NetTopologySuite.Algorithm.Orientation;
@@ -56,6 +58,10 @@ namespace Rhino.Geometry
                 var lines = new List<NtsGeometry> { region.Boundary };
                 lines.AddRange(innerBothSideCurves.Select(c => gf.CreateLineString(Sampled(c))));
                 var builder = new ConformingDelaunayTriangulationBuilder { Constraints = gf.BuildGeometry(lines).Union() };
+                var segments = LinearComponentExtracter.GetLines(gf.BuildGeometry(lines)).Cast<LineString>()
+                    .SelectMany(l => l.Coordinates.Zip(l.Coordinates.Skip(1), (a, b) => new LineSegment(a, b))).ToList();
+                Point3d? OnSegment(Coordinate p) => segments.Where(s => s.Distance(p) <= 1e-9 * s.Length)
+                    .Select(s => (Point3d?)(known[s.P0] + s.ProjectionFactor(p) * (known[s.P1] - known[s.P0]))).FirstOrDefault();
                 builder.SetSites(gf.CreateMultiPointFromCoords([.. known.Keys, .. Flat(innerPoints)]));
 
                 // Triangles of the hull whose centre lies in the region (outer less holes) are kept.
@@ -70,7 +76,7 @@ namespace Rhino.Geometry
                     if (trimback && outerBoundary is null && c.Any(perimeter.Contains)) continue;
                     if (NtsOrientation.Index(c[0], c[1], c[2]) == NetTopologySuite.Algorithm.OrientationIndex.Clockwise) (c[1], c[2]) = (c[2], c[1]);
                     var v = c.Select(p => index.TryGetValue(p, out int i) ? i
-                        : index[p] = mesh.Vertices.Add(known.TryGetValue(p, out var q) ? q : to3d(p))).ToArray();
+                        : index[p] = mesh.Vertices.Add(known.TryGetValue(p, out var q) ? q : OnSegment(p) ?? to3d(p))).ToArray();
                     mesh.Faces.AddFace(v[0], v[1], v[2]);
                 }
                 mesh.Normals.ComputeNormals();

@@ -41,4 +41,15 @@ public partial class MeshesTests
         Assert.Equal(16, Area(Assert.IsType<Mesh>(Assert.Single(Gh.Items(c, 0)))), 6);
         Assert.Contains("1 hole(s)", Assert.Single(Gh.Messages(c, GH_RuntimeMessageLevel.Warning)));
     }
+
+    [Fact]
+    public void CreatePatchMesh_keeps_added_boundary_vertices_on_the_3D_boundary()
+    {
+        var c = new CreatePatchMesh();
+        Gh.Set(c, 0, new Polyline([new(0, 0, 0), new(4, 0, 1), new(4, 4, 0), new(0, 4, 1), new(0, 0, 0)]));
+        Gh.Set(c, 4, new Point3d(2, 0.2, 0.25));
+        Gh.Solve(c);
+        var mesh = Assert.IsType<Mesh>(Assert.Single(Gh.Items(c, 0)));
+        Assert.Equal(4 * Math.Sqrt(17), Assert.Single(mesh.GetNakedEdges()!).Length, 6);
+    }
 }
