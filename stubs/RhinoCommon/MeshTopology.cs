@@ -47,9 +47,7 @@ namespace Rhino.Geometry
                         if (Vector3d.VectorAngle(mesh.FaceNormals[faces[0]], mesh.FaceNormals[f]) <= angleToleranceRadians)
                             foreach (int tv in new[] { ends.I, ends.J }) parent[Find(Corner(f, tv))] = Find(Corner(faces[0], tv));
                 }
-                bool uv = mesh.TextureCoordinates.Count == mesh.Vertices.Count, colours = mesh.VertexColors.Count == mesh.Vertices.Count;
                 var vertexOf = new Dictionary<int, int>();
-                var used = new HashSet<int>();
                 for (int f = 0; f < nf; f++)
                 {
                     var face = mesh.Faces[f];
@@ -57,18 +55,7 @@ namespace Rhino.Geometry
                     for (int k = 0; k < 4; k++)
                     {
                         int root = Find(4 * f + Math.Min(k, face.IsQuad ? 3 : 2));
-                        if (!vertexOf.TryGetValue(root, out v[k]))
-                        {
-                            v[k] = face[k];
-                            if (!used.Add(v[k]))
-                            {
-                                int copy = mesh.Vertices.Add(mesh.Vertices[v[k]]);
-                                if (uv) mesh.TextureCoordinates.Add(mesh.TextureCoordinates[v[k]]);
-                                if (colours) mesh.VertexColors.Add(mesh.VertexColors[v[k]]);
-                                v[k] = copy;
-                            }
-                            vertexOf[root] = v[k];
-                        }
+                        if (!vertexOf.TryGetValue(root, out v[k])) vertexOf[root] = v[k] = face[k];
                     }
                     mesh.Faces.SetFace(f, v[0], v[1], v[2], v[3]);
                 }
