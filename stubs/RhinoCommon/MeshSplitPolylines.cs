@@ -1,5 +1,5 @@
-// Stand-in for RhinoCommon's Mesh.SplitWithProjectedPolylines. Each polyline is projected along the
-// mean normal of the faces nearest its vertices onto the faces that look that way; each cut face is
+// Stand-in for RhinoCommon's Mesh.SplitWithProjectedPolylines. Each polyline segment is projected
+// along the mean normal of the faces under it onto the faces that look that way; each cut face is
 // re-triangulated along its cuts in its own plane by NetTopologySuite (snap-rounded noding,
 // polygonizing, triangulating), and the triangles are gathered into pieces that hang together across
 // edges no cut runs along.
@@ -20,12 +20,9 @@ namespace Rhino.Geometry
                 var m = mesh.DuplicateMesh();
                 m.Faces.ConvertQuadsToTriangles();
                 m.FaceNormals.ComputeFaceNormals();
-                // Each polyline is projected along the mean normal of the faces nearest its vertices.
-                var segs = curves.Select(c => c.ToPolyline()).SelectMany(pl =>
-                {
-                    var d = pl.Skip(pl.IsClosed ? 1 : 0).Aggregate(Vector3d.Zero, (sum, p) => sum + (Vector3d)m.FaceNormals[m.ClosestMeshPoint(p, 0)!.FaceIndex]);
-                    return pl.GetSegments().Where(s => s.Length > tolerance).Select(s => (Line: s, Dir: d));
-                }).ToArray();
+                // Each segment is projected along the mean normal of the faces nearest its inner points.
+                var segs = curves.SelectMany(c => c.ToPolyline().GetSegments()).Where(s => s.Length > tolerance).Select(s =>
+                    (Line: s, Dir: new[] { 0.25, 0.5, 0.75 }.Aggregate(Vector3d.Zero, (sum, t) => sum + (Vector3d)m.FaceNormals[m.ClosestMeshPoint(s.PointAt(t), 0)!.FaceIndex]))).ToArray();
                 var top = m.TopologyVertices;
                 var points = Enumerable.Range(0, top.Count).Select(i => (Point3d)top[i]).ToList();
                 var tris = new List<int[]>();

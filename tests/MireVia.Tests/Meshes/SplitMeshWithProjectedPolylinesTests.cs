@@ -28,4 +28,14 @@ public partial class MeshesTests
         Gh.Solve(c);
         Assert.Equal(16, Area((Mesh)Assert.Single(Gh.Items(c, 0))!), 6);
     }
+
+    [Fact]
+    public void SplitMeshWithProjectedPolylines_cuts_a_closed_mesh_around()
+    {
+        var c = new SplitMeshWithProjectedPolylines();
+        Gh.Set(c, 0, TopologyMeshes.Cube(0, 2));
+        Gh.Set(c, 1, new Polyline([new(0, 0, 0.5), new(2, 0, 0.5), new(2, 2, 0.5), new(0, 2, 0.5), new(0, 0, 0.5)]));
+        Gh.Solve(c);
+        Assert.Equal([8.0, 16.0], Gh.Items(c, 0).Select(m => Math.Round(Area((Mesh)m!), 6)).Order());
+    }
 }
