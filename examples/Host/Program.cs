@@ -111,8 +111,11 @@ static List<object> ReadGeometry(string path)
     foreach (var o in File3dm.Read(path).Objects)
     {
         var geometry = o.Geometry.Duplicate();
-        if (geometry is Mesh mesh && mesh.Normals.Count == 0) mesh.Normals.ComputeNormals();
-        if (geometry is Mesh withNormals) withNormals.FaceNormals.ComputeFaceNormals();
+        if (geometry is Mesh mesh)
+        {
+            if (mesh.Normals.Count == 0) mesh.Normals.ComputeNormals();
+            mesh.FaceNormals.ComputeFaceNormals();
+        }
         list.Add(geometry);
     }
     return list;

@@ -57,8 +57,9 @@ namespace Rhino.Geometry
                 var region = gf.CreatePolygon(Ring(shell), [.. holes.Select(Ring)]);
                 var lines = new List<NtsGeometry> { region.Boundary };
                 lines.AddRange(innerBothSideCurves.Select(c => gf.CreateLineString(Sampled(c))));
-                var builder = new ConformingDelaunayTriangulationBuilder { Constraints = gf.BuildGeometry(lines).Union() };
-                var segments = LinearComponentExtracter.GetLines(gf.BuildGeometry(lines)).Cast<LineString>()
+                var constraints = gf.BuildGeometry(lines);
+                var builder = new ConformingDelaunayTriangulationBuilder { Constraints = constraints.Union() };
+                var segments = LinearComponentExtracter.GetLines(constraints).Cast<LineString>()
                     .SelectMany(l => l.Coordinates.Zip(l.Coordinates.Skip(1), (a, b) => new LineSegment(a, b))).ToList();
                 Point3d? OnSegment(Coordinate p) => segments.Where(s => s.Distance(p) <= 1e-9 * s.Length)
                     .Select(s => (Point3d?)(known[s.P0] + s.ProjectionFactor(p) * (known[s.P1] - known[s.P0]))).FirstOrDefault();
