@@ -155,7 +155,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             }
 
             // Speeds per segment
-            var segSpeeds = angles.Select(a => a == 0 ? 0.0 : 1.0 / Math.Tan(a)).ToList();
+            var segSpeeds = angles.Select(a => Math.Abs(a) < tolerance ? 0.0 : 1.0 / Math.Tan(a)).ToList();
 
             // `currentPolylines` holds the remaining polylines (if one, may still be inner loop of evolving roof)
             List<PolylineCurve> currentPolylines = [poly.ToPolylineCurve()];
@@ -337,9 +337,10 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                     var t2 = offsetLine.ClosestParameter(pt);
                     if (offsetLine.PointAt(t2).DistanceTo(pt) < tolerance)
                     {
-                        // A collision parameter within tolerance of one already in the list is not
-                        // added again, so the split does not produce near-zero sub-segments.
-                        if (!parameters.Any(p => Math.Abs(p - t2) < tolerance))
+                        // A collision parameter whose point lies within tolerance of one already in
+                        // the list is not added again, so the split does not produce near-zero
+                        // sub-segments.
+                        if (!parameters.Any(p => Math.Abs(p - t2) * offsetLine.Length < tolerance))
                             parameters.Add(t2);
                         pointsOffsetLineCollides.Add(pt);
                     }
@@ -480,19 +481,18 @@ namespace MireVia.PluginGrasshopper.Components.Curves
 
                 // Compute the incoming and outgoing unit normals
                 var edgePrev = pCurr - pPrev;
-                var perpPrev = new Vector3d(-edgePrev.Y, edgePrev.X, 0);
-                // The normal has already been taken from the zero edge, so swapping in inDir here
-                // changes only the later dot products, not perpPrev.
+                // A zero edge takes inDir first, so the normal below is not a zero vector.
                 if (edgePrev.Length == 0)
                 {
                     edgePrev = verticesInfo[prev].inDir;
                 }
+                var perpPrev = new Vector3d(-edgePrev.Y, edgePrev.X, 0);
                 var edgeNext = pNext - pCurr;
-                var perpNext = new Vector3d(-edgeNext.Y, edgeNext.X, 0);
                 if (edgeNext.Length == 0)
                 {
                     edgeNext = verticesInfo[i].inDir;
                 }
+                var perpNext = new Vector3d(-edgeNext.Y, edgeNext.X, 0);
                 perpPrev.Unitize();
                 perpNext.Unitize();
                 var inDirUnit = new Vector3d(edgeNext);

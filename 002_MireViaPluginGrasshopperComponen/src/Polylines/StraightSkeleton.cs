@@ -406,9 +406,10 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                         var t = line.ClosestParameter(p);
                         if (line.PointAt(t).DistanceTo(p) < tolerance)
                         {
-                            // Parameters within tolerance of an existing one, including the ends 0
-                            // and 1, are not added twice. This avoids zero-length pieces.
-                            if (!splitParams.Any(p => Math.Abs(p - t) < tolerance))
+                            // Parameters whose points lie within tolerance of an existing one's,
+                            // including the ends 0 and 1, are not added twice. This avoids zero-length
+                            // pieces.
+                            if (!splitParams.Any(p => Math.Abs(p - t) * line.Length < tolerance))
                             {
                                 splitParams.Add(t);
                             }
