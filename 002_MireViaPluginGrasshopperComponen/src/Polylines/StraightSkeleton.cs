@@ -186,7 +186,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
             }
 
             // Speed is the horizontal distance an edge moves when the height (z) changes by 1 axis unit.
-            var speeds = angles.Select(a => a == 0 ? 0d : 1 / Math.Tan(a)).ToList();
+            var speeds = angles.Select(a => Math.Abs(a) < tolerance ? 0d : 1 / Math.Tan(a)).ToList();
 
             // Regions used for checking when polylines split their closed region into multiple regions.
             List<PolylineCurve> currentRegions = new List<PolylineCurve> { poly.ToPolylineCurve() };
@@ -569,18 +569,18 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                 double thisSpeed = v < numVertices ? verticesInfo[v].Speed : verticesInfo[numVertices - 1].Speed;
 
                 Vector3d dirIn = p - pPrev;                  // Incoming edge direction
-                Vector3d perpIn = new Vector3d(-dirIn.Y, dirIn.X, 0); // Perp to incoming edge
                 if (dirIn.Length == 0)
                 {
                     dirIn = verticesInfo[vPrev].Direction;
                 }
+                Vector3d perpIn = new Vector3d(-dirIn.Y, dirIn.X, 0); // Perp to incoming edge
 
                 Vector3d dirOut = pNext - p;                 // Outgoing edge direction
-                Vector3d perpOut = new Vector3d(-dirOut.Y, dirOut.X, 0); // Perp to outgoing edge
                 if (dirOut.Length == 0)
                 {
                     dirOut = verticesInfo[v].Direction;
                 }
+                Vector3d perpOut = new Vector3d(-dirOut.Y, dirOut.X, 0); // Perp to outgoing edge
 
                 perpIn.Unitize();
                 perpOut.Unitize();
