@@ -97,10 +97,10 @@ namespace MireVia.PluginGrasshopper.Components.Data
             // of computed results. In that mode the Variables/Expressions count check is skipped.
             var has_external_values = values != null && values.Count > 0;
             // Lazy query, enumerated again for the duplicate check and the index map. Blank names
-            // are dropped before indexing, so a name's index counts only the non-blank names
-            // before it.
-            var clean_vars = variables.Where(x => !string.IsNullOrWhiteSpace(x))
-                       .Select(x => MireVia.Shared.Src.DataHelpers.CleanString(x));
+            // become null and are dropped after indexing, so a name's index is its position in
+            // Variables.
+            var clean_vars = variables
+                       .Select(x => string.IsNullOrWhiteSpace(x) ? null : MireVia.Shared.Src.DataHelpers.CleanString(x));
 
             // Check for duplicate variable names
             if (clean_vars.Where(x => x != null).GroupBy(x => x, StringComparer.OrdinalIgnoreCase).Any(g => g.Count() > 1))
@@ -152,7 +152,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
             mapVarToIndex = clean_vars
                 .Select((name, idx) => new { name, idx })
                 .Where(x => x.name != null)
-                .ToDictionary(x => x.name, x => x.idx, StringComparer.OrdinalIgnoreCase);
+                .ToDictionary(x => x.name!, x => x.idx, StringComparer.OrdinalIgnoreCase);
 
             numberOfExpressions = expressions.Count;
             finalValues = new GH_Variant[numberOfExpressions];

@@ -207,7 +207,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
             // Validate variable names
             var varErrors = new List<string>();
-            var nonNullVarsBig = treeVars_flat.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => DataHelpers.CleanString(x)).ToList();
+            var nonNullVarsBig = treeVars_flat.Select(x => string.IsNullOrWhiteSpace(x) ? null : DataHelpers.CleanString(x)).ToList();
             var dupNamesBig = nonNullVarsBig.Where(x => x != null).GroupBy(x => x!, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1).ToList();
             if (dupNamesBig.Count != 0)
                 varErrors.Add("Variable names must be unique: case-insensitive, $->_, '->\"");
@@ -485,8 +485,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
         {
             // Normalize names
             var cleanedVars = variables
-                .Where(x => !string.IsNullOrWhiteSpace(x))
-                .Select(x => DataHelpers.CleanString(x!))
+                .Select(x => string.IsNullOrWhiteSpace(x) ? null : DataHelpers.CleanString(x!))
                 .ToList();
 
             var indexByVariable = cleanedVars

@@ -68,4 +68,22 @@ public partial class DataTests
             Assert.Contains(cs[i].RuntimeMessages(i < 2 ? GH_RuntimeMessageLevel.Warning : GH_RuntimeMessageLevel.Error), m => m.Contains("unique"));
         }
     }
+
+    [Fact]
+    public void SolveExpressions_binds_names_after_a_blank_variable_by_position()
+    {
+        Assert.Equal(new object?[] { 5, 2, 6 }, SolveExpr(new SolveExpressions(), [" ", "a", "b"], ["5", "2", "a*3"]));
+    }
+
+    [Fact]
+    public void SolveExpressions_binds_explicit_values_after_a_blank_variable_by_position()
+    {
+        Assert.Equal(new object?[] { 20 }, SolveExpr(new SolveExpressions(), [" ", "a"], ["a*2"], vals: ["7", "10"]));
+    }
+
+    [Fact]
+    public void Obsolete_SolveExpressions_binds_names_after_a_blank_variable_by_position()
+    {
+        Assert.Equal(new object?[] { 5, 2, 2 }, SolveExpr(new OBSOLETE_260424_SolveExpressions(), [" ", "a", "b"], ["5", "2", "a"]));
+    }
 }
