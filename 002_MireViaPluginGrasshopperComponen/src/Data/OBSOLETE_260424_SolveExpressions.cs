@@ -215,11 +215,12 @@ namespace MireVia.PluginGrasshopper.Components.Data
                     // names.
                     initialSymbols[i] = parser.CachedSymbols().ToArray();
 
-                    // constant string
+                    // constant string (no declared variable referenced)
                     if (initialSymbols[i].Count(s => s.m_class == GH_ParserTokenClass.Variable ||
                                                    s.m_class == GH_ParserTokenClass.Function ||
                                                    s.m_class == GH_ParserTokenClass.Number) > 1 &&
-                        !initialSymbols[i].Any(s => s.m_class == GH_ParserTokenClass.String))
+                        !initialSymbols[i].Any(s => s.m_class == GH_ParserTokenClass.String ||
+                                                    s.m_class == GH_ParserTokenClass.Variable && mapVarToIndex.ContainsKey(s.m_token)))
                     {
                         finalValues[i] = new GH_Variant(expressions[i]);
                         continue;

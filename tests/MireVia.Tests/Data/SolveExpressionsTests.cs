@@ -86,4 +86,10 @@ public partial class DataTests
     {
         Assert.Equal(new object?[] { 5, 2, 2 }, SolveExpr(new OBSOLETE_260424_SolveExpressions(), [" ", "a", "b"], ["5", "2", "a"]));
     }
+
+    [Fact]
+    public void Obsolete_SolveExpressions_evaluates_a_variable_times_a_number()
+    {
+        Assert.Equal(new object?[] { 2, 6 }, SolveExpr(new OBSOLETE_260424_SolveExpressions(), ["a", "b"], ["2", "a*3"]));
+    }
 }
