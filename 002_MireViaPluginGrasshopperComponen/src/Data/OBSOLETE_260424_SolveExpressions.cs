@@ -563,7 +563,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
             // Every single quote becomes a double quote, including ones inside double-quoted
             // strings.
             var e = GH_ExpressionSyntaxWriter.RewriteAll(expr.Replace("'", "\""));
-            if (!parser.CacheSymbols(e)) return false;
+            try { if (!parser.CacheSymbols(e)) return false; } catch { return false; }
             // Add variables
             foreach (var kv in env)
             {

@@ -993,8 +993,8 @@ namespace MireVia.PluginGrasshopper.Components.Data
             // Single quotes become double quotes so that 'text' parses as a string literal.
             var cleaned = GH_ExpressionSyntaxWriter.RewriteAll(expr.Replace("'", "\""));
 
-            if (!parser.CacheSymbols(cleaned))
-                return true; // leave result as literal text
+            try { if (!parser.CacheSymbols(cleaned)) return true; } // leave result as literal text
+            catch { return true; }
 
             if (requireVariables)
             {
