@@ -301,9 +301,9 @@ namespace MireVia.PluginGrasshopper.Components.Data
                         }
                         catch
                         {
-                            // A failed evaluation is stored as an empty variant. The iterative
-                            // loop treats an empty dependency as unresolvable.
-                            finalValues[i] = new GH_Variant();
+                            // A failed evaluation is marked unsolved. The iterative loop treats an
+                            // unsolved dependency as unresolvable.
+                            finalValues[i] = new GH_Variant(NOT_SOLVED);
                         }
                     }
                 }
@@ -328,11 +328,11 @@ namespace MireVia.PluginGrasshopper.Components.Data
                             {
                                 if (mapVarToIndex.TryGetValue(t.m_token, out var depIdx))
                                 {
-                                    // An empty dependency result, such as the empty variant from a
-                                    // failed evaluation, makes this expression unsolvable.
-                                    if (finalValues[depIdx] != null && finalValues[depIdx].ToString().Length == 0)
+                                    // An empty or unsolved dependency result, such as a failed
+                                    // evaluation, makes this expression unsolvable.
+                                    if (finalValues[depIdx] != null && finalValues[depIdx].ToString() is "" or NOT_SOLVED)
                                     {
-                                        // Dependency evaluated to empty → this expression cannot be solved
+                                        // Dependency empty or unsolved → this expression cannot be solved
                                         unresolved = true;
                                         break;
                                     }

@@ -92,4 +92,10 @@ public partial class DataTests
     {
         Assert.Equal(new object?[] { 2, 6 }, SolveExpr(new OBSOLETE_260424_SolveExpressions(), ["a", "b"], ["2", "a*3"]));
     }
+
+    [Fact]
+    public void Obsolete_SolveExpressions_returns_the_text_of_an_expression_failing_on_its_dependency()
+    {
+        Assert.Equal(new object?[] { "x", "-a" }, SolveExpr(new OBSOLETE_260424_SolveExpressions(), ["a", "b"], ["\"x\"", "-a"]));
+    }
 }
