@@ -97,10 +97,10 @@ namespace MireVia.PluginGrasshopper.Components.Data
             // of computed results. In that mode the Variables/Expressions count check is skipped.
             var has_external_values = values != null && values.Count > 0;
             // Lazy query, enumerated again for the duplicate check and the index map. Blank names
-            // are dropped before indexing, so a name's index counts only the non-blank names
-            // before it.
-            var clean_vars = variables.Where(x => !string.IsNullOrWhiteSpace(x))
-                       .Select(x => MireVia.Shared.Src.DataHelpers.CleanString(x));
+            // become null and are dropped after indexing, so a name's index is its position in
+            // Variables.
+            var clean_vars = variables
+                       .Select(x => string.IsNullOrWhiteSpace(x) ? null : MireVia.Shared.Src.DataHelpers.CleanString(x));
 
             // Check for duplicate variable names
             if (clean_vars.Where(x => x != null).GroupBy(x => x, StringComparer.OrdinalIgnoreCase).Any(g => g.Count() > 1))
@@ -152,7 +152,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
             mapVarToIndex = clean_vars
                 .Select((name, idx) => new { name, idx })
                 .Where(x => x.name != null)
-                .ToDictionary(x => x.name, x => x.idx, StringComparer.OrdinalIgnoreCase);
+                .ToDictionary(x => x.name!, x => x.idx, StringComparer.OrdinalIgnoreCase);
 
             numberOfExpressions = expressions.Count;
             finalValues = new GH_Variant[numberOfExpressions];
@@ -215,11 +215,12 @@ namespace MireVia.PluginGrasshopper.Components.Data
                     // names.
                     initialSymbols[i] = parser.CachedSymbols().ToArray();
 
-                    // constant string
+                    // constant string (no declared variable referenced)
                     if (initialSymbols[i].Count(s => s.m_class == GH_ParserTokenClass.Variable ||
                                                    s.m_class == GH_ParserTokenClass.Function ||
                                                    s.m_class == GH_ParserTokenClass.Number) > 1 &&
-                        !initialSymbols[i].Any(s => s.m_class == GH_ParserTokenClass.String))
+                        !initialSymbols[i].Any(s => s.m_class == GH_ParserTokenClass.String ||
+                                                    s.m_class == GH_ParserTokenClass.Variable && mapVarToIndex.ContainsKey(s.m_token)))
                     {
                         finalValues[i] = new GH_Variant(expressions[i]);
                         continue;
@@ -300,9 +301,9 @@ namespace MireVia.PluginGrasshopper.Components.Data
                         }
                         catch
                         {
-                            // A failed evaluation is stored as an empty variant. The iterative
-                            // loop treats an empty dependency as unresolvable.
-                            finalValues[i] = new GH_Variant();
+                            // A failed evaluation is marked unsolved. The iterative loop treats an
+                            // unsolved dependency as unresolvable.
+                            finalValues[i] = new GH_Variant(NOT_SOLVED);
                         }
                     }
                 }
@@ -327,11 +328,11 @@ namespace MireVia.PluginGrasshopper.Components.Data
                             {
                                 if (mapVarToIndex.TryGetValue(t.m_token, out var depIdx))
                                 {
-                                    // An empty dependency result, such as the empty variant from a
-                                    // failed evaluation, makes this expression unsolvable.
-                                    if (finalValues[depIdx] != null && finalValues[depIdx].ToString().Length == 0)
+                                    // An empty or unsolved dependency result, such as a failed
+                                    // evaluation, makes this expression unsolvable.
+                                    if (finalValues[depIdx] != null && finalValues[depIdx].ToString() is "" or NOT_SOLVED)
                                     {
-                                        // Dependency evaluated to empty → this expression cannot be solved
+                                        // Dependency empty or unsolved → this expression cannot be solved
                                         unresolved = true;
                                         break;
                                     }
@@ -562,7 +563,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
             // Every single quote becomes a double quote, including ones inside double-quoted
             // strings.
             var e = GH_ExpressionSyntaxWriter.RewriteAll(expr.Replace("'", "\""));
-            if (!parser.CacheSymbols(e)) return false;
+            try { if (!parser.CacheSymbols(e)) return false; } catch { return false; }
             // Add variables
             foreach (var kv in env)
             {
