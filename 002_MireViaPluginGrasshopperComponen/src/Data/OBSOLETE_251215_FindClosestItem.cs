@@ -110,10 +110,10 @@ namespace MireVia.PluginGrasshopper.Components.Data
 				// If the search item is not a bool, number or non-blank string, return null and null index
 				if (!searchBool && !searchNum && searchStrNorm == null)
 				{
-					// Unsupported items add no Identical entry, so the Identical list can fall out
-					// of step with the other two outputs.
+					// Unsupported items add a false Identical entry, so the three outputs stay in step.
 					outputs.Add(null);
 					outputIndices.Add(null);
+					outputIdentical.Add(false);
 					AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Unsupported search item at {i}: '{(search?.ToString() ?? "null")}'. Returns null.");
 					continue;
 				}
