@@ -236,12 +236,12 @@ public class OBSOLETE_260609_FindClosestItem : DiversComponent
                   continue;
                 }
 
-                (string orig, _, int idx) = stringEntries[i];
+                (string orig, string norm, int idx) = stringEntries[i];
                 outputs.Add(orig);
                 indices.Add(idx);
                 // Identical means only the normalized forms match; originals may differ in case or
                 // spaces.
-                identicals.Add(minDistance == 0);
+                identicals.Add(norm == ss);
               }
             }
           }
