@@ -286,9 +286,10 @@ public class OBSOLETE_260609_FindClosestItem : DiversComponent
 
     int n = needle.Length;
     int m = haystack.Length;
+    // An empty string matches no region, so every character of the other one is an edit.
     if (n == 0)
     {
-      return 0;
+      return m;
     }
 
     int[] previous = new int[m + 1];
