@@ -52,7 +52,8 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                 tolerance = MireVia.SharedRhino.Src.RhinoDocHelpers.GetDocTolerance(0.01);
             }
 
-            var poly = ghPoly!.Value;
+            // A copy, so closing it below never changes the input goo's own list.
+            var poly = new Polyline(ghPoly!.Value);
             // A closed ring needs at least three vertices.
             if (poly.Count < 3)
             {
@@ -62,8 +63,6 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
 
             if (!poly.IsClosed)
             {
-                // poly is the input goo's own list, so this append also closes the input value
-                // itself.
                 if (poly.First.DistanceTo(poly.Last) <= tolerance)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Base polyline is not closed; it will be closed automatically.");

@@ -48,4 +48,16 @@ public partial class PolylinesTests
         else Assert.Null(Assert.Single(front));
         Assert.Equal(kept ? 0 : 1, back.Count);
     }
+
+    [Fact]
+    public void ClipPolylineWithPlanes_closing_an_open_polyline_leaves_the_input_open()
+    {
+        var open = new Polyline(new Point3d[] { new(0, 0, 0), new(2, 0, 0), new(2, 2, 0), new(0, 2, 0), new(0, 0.005, 0) });
+        var c = new ClipPolylineWithPlanes();
+        Gh.Set(c, 0, open);
+        Gh.Set(c, 1, new Plane(new Point3d(1, 0, 0), Vector3d.XAxis));
+        Gh.Solve(c);
+        Assert.Equal("1 0 2 2", Box(Assert.Single(Gh.Items(c, 0))));
+        Assert.Equal(5, open.Count);
+    }
 }
