@@ -76,11 +76,11 @@ namespace MireVia.PluginGrasshopper.Components.Geometry
                 // Groups get their own Transform call so every member is moved.
                 if (duplicateGoo is GH_GeometryGroup gg)
                 {
-                    gg.Transform(xform);
+                    duplicateGoo = gg.Transform(xform);
                 }
                 else
                 {
-                    duplicateGoo.Transform(xform);
+                    duplicateGoo = duplicateGoo.Transform(xform);
                 }
                 DA.SetData(0, duplicateGoo);
             }
