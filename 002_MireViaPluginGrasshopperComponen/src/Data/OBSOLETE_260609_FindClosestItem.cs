@@ -236,12 +236,12 @@ public class OBSOLETE_260609_FindClosestItem : DiversComponent
                   continue;
                 }
 
-                (string orig, _, int idx) = stringEntries[i];
+                (string orig, string norm, int idx) = stringEntries[i];
                 outputs.Add(orig);
                 indices.Add(idx);
                 // Identical means only the normalized forms match; originals may differ in case or
                 // spaces.
-                identicals.Add(minDistance == 0);
+                identicals.Add(norm == ss);
               }
             }
           }
@@ -286,9 +286,10 @@ public class OBSOLETE_260609_FindClosestItem : DiversComponent
 
     int n = needle.Length;
     int m = haystack.Length;
+    // An empty string matches no region, so every character of the other one is an edit.
     if (n == 0)
     {
-      return 0;
+      return m;
     }
 
     int[] previous = new int[m + 1];
