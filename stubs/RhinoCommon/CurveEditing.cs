@@ -8,13 +8,14 @@ namespace Rhino.Geometry
         {
             /// <summary>
             /// Least-squares fit of a clamped uniform NURBS to points along the curve (chord-length
-            /// parameters), the ends kept. A point count below degree + 1 gives that minimum, one span.
+            /// parameters), the ends kept. A point count below degree + 1 gives null, as in RhinoCommon.
             /// preserveTangents moves the second and second-last points onto the end tangent lines.
             /// </summary>
             public NurbsCurve? Rebuild(int pointCount, int degree, bool preserveTangents)
             {
                 degree = Math.Max(1, degree);
-                int n = Math.Max(pointCount, degree + 1), m = Math.Max(64, 8 * n);
+                if (pointCount < degree + 1) return null;
+                int n = pointCount, m = Math.Max(64, 8 * n);
                 var q = Enumerable.Range(0, m).Select(k => curve.PointAt(curve.Domain.ParameterAt(k / (m - 1.0)))).ToArray();
                 var u = new double[m];
                 for (int k = 1; k < m; k++) u[k] = u[k - 1] + q[k - 1].DistanceTo(q[k]);

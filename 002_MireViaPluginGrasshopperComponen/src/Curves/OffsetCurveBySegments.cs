@@ -155,7 +155,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                     offsetSource = new ArcCurve(new Arc(segments[i].PointAtStart,
                         segments[i].PointAtNormalizedLength(0.5), segments[i].PointAtEnd));
                 else
-                    offsetSource = segments[i].Rebuild(0, segments[i].Degree, true);
+                    offsetSource = segments[i].Rebuild(segments[i].Degree + 1, segments[i].Degree, true);
 
                 Vector3d tanS = CurveHelpers.SafeTangentAtStart(offsetSource);
                 Vector3d tanE = CurveHelpers.SafeTangentAtEnd(offsetSource);

@@ -64,4 +64,20 @@ public partial class CurvesTests
         Assert.True(arc.Center.DistanceTo(Point3d.Origin) < 1e-6);
         Assert.Equal(Math.PI, arc.Angle, 6);
     }
+
+    [Fact]
+    public void OffsetCurveBySegments_offsets_a_free_form_segment_of_a_polycurve()
+    {
+        var pc = new PolyCurve();
+        pc.Append(new LineCurve(new Point3d(-5, 0, 0), new Point3d(0, 0, 0)));
+        pc.Append(NurbsCurve.Create(false, 3, new[] { new Point3d(0, 0, 0), new Point3d(3, 4, 0), new Point3d(7, 4, 0), new Point3d(10, 0, 0) }));
+        var c = new OffsetCurveBySegments();
+        Gh.Set(c, 0, pc);
+        Gh.Set(c, 1, 1.0);
+        Gh.Set(c, 4, Plane.WorldXY);
+        Gh.Solve(c);
+        var pieces = Gh.Items(c, 1).Cast<Curve>().ToList();
+        Assert.Equal(2, pieces.Count);
+        Assert.Equal(1.0, pieces[1].PointAtEnd.DistanceTo(new Point3d(10, 0, 0)), 6);
+    }
 }
