@@ -88,7 +88,8 @@ namespace Rhino.Geometry
 
         extension(NurbsCurve curve)
         {
-            /// <summary>A degree-1 curve gives its lines; a smooth curve is split at its kinks.</summary>
+            /// <summary>A degree-1 curve gives its lines; a smooth curve is split at its kinks, and
+            /// gives no segments when it has none, as in RhinoCommon.</summary>
             public Curve[] DuplicateSegments()
             {
                 if (curve.TryGetPolyline(out Polyline pl))
@@ -100,7 +101,7 @@ namespace Rhino.Geometry
                     cuts.Add(t);
                     t0 = t;
                 }
-                return cuts.Count == 0 ? new Curve[] { curve.DuplicateCurve() } : curve.Split(cuts);
+                return cuts.Count == 0 ? Array.Empty<Curve>() : curve.Split(cuts);
             }
         }
     }

@@ -80,4 +80,16 @@ public partial class CurvesTests
         Assert.Equal(2, pieces.Count);
         Assert.Equal(1.0, pieces[1].PointAtEnd.DistanceTo(new Point3d(10, 0, 0)), 6);
     }
+
+    [Fact]
+    public void OffsetCurveBySegments_offsets_a_smooth_single_span_nurbs_curve()
+    {
+        var c = new OffsetCurveBySegments();
+        Gh.Set(c, 0, NurbsCurve.Create(false, 3, new[] { new Point3d(0, 0, 0), new Point3d(3, 4, 0), new Point3d(7, 4, 0), new Point3d(10, 0, 0) }));
+        Gh.Set(c, 1, 1.0);
+        Gh.Set(c, 4, Plane.WorldXY);
+        Gh.Solve(c);
+        var piece = Assert.IsAssignableFrom<Curve>(Assert.Single(Gh.Items(c, 1)));
+        Assert.Equal(1.0, piece.PointAtStart.DistanceTo(Point3d.Origin), 6);
+    }
 }

@@ -106,8 +106,9 @@ namespace MireVia.SharedRhino.Src
                 // Atomic curve (e.g., arc, surface iso). Don’t duplicate extremely; duplicate once.
                 list.Add(crv.DuplicateCurve());
             }
-            // The list is empty for null input, or when the type-specific split returns no
-            // segments.
+            // The list is empty only for null input; a type-specific split that returns no
+            // segments gives the duplicate of the curve.
+            if (list.Count == 0) list.Add(crv.DuplicateCurve());
             return list;
         }
 
