@@ -57,16 +57,16 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             if (inputCurve == null || !inputCurve.IsValid)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Invalid input curve.");
-                // On invalid input only output 0 is set, with a boolean, so the point and
-                // parameter outputs stay empty for this solve.
-                DA.SetData(0, false);
+                // On invalid input only output 0 is set, with an empty list, so all outputs stay
+                // empty for this solve.
+                DA.SetDataList(0, System.Array.Empty<Curve>());
                 return;
             }
 
             if (inputBrep == null || !inputBrep.IsValid)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Invalid input Brep.");
-                DA.SetData(0, false);
+                DA.SetDataList(0, System.Array.Empty<Curve>());
                 return;
             }
 

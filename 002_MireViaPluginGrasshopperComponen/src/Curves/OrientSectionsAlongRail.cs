@@ -92,7 +92,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             {
                 // Smooth rails are sampled into a polyline within tol; the sections are placed at
                 // its vertices.
-                using (var asPoly = rail.ToPolyline(0, 0, 0.1, 0.0, 0.0, 0.0, tol, 0.0, true))
+                using (var asPoly = rail.ToPolyline(0, 0, 0.1, 0.0, 0.0, tol, 0.0, 0.0, true))
                 {
                     if (asPoly != null) asPoly.TryGetPolyline(out railPolyline);
                 }
