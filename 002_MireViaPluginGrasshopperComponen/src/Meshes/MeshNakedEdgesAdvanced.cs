@@ -111,10 +111,11 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
         }
 
         // Builds a directed graph of naked edges based on face boundary orientation.
-        private static void BuildNakedEdgeGraph(Mesh M, out Dictionary<int, int> nextNode, out Dictionary<int, Vector3d> nodeNormal)
+        private static void BuildNakedEdgeGraph(Mesh M, out Dictionary<(int, int), int> nextNode, out Dictionary<(int, int), Vector3d> nodeNormal)
         {
-            nextNode = new Dictionary<int, int>();
-            nodeNormal = new Dictionary<int, Vector3d>();
+            nextNode = new Dictionary<(int, int), int>();
+            nodeNormal = new Dictionary<(int, int), Vector3d>();
+            var outgoing = new Dictionary<int, List<int>>();
 
             for (int i = 0; i < M.TopologyEdges.Count; i++)
             {
@@ -133,12 +134,23 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
                     int startVert = forward ? topEdge.I : topEdge.J;
                     int endVert = forward ? topEdge.J : topEdge.I;
 
-                    // Each boundary vertex has at most one successor along its face's winding, so
-                    // a vertex shared by two naked edges going out from it keeps only the last one
-                    // written.
-                    nextNode[startVert] = endVert;
-                    nodeNormal[startVert] = normal;
+                    // A boundary vertex where loops touch has several naked edges going out
+                    // from it, so the graph is keyed by directed edge.
+                    nodeNormal[(startVert, endVert)] = normal;
+                    if (!outgoing.TryGetValue(startVert, out var ends)) outgoing[startVert] = ends = new List<int>();
+                    ends.Add(endVert);
                 }
+            }
+
+            // Each edge goes on along the first edge out of its end counterclockwise from its way
+            // back, around the opening on its right, so loops touching at a vertex stay apart.
+            foreach (var (s, e) in nodeNormal.Keys)
+            {
+                Point3d end = M.TopologyVertices[e];
+                Vector3d back = M.TopologyVertices[s] - end, normal = nodeNormal[(s, e)];
+                nextNode[(s, e)] = outgoing.TryGetValue(e, out var ends)
+                    ? ends.OrderBy(w => Vector3d.VectorAngle(back, M.TopologyVertices[w] - end, normal)).First()
+                    : -1;
             }
         }
 
@@ -173,28 +185,28 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
         }
 
         // Traverses the directed graph to unroll closed loops of topology vertices.
-        private static void ExtractBoundaryLoops(Dictionary<int, int> nextNode, Dictionary<int, Vector3d> nodeNormal, out List<List<int>> loops, out List<List<Vector3d>> loopsNormals)
+        private static void ExtractBoundaryLoops(Dictionary<(int, int), int> nextNode, Dictionary<(int, int), Vector3d> nodeNormal, out List<List<int>> loops, out List<List<Vector3d>> loopsNormals)
         {
             loops = new List<List<int>>();
             loopsNormals = new List<List<Vector3d>>();
 
-            // Each pass removes the nodes it visits, so the outer loop ends once every naked edge
+            // Each pass removes the edges it visits, so the outer loop ends once every naked edge
             // is used once.
             while (nextNode.Count > 0)
             {
-                int start = nextNode.Keys.First();
+                var start = nextNode.Keys.First();
                 var loop = new List<int>();
                 var locNormals = new List<Vector3d>();
 
-                int current = start;
+                var current = start;
                 while (nextNode.ContainsKey(current))
                 {
-                    loop.Add(current);
+                    loop.Add(current.Item1);
                     locNormals.Add(nodeNormal[current]);
                     int suc = nextNode[current];
                     nextNode.Remove(current);
-                    current = suc;
-                    // If the walk reaches a node already removed, the loop ends there and stays
+                    current = (current.Item2, suc);
+                    // If the walk reaches an edge already removed, the loop ends there and stays
                     // open, since ContainsKey fails before returning to start.
                     if (current == start) break;
                 }

@@ -16,4 +16,16 @@ public partial class MeshesTests
         Assert.Equal(new Point3d(3, 3, 0), Gh.Items(c, 6).Single());
         Assert.Equal([true, true], Gh.Items(c, 4).Concat(Gh.Items(c, 5)));
     }
+
+    [Fact]
+    public void MeshNakedEdgesAdvanced_keeps_holes_that_touch_at_a_vertex_apart()
+    {
+        var m = new Mesh();
+        for (int j = 0; j <= 4; j++) for (int i = 0; i <= 4; i++) m.Vertices.Add(i, j, 0);
+        for (int j = 0; j < 4; j++) for (int i = 0; i < 4; i++)
+            if (i != j || i % 3 == 0) m.Faces.AddFace(j * 5 + i, j * 5 + i + 1, j * 5 + i + 6, j * 5 + i + 5);
+        var c = SolveUv(new MeshNakedEdgesAdvanced(), m);
+        Assert.Single(Gh.Items(c, 0));
+        Assert.Equal([5, 5], Gh.Items(c, 1).Select(h => ((PolylineCurve)h!).PointCount));
+    }
 }
