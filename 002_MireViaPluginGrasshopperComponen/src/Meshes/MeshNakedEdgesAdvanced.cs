@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Grasshopper.Kernel;
+using Rhino;
 using Rhino.Geometry;
 using MireVia.PluginGrasshopper;
 using MireVia.SharedRhino.Src;
@@ -228,9 +229,10 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
 
                 // A loop whose area vector agrees with the adjacent face normals is an outer boundary.
                 double dot = areaVec * avgNorm;
-                // A dot of exactly zero, as with degenerate or collinear loops, is classified as a
-                // hole.
-                bool isOuter = dot > 0;
+                // A dot within rounding of zero, as when the adjacent normals cancel around an open
+                // tube or box, tells no side, so the loop stays outer; a loop with no area, as a
+                // degenerate or collinear one, is classified as a hole.
+                bool isOuter = dot > -RhinoMath.SqrtEpsilon * areaVec.Length * normals.Count;
 
                 // Holes are reversed to follow the mesh orientation
                 if (!isOuter)

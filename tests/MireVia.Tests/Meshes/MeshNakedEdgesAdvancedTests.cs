@@ -28,4 +28,14 @@ public partial class MeshesTests
         Assert.Single(Gh.Items(c, 0));
         Assert.Equal([5, 5], Gh.Items(c, 1).Select(h => ((PolylineCurve)h!).PointCount));
     }
+
+    [Fact]
+    public void MeshNakedEdgesAdvanced_keeps_the_rim_of_an_open_box_outer()
+    {
+        var m = TopologyMeshes.Cube(0, 1);
+        m.Faces.RemoveAt(1);
+        var c = SolveUv(new MeshNakedEdgesAdvanced(), m);
+        Assert.Single(Gh.Items(c, 0));
+        Assert.Empty(Gh.Items(c, 1));
+    }
 }
