@@ -258,8 +258,10 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
 
                 // Plane normal from the summed adjacent face normals
                 Vector3d planeNormal = avgNorm;
-                // If the face normals cancel out to zero, the world Z axis is used so a valid
-                // plane can still be built.
+                // If the face normals cancel out, as around an open tube, the loop's own area
+                // vector is used; the world Z axis only when that is zero too, so a valid plane
+                // can still be built.
+                if (planeNormal.Length <= RhinoMath.SqrtEpsilon * normals.Count) planeNormal = areaVec;
                 if (planeNormal.IsZero) planeNormal = Vector3d.ZAxis;
                 else planeNormal.Unitize();
 

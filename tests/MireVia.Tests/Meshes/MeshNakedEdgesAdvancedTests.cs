@@ -38,4 +38,14 @@ public partial class MeshesTests
         Assert.Single(Gh.Items(c, 0));
         Assert.Empty(Gh.Items(c, 1));
     }
+
+    [Fact]
+    public void MeshNakedEdgesAdvanced_fits_the_rims_of_a_tube_along_x_in_their_own_planes()
+    {
+        var m = TopologyMeshes.Cube(0, 1);
+        m.Faces.DeleteFaces([3, 5]);
+        var c = SolveUv(new MeshNakedEdgesAdvanced(), m, null, null, 0.001);
+        Assert.Equal([true, true], Gh.Items(c, 4));
+        Assert.All(Gh.Items(c, 2), p => Assert.True(((Plane)p!).ZAxis.IsParallelTo(Vector3d.XAxis) != 0));
+    }
 }
