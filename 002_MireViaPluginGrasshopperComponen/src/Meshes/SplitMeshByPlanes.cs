@@ -242,9 +242,10 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
                 return;
             }
 
-            // Copy the mesh and remove the majority faces from the copy
+            // Copy the mesh and keep only the minority faces in the copy; faces within tolerance of
+            // the plane stay with the majority side only.
             Mesh majorityPart = m.DuplicateMesh();
-            majorityPart.Faces.DeleteFaces(majorityFaces, true);
+            majorityPart.Faces.DeleteFaces(Enumerable.Range(0, fc).Except(minorityFaces), true);
             majorityPart.Vertices.CullUnused();
             majorityPart.Compact();
 
