@@ -205,8 +205,9 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
             if (m == null || !m.IsValid || m.Faces.Count == 0)
             { sink.Add(m); return; }
 
-            // Remove microscopic slivers that can fall just outside the tolerance.
-            m = RemoveSmallFaces(m, tol / 10.0);
+            // Remove microscopic slivers, smaller than a tolerance square, that can fall just
+            // outside the tolerance.
+            m = RemoveSmallFaces(m, tol * tol);
             int fc = m.Faces.Count;
 
             var facesFront = new List<int>();
