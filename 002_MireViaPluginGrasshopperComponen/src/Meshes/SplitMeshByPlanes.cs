@@ -205,8 +205,9 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
             if (m == null || !m.IsValid || m.Faces.Count == 0)
             { sink.Add(m); return; }
 
-            // Remove microscopic slivers that can fall just outside the tolerance.
-            m = RemoveSmallFaces(m, tol / 10.0);
+            // Remove microscopic slivers, smaller than a tolerance square, that can fall just
+            // outside the tolerance.
+            m = RemoveSmallFaces(m, tol * tol);
             int fc = m.Faces.Count;
 
             var facesFront = new List<int>();
@@ -242,9 +243,10 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
                 return;
             }
 
-            // Copy the mesh and remove the majority faces from the copy
+            // Copy the mesh and keep only the minority faces in the copy; faces within tolerance of
+            // the plane stay with the majority side only.
             Mesh majorityPart = m.DuplicateMesh();
-            majorityPart.Faces.DeleteFaces(majorityFaces, true);
+            majorityPart.Faces.DeleteFaces(Enumerable.Range(0, fc).Except(minorityFaces), true);
             majorityPart.Vertices.CullUnused();
             majorityPart.Compact();
 
