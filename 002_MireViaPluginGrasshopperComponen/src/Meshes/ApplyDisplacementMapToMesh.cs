@@ -312,53 +312,58 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
                 list.Add(i);
             }
 
+            // Cluster the vertices that are connected by chains of distances within the given
+            // tolerance, searching each point's own and neighbouring hash cells.
+            bool[] visited = new bool[vCount];
             foreach (var kvp in grid)
             {
                 var cluster = kvp.Value;
                 int numVertices = cluster.Count;
                 if (numVertices == 0) continue;
 
-                // Cluster the vertices in the same hash cell that are connected
-                // by chains of distances within the given tolerance.
-                bool[] visited = new bool[numVertices];
-
                 // A breadth-first search links points whose chains of distances stay within
                 // tolerance, so a cluster can span more than one tolerance end to end.
                 for (int i = 0; i < numVertices; i++)
                 {
-                    if (visited[i]) continue;
+                    if (visited[cluster[i]]) continue;
 
                     var subCluster = new System.Collections.Generic.List<int>();
                     var queue = new System.Collections.Generic.Queue<int>();
-                    queue.Enqueue(i);
-                    visited[i] = true;
+                    queue.Enqueue(cluster[i]);
+                    visited[cluster[i]] = true;
 
                     while (queue.Count > 0)
                     {
-                        int currentClusterIdx = queue.Dequeue();
-                        int currentVertexIdx = cluster[currentClusterIdx];
+                        int currentVertexIdx = queue.Dequeue();
                         subCluster.Add(currentVertexIdx);
 
                         var pt1 = originalPoints[currentVertexIdx];
 
-                        // Each dequeued point scans every other point in the cell, which is
-                        // quadratic in the cell size.
-                        for (int j = 0; j < numVertices; j++)
+                        // Cells are one tolerance wide, so every point within tolerance lies in
+                        // the 27 cells around pt1's own. Each dequeued point scans every other
+                        // point in them, which is quadratic in the cell size.
+                        int cx = (int)Math.Floor(pt1.X * invTol), cy = (int)Math.Floor(pt1.Y * invTol), cz = (int)Math.Floor(pt1.Z * invTol);
+                        var near = new System.Collections.Generic.List<int>();
+                        for (int dx = -1; dx <= 1; dx++)
+                            for (int dy = -1; dy <= 1; dy++)
+                                for (int dz = -1; dz <= 1; dz++)
+                                    if (grid.TryGetValue((cx + dx, cy + dy, cz + dz), out var cell)) near.AddRange(cell);
+
+                        foreach (int nextVertexIdx in near)
                         {
-                            if (visited[j]) continue;
-                            int nextVertexIdx = cluster[j];
+                            if (visited[nextVertexIdx]) continue;
 
                             if (!willMove[nextVertexIdx])
                             {
-                                visited[j] = true; // ignore non-moving just in case they got in
+                                visited[nextVertexIdx] = true; // ignore non-moving just in case they got in
                                 continue;
                             }
 
                             var pt2 = originalPoints[nextVertexIdx];
                             if (pt1.DistanceTo(pt2) <= tolerance)
                             {
-                                visited[j] = true;
-                                queue.Enqueue(j);
+                                visited[nextVertexIdx] = true;
+                                queue.Enqueue(nextVertexIdx);
                             }
                         }
                     }

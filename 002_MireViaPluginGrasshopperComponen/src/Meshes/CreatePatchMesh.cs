@@ -183,10 +183,10 @@ public class CreatePatchMesh : DiversComponent
         // --- FACE TRIMMING STEP ---
         if (projectedInnerPolylines.Count > 0 && projectedHoles.Count > 0)
         {
-            // The guard on line 124 does not cover the surface-only case, so outerBoundary can be
-            // null here; it is non-null whenever holes survived, because line 102 requires it.
+            // With an outer boundary the plane was computed for the hole containment test, so it
+            // is unset here only for a surface-only patch, which is trimmed on its first hole's plane.
             if (!patchPlane.IsValid)
-                patchPlane = PolylineHelpers.ComputePolylinePlane(outerBoundary);
+                patchPlane = PolylineHelpers.ComputePolylinePlane(projectedHoles[0]);
 
             // Gather the index of faces whose center lies inside one of the hole profiles.
             var faceIndicesToDelete = new List<int>();

@@ -52,4 +52,16 @@ public partial class MeshesTests
         var mesh = Assert.IsType<Mesh>(Assert.Single(Gh.Items(c, 0)));
         Assert.Equal(4 * Math.Sqrt(17), Assert.Single(mesh.GetNakedEdges()!).Length, 6);
     }
+
+    [Fact]
+    public void CreatePatchMesh_trims_a_surface_only_patch_on_the_plane_of_its_holes()
+    {
+        // The surface, its hole and its inner polyline stand in the XZ plane.
+        var c = new CreatePatchMesh();
+        Gh.Set(c, 1, new PlaneSurface(Plane.WorldZX, new Interval(0, 4), new Interval(0, 4)));
+        Gh.Set(c, 2, new Polyline([new(1, 0, 1), new(2, 0, 1), new(2, 0, 2), new(1, 0, 2), new(1, 0, 1)]));
+        Gh.Set(c, 3, new Polyline([new(3, 0, 0.5), new(3, 0, 3.5)]));
+        Gh.Solve(c);
+        Assert.Equal(15, Area(Assert.IsType<Mesh>(Assert.Single(Gh.Items(c, 0)))), 6);
+    }
 }
