@@ -262,7 +262,7 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
                 srcUV = new List<Point2f>();
                 dstUV = new List<Point2f>();
 
-                var tree = new RTree();
+                using var tree = new RTree();
                 for (int i = 0; i < baseMesh.Vertices.Count; i++)
                     tree.Insert(baseMesh.Vertices.Point3dAt(i), i);
 

@@ -74,7 +74,8 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
         /// </summary>
         public static Mesh TransferTextureCoordinates(Mesh source, Mesh target)
         {
-            // The target is duplicated so the input mesh held by Grasshopper is never changed.
+            // Both meshes are duplicated so the input meshes held by Grasshopper are never changed.
+            source = source.DuplicateMesh();
             Mesh mapped = target.DuplicateMesh();
 
             source.Normals.ComputeNormals();
