@@ -25,6 +25,7 @@ public partial class CurvesTests
         Gh.Solve(c);
         Assert.Equal(new[] { new Point3d(1, 1, 1), new Point3d(5, 1, 1) }, PolylinesTests.Ridge(Gh.Items(c, 0)));
     }
+
     private static List<Polyline> ObsoleteSkeleton(Polyline outline, params object[] angles)
     {
         var c = new OBSOLETE_260429_StraightSkeleton();
