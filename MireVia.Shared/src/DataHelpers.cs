@@ -140,9 +140,9 @@ public static class DataHelpers
 		{
 			// After the final swap, prev holds the last row. Trailing candidate characters cost
 			// 0.01 each, so a match at the candidate's end beats the same match earlier.
-			double candidate2 = prev[j] + ((n - j) * 0.01);
-			if (candidate2 < best)
-				best = candidate2;
+			double score = prev[j] + ((n - j) * 0.01);
+			if (score < best)
+				best = score;
 		}
 
 		return best;
