@@ -10,13 +10,13 @@ namespace MireVia.PluginGrasshopper
         {
             return v.ToGoo() switch
             {
-                Grasshopper.Kernel.Types.GH_Integer a => a.Value,
-                Grasshopper.Kernel.Types.GH_Number b => b.Value,
-                Grasshopper.Kernel.Types.GH_Boolean c => c.Value,
-                Grasshopper.Kernel.Types.GH_String d => d.Value,
-                Grasshopper.Kernel.Types.GH_Point e => e.Value,
-                Grasshopper.Kernel.Types.GH_Vector g => g.Value,
-                Grasshopper.Kernel.Types.GH_Plane h => h.Value,
+                Grasshopper.Kernel.Types.GH_Integer integer => integer.Value,
+                Grasshopper.Kernel.Types.GH_Number number => number.Value,
+                Grasshopper.Kernel.Types.GH_Boolean boolean => boolean.Value,
+                Grasshopper.Kernel.Types.GH_String text => text.Value,
+                Grasshopper.Kernel.Types.GH_Point point => point.Value,
+                Grasshopper.Kernel.Types.GH_Vector vector => vector.Value,
+                Grasshopper.Kernel.Types.GH_Plane plane => plane.Value,
                 _ => v.ToString(),
             };
         }
