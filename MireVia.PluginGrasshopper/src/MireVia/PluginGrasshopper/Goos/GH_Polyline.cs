@@ -49,7 +49,12 @@ namespace MireVia.PluginGrasshopper.Goos
 
             if (source is GH_Curve ghCurve)
             {
-                return ghCurve.Value != null && ghCurve.Value.TryGetPolyline(out var poly) ? (Value = poly, true).Item2 : false;
+                if (ghCurve.Value != null && ghCurve.Value.TryGetPolyline(out var poly))
+                {
+                    Value = poly;
+                    return true;
+                }
+                return false;
             }
 
             if (source is Curve curve)
