@@ -12,33 +12,33 @@ namespace MireVia.SharedRhino.Src
             // The ground normal crossed with the plane normal is horizontal, so the new first axis
             // lies level with the ground. It vanishes when the two planes are parallel, which
             // triggers the fallbacks.
-            Vector3d planeYaxis = Vector3d.CrossProduct(ground.Normal, plane.Normal);
-            if (!planeYaxis.Unitize() || planeYaxis.IsTiny(tolerance))
+            Vector3d xAxis = Vector3d.CrossProduct(ground.Normal, plane.Normal);
+            if (!xAxis.Unitize() || xAxis.IsTiny(tolerance))
             {
-                planeYaxis = ground.XAxis;
+                xAxis = ground.XAxis;
                 // This removes the part of ground X along the plane normal, projecting it into the
                 // plane.
-                planeYaxis -= Vector3d.Multiply(planeYaxis, plane.Normal) * plane.Normal;
-                if (!planeYaxis.Unitize() || planeYaxis.IsTiny(tolerance))
+                xAxis -= Vector3d.Multiply(xAxis, plane.Normal) * plane.Normal;
+                if (!xAxis.Unitize() || xAxis.IsTiny(tolerance))
                 {
-                    planeYaxis = ground.YAxis;
-                    planeYaxis -= Vector3d.Multiply(planeYaxis, plane.Normal) * plane.Normal;
-                    if (!planeYaxis.Unitize() || planeYaxis.IsTiny(tolerance))
-                        planeYaxis = plane.XAxis;
+                    xAxis = ground.YAxis;
+                    xAxis -= Vector3d.Multiply(xAxis, plane.Normal) * plane.Normal;
+                    if (!xAxis.Unitize() || xAxis.IsTiny(tolerance))
+                        xAxis = plane.XAxis;
                 }
             }
-            Vector3d planeXaxis = Vector3d.CrossProduct(plane.Normal, planeYaxis);
-            if (!planeXaxis.Unitize() || planeXaxis.IsTiny(tolerance))
+            Vector3d yAxis = Vector3d.CrossProduct(plane.Normal, xAxis);
+            if (!yAxis.Unitize() || yAxis.IsTiny(tolerance))
             {
-                planeXaxis = Vector3d.CrossProduct(plane.Normal, ground.YAxis);
+                yAxis = Vector3d.CrossProduct(plane.Normal, ground.YAxis);
             }
-            if (!planeXaxis.Unitize() || planeXaxis.IsTiny(tolerance))
+            if (!yAxis.Unitize() || yAxis.IsTiny(tolerance))
             {
-                planeXaxis = plane.YAxis;
+                yAxis = plane.YAxis;
             }
-            // planeYaxis is passed as the X direction and planeXaxis as Y. Their cross product, Y
-            // × (N × Y), gives back the original normal, so the plane is not flipped.
-            return new Plane(plane.Origin, planeYaxis, planeXaxis);
+            // Their cross product, X × (N × X), gives back the original normal, so the plane is not
+            // flipped.
+            return new Plane(plane.Origin, xAxis, yAxis);
         }
 
         public static Plane SnapToPrimaryAxis(Plane p, Plane reference = default)
@@ -58,9 +58,8 @@ namespace MireVia.SharedRhino.Src
             else { x = reference.XAxis; y = reference.YAxis; normal = reference.Normal; }
 
             Plane snapped = new Plane(p.Origin, x, y);
-            double sign = Vector3d.Multiply(n, normal) >= 0.0 ? 1.0 : -1.0;
             // Negating X flips the normal to match the side the input normal faced.
-            if (sign < 0.0) snapped = new Plane(snapped.Origin, -snapped.XAxis, snapped.YAxis); // flip normal if needed
+            if (Vector3d.Multiply(n, normal) < 0.0) snapped = new Plane(snapped.Origin, -snapped.XAxis, snapped.YAxis); // flip normal if needed
             return snapped;
         }
     }
