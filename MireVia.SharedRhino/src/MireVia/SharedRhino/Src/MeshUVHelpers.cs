@@ -61,26 +61,22 @@ namespace MireVia.SharedRhino.Src
                 // Triangle 0: (uv0,uv1,uv2) ↔ (p0,p1,p2)
                 if (TryTriUVTo3D(uv0, uv1, uv2, p0, p1, p2, query, out var P, out var w0, out var w1, out var w2))
                 {
-                    hit = MakeHit(P, faceIndex: f, t0: w0, t1: w1, t2: w2, t3: 0.0);
-                    return hit;
+                    return MakeHit(P, faceIndex: f, t0: w0, t1: w1, t2: w2, t3: 0.0);
                 }
                 // Triangle 1 of quad: (uv0,uv2,uv3) ↔ (p0,p2,p3)
                 if (isQuad && TryTriUVTo3D(uv0, uv2, uv3, p0, p2, p3, query, out P, out w0, out w1, out w2))
                 {
-                    hit = MakeHit(P, faceIndex: f, t0: w0, t1: 0.0, t2: w1, t3: w2);
-                    return hit;
+                    return MakeHit(P, faceIndex: f, t0: w0, t1: 0.0, t2: w1, t3: w2);
                 }
                 // Triangle 2: (uv0,uv1,uv3) ↔ (p0,p1,p3)
                 if (isQuad && TryTriUVTo3D(uv0, uv1, uv3, p0, p1, p3, query, out P, out w0, out w1, out w2))
                 {
-                    hit = MakeHit(P, faceIndex: f, t0: w0, t1: w1, t2: 0.0, t3: w2);
-                    return hit;
+                    return MakeHit(P, faceIndex: f, t0: w0, t1: w1, t2: 0.0, t3: w2);
                 }
                 // Triangle 3: (uv1,uv2,uv3) ↔ (p1,p2,p3)
                 if (isQuad && TryTriUVTo3D(uv1, uv2, uv3, p1, p2, p3, query, out P, out w0, out w1, out w2))
                 {
-                    hit = MakeHit(P, faceIndex: f, t0: 0.0, t1: w0, t2: w1, t3: w2);
-                    return hit;
+                    return MakeHit(P, faceIndex: f, t0: 0.0, t1: w0, t2: w1, t3: w2);
                 }
 
                 // A face that misses the exact test only feeds the closest-point search, which
@@ -89,7 +85,6 @@ namespace MireVia.SharedRhino.Src
                 {
                     // Compute distance‑squared from query to each triangle in UV space.
                     double d2;
-                    // Candidate A/B
                     if (ClosestTriUVTo3D(uv0, uv1, uv2, p0, p1, p2, query, out P, out w0, out w1, out w2, out d2) && d2 < best)
                     {
                         best = d2; hit = MakeHit(P, faceIndex: f, t0: w0, t1: w1, t2: w2, t3: 0.0);
@@ -226,7 +221,6 @@ namespace MireVia.SharedRhino.Src
             }
 
             double vc = d1 * d4 - d3 * d2;
-            Vector2d cp;
             if (vc <= 0.0 && d1 >= 0.0 && d3 <= 0.0)
             {
                 // d1 - d3 equals the squared length of ab, which is above zero here, so t falls in
@@ -242,7 +236,7 @@ namespace MireVia.SharedRhino.Src
                 return true;
             }
 
-            cp = q - c;
+            Vector2d cp = q - c;
             double d5 = Dot2d(ab, cp);
             double d6 = Dot2d(ac, cp);
             if (d6 >= 0.0 && d5 <= d6)
