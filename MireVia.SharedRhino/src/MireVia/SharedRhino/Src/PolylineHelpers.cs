@@ -236,26 +236,26 @@ namespace MireVia.SharedRhino.Src
                         }
                         else
                         {
-                            double closestDouble = working.ClosestParameter(reference[j]);
+                            double closestParameter = working.ClosestParameter(reference[j]);
 
                             // On closed outlines, a parameter near the far end for an early
                             // vertex, or the reverse, is taken as a wrap across the seam and
                             // snapped to that end.
                             if (working.IsClosed &&
-                                closestDouble > working.Count * 0.75 &&
+                                closestParameter > working.Count * 0.75 &&
                                 j < reference.Count * 0.25)
-                                closestDouble = 0;
+                                closestParameter = 0;
                             else if (working.IsClosed &&
-                                     closestDouble < working.Count * 0.25 &&
+                                     closestParameter < working.Count * 0.25 &&
                                      j > reference.Count * 0.75)
-                                closestDouble = working.Count - 1;
+                                closestParameter = working.Count - 1;
 
                             // The match index never moves backwards, so vertices stay in order
                             // along the outline.
-                            if (closestDouble < lastMatchedIndex)
-                                closestDouble = lastMatchedIndex;
+                            if (closestParameter < lastMatchedIndex)
+                                closestParameter = lastMatchedIndex;
 
-                            nextMatchedIndex = (int)Math.Round(closestDouble);
+                            nextMatchedIndex = (int)Math.Round(closestParameter);
                         }
 
                         // Working vertices skipped between two matches are kept, and a matching
