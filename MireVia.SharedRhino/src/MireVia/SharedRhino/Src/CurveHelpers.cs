@@ -1,6 +1,5 @@
 namespace MireVia.SharedRhino.Src
 {
-    // ---------------------- Curves ----------------------
     using Rhino.Geometry;
     using System;
     using System.Collections.Generic;
@@ -96,10 +95,7 @@ namespace MireVia.SharedRhino.Src
                 // 4-point polyline gives 3 lines.
                 var segments = pl.GetSegments();
                 if (segments != null && segments.Length > 0)
-                    list.AddRange(segments.Select(l =>
-                    {
-                        return new LineCurve(l);
-                    }));
+                    list.AddRange(segments.Select(l => new LineCurve(l)));
             }
             else
             {
