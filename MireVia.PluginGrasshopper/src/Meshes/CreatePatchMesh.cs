@@ -131,7 +131,7 @@ public class CreatePatchMesh : DiversComponent
             .ToList();
         var innerPoints = ghInnerPoints.Where(p => p.IsValid).ToList();
 
-        var animations = false;
+        var projectInputs = false;
 
         // Projection needs an outer boundary to fit a plane to; a surface-only patch is never
         // projected.
@@ -142,7 +142,7 @@ public class CreatePatchMesh : DiversComponent
 
             // The flag is set only when some input vertex or point is farther than the tolerance
             // from the plane, so coplanar input skips both projection and remapping.
-            animations = !AreGeometriesCoplanar(patchPlane, outerBoundary, holes, innerPolylines, innerPoints, tolerance);
+            projectInputs = !AreGeometriesCoplanar(patchPlane, outerBoundary, holes, innerPolylines, innerPoints, tolerance);
         }
 
         // Project the input geometry onto the patch plane when it is not already coplanar.
@@ -153,7 +153,7 @@ public class CreatePatchMesh : DiversComponent
 
         // When the flag is true, patchOuter is non-null, because the flag can only be set when an
         // outer boundary exists.
-        if (animations)
+        if (projectInputs)
         {
             var projection = Transform.PlanarProjection(patchPlane);
             patchOuter!.Transform(projection);
@@ -221,7 +221,7 @@ public class CreatePatchMesh : DiversComponent
         // --------------------------
 
         // Move the vertices of the projected geometry back onto the original inputs
-        if (animations)
+        if (projectInputs)
         {
             RepositionProjectedBoundaryVertices(
                 mesh,
