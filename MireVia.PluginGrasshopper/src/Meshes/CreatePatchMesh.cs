@@ -257,7 +257,7 @@ public class CreatePatchMesh : DiversComponent
         // Check all hole and inner polyline vertices
         var allPolylines = holes.Concat(innerPolylines);
         foreach (var poly in allPolylines)
-            foreach (var pt in (IEnumerable<Point3d>)poly)
+            foreach (var pt in poly)
                 if (Math.Abs(plane.DistanceTo(pt)) > tolerance)
                     return false;
 
