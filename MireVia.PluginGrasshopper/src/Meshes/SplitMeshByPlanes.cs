@@ -113,7 +113,7 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
 
             var front = new List<Mesh>();
             var back = new List<Mesh>();
-            var split = new List<Mesh>();
+            var mixed = new List<Mesh>();
 
             foreach (var finalMesh in currentMeshes)
             {
@@ -128,14 +128,14 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
 
                     if (fragmentSide == 1) front.Add(finalMesh);
                     else if (fragmentSide == -1) back.Add(finalMesh);
-                    else split.Add(finalMesh); // 0 (Mixed or Interior piece)
+                    else mixed.Add(finalMesh); // 0 (Mixed or Interior piece)
                 }
             }
 
             // Assign outputs
             DA.SetDataList(0, front);
             DA.SetDataList(1, back);
-            DA.SetDataList(2, split);
+            DA.SetDataList(2, mixed);
         }
 
         /// <summary>
@@ -146,10 +146,10 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
         private static int ClassifySingleMesh(Mesh m, List<Plane> planes, double tol)
         {
             // 1. Pick the middle face as the sample face
-            int largestFaceIdx = m.Faces.Count / 2;
+            int middleFaceIdx = m.Faces.Count / 2;
 
             // 2. Get the sample point
-            Point3d testPoint = m.Faces.GetFaceCenter(largestFaceIdx);
+            Point3d testPoint = m.Faces.GetFaceCenter(middleFaceIdx);
 
             bool hasFront = false;
             bool hasBack = false;
@@ -157,12 +157,12 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
             // 3. Test the sample point against EVERY plane in the sequence
             foreach (var pl in planes)
             {
-                pl.RemapToPlaneSpace(testPoint, out Point3d ptWorld);
+                pl.RemapToPlaneSpace(testPoint, out Point3d ptLocal);
 
                 // Centers within ±tol of a plane set neither flag, so that plane does not affect
                 // the result.
-                if (ptWorld.Z > tol) hasFront = true;
-                else if (ptWorld.Z < -tol) hasBack = true;
+                if (ptLocal.Z > tol) hasFront = true;
+                else if (ptLocal.Z < -tol) hasBack = true;
 
                 // If it straddles any plane in our sequence, the whole fragment is technically "Mixed"
                 if (hasFront && hasBack) return 0;
@@ -245,10 +245,10 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
 
             // Copy the mesh and keep only the minority faces in the copy; faces within tolerance of
             // the plane stay with the majority side only.
-            Mesh majorityPart = m.DuplicateMesh();
-            majorityPart.Faces.DeleteFaces(Enumerable.Range(0, fc).Except(minorityFaces), true);
-            majorityPart.Vertices.CullUnused();
-            majorityPart.Compact();
+            Mesh minorityPart = m.DuplicateMesh();
+            minorityPart.Faces.DeleteFaces(Enumerable.Range(0, fc).Except(minorityFaces), true);
+            minorityPart.Vertices.CullUnused();
+            minorityPart.Compact();
 
             // Cut the original mesh down to the majority side
             m.Faces.DeleteFaces(minorityFaces, true);
@@ -260,7 +260,7 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
 
             // Output both sides independently to keep them in the data tree!
             if (m.Faces.Count > 0) sink.Add(m);
-            if (majorityPart.Faces.Count > 0) sink.Add(majorityPart);
+            if (minorityPart.Faces.Count > 0) sink.Add(minorityPart);
         }
 
         /// <summary>
