@@ -189,14 +189,14 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
 
             // Sizes within 1e-9 of zero count as unset, because an omitted optional input leaves
             // them at 0.
-            bool isoU = Math.Abs(uSize) <= 1e-9;
-            bool isoV = Math.Abs(vSize) <= 1e-9;
+            bool uSizeUnset = Math.Abs(uSize) <= 1e-9;
+            bool vSizeUnset = Math.Abs(vSize) <= 1e-9;
 
             for (int i = 0; i < polylines.Count; i++)
             {
                 var uVals = new List<double>(n);
                 double currentU;
-                if (isoU)
+                if (uSizeUnset)
                 {
                     // The 1e-9 floor keeps the division below finite for a zero-length polyline.
                     // For example, a length of 10 gives u values of 0, 0.25, ... and 1 at the end.
@@ -236,7 +236,7 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
                     }
 
                     double currentV;
-                    if (isoV)
+                    if (vSizeUnset)
                     {
                         currentV = Math.Max(pathLengths[j], 1e-9);
                     }
