@@ -225,10 +225,10 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
                 var loop = loops[l];
                 var normals = loopsNormals[l];
 
-                ComputeLoopMetrics(M, loop, normals, out Vector3d areaVec, out Vector3d avgNorm);
+                ComputeLoopMetrics(M, loop, normals, out Vector3d areaVec, out Vector3d normalSum);
 
                 // A loop whose area vector agrees with the adjacent face normals is an outer boundary.
-                double dot = areaVec * avgNorm;
+                double dot = areaVec * normalSum;
                 // A dot within rounding of zero, as when the adjacent normals cancel around an open
                 // tube or box, tells no side, so the loop stays outer; a loop with no area, as a
                 // degenerate or collinear one, is classified as a hole.
@@ -257,7 +257,7 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
                 Polyline polyline = ConstructPolyline(M, alignedLoop);
 
                 // Plane normal from the summed adjacent face normals
-                Vector3d planeNormal = avgNorm;
+                Vector3d planeNormal = normalSum;
                 // If the face normals cancel out, as around an open tube, the loop's own area
                 // vector is used; the world Z axis only when that is zero too, so a valid plane
                 // can still be built.
@@ -297,15 +297,15 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
         }
 
         // Computes Newell's orientation vector and the summed face normal for a loop.
-        private static void ComputeLoopMetrics(Mesh M, List<int> loop, List<Vector3d> normals, out Vector3d areaVec, out Vector3d avgNorm)
+        private static void ComputeLoopMetrics(Mesh M, List<int> loop, List<Vector3d> normals, out Vector3d areaVec, out Vector3d normalSum)
         {
-            avgNorm = Vector3d.Zero;
+            normalSum = Vector3d.Zero;
             var points = new List<Point3d>(loop.Count);
 
             for (int i = 0; i < loop.Count; i++)
             {
                 points.Add((Point3d)M.TopologyVertices[loop[i]]);
-                avgNorm += normals[i];
+                normalSum += normals[i];
             }
 
             // The Newell vector's direction follows the loop winding and its length is twice the
