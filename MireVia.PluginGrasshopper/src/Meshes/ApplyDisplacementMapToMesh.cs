@@ -289,7 +289,7 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
             
             // Spatial grid hashing
             double invTol = 1.0 / tolerance;
-            var grid = new System.Collections.Generic.Dictionary<(int, int, int), System.Collections.Generic.List<int>>();
+            var grid = new Dictionary<(int, int, int), List<int>>();
             
             for (int i = 0; i < vCount; i++)
             {
@@ -306,7 +306,7 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
 
                 if (!grid.TryGetValue(key, out var list))
                 {
-                    list = new System.Collections.Generic.List<int>();
+                    list = new List<int>();
                     grid[key] = list;
                 }
                 list.Add(i);
@@ -327,8 +327,8 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
                 {
                     if (visited[cluster[i]]) continue;
 
-                    var subCluster = new System.Collections.Generic.List<int>();
-                    var queue = new System.Collections.Generic.Queue<int>();
+                    var subCluster = new List<int>();
+                    var queue = new Queue<int>();
                     queue.Enqueue(cluster[i]);
                     visited[cluster[i]] = true;
 
@@ -343,7 +343,7 @@ namespace MireVia.PluginGrasshopper.Components.Meshes
                         // the 27 cells around pt1's own. Each dequeued point scans every other
                         // point in them, which is quadratic in the cell size.
                         int cx = (int)Math.Floor(pt1.X * invTol), cy = (int)Math.Floor(pt1.Y * invTol), cz = (int)Math.Floor(pt1.Z * invTol);
-                        var near = new System.Collections.Generic.List<int>();
+                        var near = new List<int>();
                         for (int dx = -1; dx <= 1; dx++)
                             for (int dy = -1; dy <= 1; dy++)
                                 for (int dz = -1; dz <= 1; dz++)
