@@ -77,7 +77,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
 
             // Copy, so clipping never alters poly.
             var currentPoly = new Polyline(poly);
-            var frontPolys = new List<Polyline>();
+            var backPolys = new List<Polyline>();
 
             foreach (var plane in planes)
             {
@@ -150,7 +150,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                 // Pieces with fewer than two points are dropped from Back.
                 if (newRem.Count > 1)
                 {
-                    frontPolys.Add(newRem);
+                    backPolys.Add(newRem);
                 }
             }
 
@@ -168,7 +168,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
             }
 
             // Union and reduce the back polyline(s) output
-            var backUnion = UnionCurves(frontPolys.Select(pl => (Curve)new PolylineCurve(pl)).ToList(), tolerance);
+            var backUnion = UnionCurves(backPolys.Select(pl => (Curve)new PolylineCurve(pl)).ToList(), tolerance);
             DA.SetDataList(1, backUnion.Select(c => ReduceToPolyline(c, tolerance)).ToList());
         }
 
