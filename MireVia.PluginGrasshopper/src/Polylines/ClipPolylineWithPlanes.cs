@@ -192,9 +192,9 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
 
             // On a closed curve the seam moves to the first kink, so the polyline starts on a
             // corner.
-            if (curve.GetNextDiscontinuity(Continuity.C1_continuous, curve.Domain.Min, curve.Domain.Max, out double seamPt))
+            if (curve.GetNextDiscontinuity(Continuity.C1_continuous, curve.Domain.Min, curve.Domain.Max, out double seamT))
             {
-                curve.ChangeClosedCurveSeam(seamPt);
+                curve.ChangeClosedCurveSeam(seamT);
             }
 
             if (curve.TryGetPolyline(out var poly))
