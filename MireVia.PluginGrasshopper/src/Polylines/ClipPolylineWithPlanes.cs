@@ -164,11 +164,11 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
             }
             else
             {
-                DA.SetDataList(0, frontCurve.Select(c => { var pl = new Polyline(); c.TryGetPolyline(out pl); return (new GH_Polyline(pl)); }).ToList());
+                DA.SetDataList(0, frontCurve.Select(c => { c.TryGetPolyline(out Polyline pl); return new GH_Polyline(pl); }).ToList());
             }
 
             // Union and reduce the back polyline(s) output
-            var backUnion = UnionCurves(backPolys.Select(pl => (Curve)new PolylineCurve(pl)).ToList(), tolerance);
+            var backUnion = UnionCurves(backPolys.Select(pl => new PolylineCurve(pl)).ToList(), tolerance);
             DA.SetDataList(1, backUnion.Select(c => ReduceToPolyline(c, tolerance)).ToList());
         }
 
