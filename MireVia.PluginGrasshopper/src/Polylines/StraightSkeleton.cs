@@ -217,7 +217,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                 // The region will be defined by those points, ordered in the same vertex order.
                 // We then boolean using that region against the offset lines. This should just split the existing lines.
                 // We can find the closest parameter on the self collision mesh then use the index to remove the last line in the split.
-                (Line[] selfIntersectedSegments, List<int> hasSelfIntersectingIndices, List<PolylineCurve> newRegions) = 
+                (Line[] selfIntersectedSegments, List<int> selfIntersectingIndices, List<PolylineCurve> newRegions) = 
                     ResolveSelfIntersectionsUsingRegions(offsetLines, tolerance);
 
                 // The z of this step is the sum of all collision distances so far. It stays
@@ -243,7 +243,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                     l.To + moveSegment
                         )).ToList()); // Plus the base of the current time step.
 
-                if (hasSelfIntersectingIndices.Count > 0)
+                if (selfIntersectingIndices.Count > 0)
                 {
                     contourSegmentsOnTimestep.Add(moveSegments); // Plus the base of the current time step.
                 }
@@ -258,16 +258,16 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                     UpdateHistories(segmentHistories, hasCollided, segCount, collidedIndices,
                             moveSegments.ToArray(), nextInsertIndices, prevInsertIndices);
                 }
-                if (hasSelfIntersectingIndices.Count > 0)
+                if (selfIntersectingIndices.Count > 0)
                 {
                     UpdateHistories(segmentHistories, hasCollided, segCount, 
-                        hasSelfIntersectingIndices, moveSegments.ToArray(), nextInsertIndices, prevInsertIndices);
+                        selfIntersectingIndices, moveSegments.ToArray(), nextInsertIndices, prevInsertIndices);
                 }
                 // The next step starts from the split lines, not from the raw offset lines.
                 segments = selfIntersectedSegments;
                 // Stop when a step produced neither a collision nor a split. Otherwise the loop
                 // would repeat with zero distance forever.
-                if (collidedIndices.Count == 0 && hasSelfIntersectingIndices.Count == 0)
+                if (collidedIndices.Count == 0 && selfIntersectingIndices.Count == 0)
                 {
                     break;
                 }
