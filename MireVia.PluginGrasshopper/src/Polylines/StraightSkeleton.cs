@@ -375,9 +375,9 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
             collisionCurve.ClosestPoint(offsettedLinesBooleanRegion[0].PointAtLength(tolerance), out var tBase);
             collisionCurve.ChangeClosedCurveSeam(tBase);
 
-            var collisionPoint = FindSelfIntersections(collisionCurve, tolerance);
+            var collisionPoints = FindSelfIntersections(collisionCurve, tolerance);
 
-            if (collisionPoint.Count == 0)
+            if (collisionPoints.Count == 0)
             {
                 // Nothing equals, no self-collision or small segments to remove.
                 return (offsetLines, new List<int>(), offsettedLinesBooleanRegion);
@@ -401,7 +401,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                     var splitParams = new List<double> { 0, 1 };
                     var collisionPointsOnLine = new List<Point3d>();
 
-                    foreach (var p in collisionPoint)
+                    foreach (var p in collisionPoints)
                     {
                         var t = line.ClosestParameter(p);
                         if (line.PointAt(t).DistanceTo(p) < tolerance)
@@ -409,7 +409,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                             // Parameters whose points lie within tolerance of an existing one's,
                             // including the ends 0 and 1, are not added twice. This avoids zero-length
                             // pieces.
-                            if (!splitParams.Any(p => Math.Abs(p - t) * line.Length < tolerance))
+                            if (!splitParams.Any(s => Math.Abs(s - t) * line.Length < tolerance))
                             {
                                 splitParams.Add(t);
                             }
