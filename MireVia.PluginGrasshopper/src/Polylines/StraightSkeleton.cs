@@ -777,14 +777,14 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                 return collisionPoints;
             }
 
-            int segCount = polyline.Count;
+            int pointCount = polyline.Count;
 
-            for (int i = 0; i < segCount - 1; i++)
+            for (int i = 0; i < pointCount - 1; i++)
             {
                 Line segI = polyline.SegmentAt(i);
 
-                // j stops before the closing segment. Each pair of segments is tested once.
-                for (int j = i + 1; j < segCount - 1; j++)
+                // j runs on to the closing segment. Each pair of segments is tested once.
+                for (int j = i + 1; j < pointCount - 1; j++)
                 {
                     Line segJ = polyline.SegmentAt(j);
 
