@@ -17,7 +17,7 @@ namespace MireVia.PluginGrasshopper.Components.Geometry
         public LevelPlaneToGround()
             : base("Level Plane to Ground", "LevelPlane",
                   "Reorients a plane so its X axis is horizontal to the ground plane, while keeping the original origin and normal." +
-                  $"Falls back to ground X when the plane is (near) horizontal.",
+                  "Falls back to ground X when the plane is (near) horizontal.",
                   "Geometry")
         {
         }
