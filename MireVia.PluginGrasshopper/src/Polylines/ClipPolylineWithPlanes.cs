@@ -77,7 +77,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
 
             // Copy, so clipping never alters poly.
             var currentPoly = new Polyline(poly);
-            var frontPolys = new List<Polyline>();
+            var backPolys = new List<Polyline>();
 
             foreach (var plane in planes)
             {
@@ -150,7 +150,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                 // Pieces with fewer than two points are dropped from Back.
                 if (newRem.Count > 1)
                 {
-                    frontPolys.Add(newRem);
+                    backPolys.Add(newRem);
                 }
             }
 
@@ -164,11 +164,11 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
             }
             else
             {
-                DA.SetDataList(0, frontCurve.Select(c => { var pl = new Polyline(); c.TryGetPolyline(out pl); return (new GH_Polyline(pl)); }).ToList());
+                DA.SetDataList(0, frontCurve.Select(c => { c.TryGetPolyline(out Polyline pl); return new GH_Polyline(pl); }).ToList());
             }
 
             // Union and reduce the back polyline(s) output
-            var backUnion = UnionCurves(frontPolys.Select(pl => (Curve)new PolylineCurve(pl)).ToList(), tolerance);
+            var backUnion = UnionCurves(backPolys.Select(pl => new PolylineCurve(pl)).ToList(), tolerance);
             DA.SetDataList(1, backUnion.Select(c => ReduceToPolyline(c, tolerance)).ToList());
         }
 
@@ -192,9 +192,9 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
 
             // On a closed curve the seam moves to the first kink, so the polyline starts on a
             // corner.
-            if (curve.GetNextDiscontinuity(Continuity.C1_continuous, curve.Domain.Min, curve.Domain.Max, out double seamPt))
+            if (curve.GetNextDiscontinuity(Continuity.C1_continuous, curve.Domain.Min, curve.Domain.Max, out double seamT))
             {
-                curve.ChangeClosedCurveSeam(seamPt);
+                curve.ChangeClosedCurveSeam(seamT);
             }
 
             if (curve.TryGetPolyline(out var poly))

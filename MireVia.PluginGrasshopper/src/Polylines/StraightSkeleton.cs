@@ -217,7 +217,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                 // The region will be defined by those points, ordered in the same vertex order.
                 // We then boolean using that region against the offset lines. This should just split the existing lines.
                 // We can find the closest parameter on the self collision mesh then use the index to remove the last line in the split.
-                (Line[] selfIntersectedSegments, List<int> hasSelfIntersectingIndices, List<PolylineCurve> newRegions) = 
+                (Line[] selfIntersectedSegments, List<int> selfIntersectingIndices, List<PolylineCurve> newRegions) = 
                     ResolveSelfIntersectionsUsingRegions(offsetLines, tolerance);
 
                 // The z of this step is the sum of all collision distances so far. It stays
@@ -243,7 +243,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                     l.To + moveSegment
                         )).ToList()); // Plus the base of the current time step.
 
-                if (hasSelfIntersectingIndices.Count > 0)
+                if (selfIntersectingIndices.Count > 0)
                 {
                     contourSegmentsOnTimestep.Add(moveSegments); // Plus the base of the current time step.
                 }
@@ -258,16 +258,16 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                     UpdateHistories(segmentHistories, hasCollided, segCount, collidedIndices,
                             moveSegments.ToArray(), nextInsertIndices, prevInsertIndices);
                 }
-                if (hasSelfIntersectingIndices.Count > 0)
+                if (selfIntersectingIndices.Count > 0)
                 {
                     UpdateHistories(segmentHistories, hasCollided, segCount, 
-                        hasSelfIntersectingIndices, moveSegments.ToArray(), nextInsertIndices, prevInsertIndices);
+                        selfIntersectingIndices, moveSegments.ToArray(), nextInsertIndices, prevInsertIndices);
                 }
                 // The next step starts from the split lines, not from the raw offset lines.
                 segments = selfIntersectedSegments;
                 // Stop when a step produced neither a collision nor a split. Otherwise the loop
                 // would repeat with zero distance forever.
-                if (collidedIndices.Count == 0 && hasSelfIntersectingIndices.Count == 0)
+                if (collidedIndices.Count == 0 && selfIntersectingIndices.Count == 0)
                 {
                     break;
                 }
@@ -375,9 +375,9 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
             collisionCurve.ClosestPoint(offsettedLinesBooleanRegion[0].PointAtLength(tolerance), out var tBase);
             collisionCurve.ChangeClosedCurveSeam(tBase);
 
-            var collisionPoint = FindSelfIntersections(collisionCurve, tolerance);
+            var collisionPoints = FindSelfIntersections(collisionCurve, tolerance);
 
-            if (collisionPoint.Count == 0)
+            if (collisionPoints.Count == 0)
             {
                 // Nothing equals, no self-collision or small segments to remove.
                 return (offsetLines, new List<int>(), offsettedLinesBooleanRegion);
@@ -401,7 +401,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                     var splitParams = new List<double> { 0, 1 };
                     var collisionPointsOnLine = new List<Point3d>();
 
-                    foreach (var p in collisionPoint)
+                    foreach (var p in collisionPoints)
                     {
                         var t = line.ClosestParameter(p);
                         if (line.PointAt(t).DistanceTo(p) < tolerance)
@@ -409,7 +409,7 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                             // Parameters whose points lie within tolerance of an existing one's,
                             // including the ends 0 and 1, are not added twice. This avoids zero-length
                             // pieces.
-                            if (!splitParams.Any(p => Math.Abs(p - t) * line.Length < tolerance))
+                            if (!splitParams.Any(s => Math.Abs(s - t) * line.Length < tolerance))
                             {
                                 splitParams.Add(t);
                             }
@@ -777,14 +777,14 @@ namespace MireVia.PluginGrasshopper.Components.Polylines
                 return collisionPoints;
             }
 
-            int segCount = polyline.Count;
+            int pointCount = polyline.Count;
 
-            for (int i = 0; i < segCount - 1; i++)
+            for (int i = 0; i < pointCount - 1; i++)
             {
                 Line segI = polyline.SegmentAt(i);
 
-                // j stops before the closing segment. Each pair of segments is tested once.
-                for (int j = i + 1; j < segCount - 1; j++)
+                // j runs on to the closing segment. Each pair of segments is tested once.
+                for (int j = i + 1; j < pointCount - 1; j++)
                 {
                     Line segJ = polyline.SegmentAt(j);
 
