@@ -339,12 +339,12 @@ namespace MireVia.PluginGrasshopper.Components.Data
                 // This counts Var, Enum and Unit tokens together. With more than one of them, the
                 // text is returned unchanged unless it contains an LBrace, so "a+b" is kept as
                 // typed, while "a" or "2*a" go on to be evaluated.
-                bool isSingleTokenExpr = unique_symbols[i].Count(s =>
+                bool isMultiTokenExpr = unique_symbols[i].Count(s =>
                         s.m_class == GH_ParserTokenClass.Var ||
                         s.m_class == GH_ParserTokenClass.Enum ||
                         s.m_class == GH_ParserTokenClass.Unit) > 1;
 
-                if (isSingleTokenExpr)
+                if (isMultiTokenExpr)
                 {
                     bool isArray = unique_symbols[i].Any(s => s.m_class == GH_ParserTokenClass.LBrace);
                     if (!isArray)
@@ -356,11 +356,11 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
                 // Only expressions with no Var token other than true/false are evaluated here.
                 // Anything that names a variable is left null for the dependency passes.
-                bool mentionsRealEnum = unique_symbols[i].Any(s =>
+                bool mentionsVariable = unique_symbols[i].Any(s =>
                     s.m_class == GH_ParserTokenClass.Var &&
                     !string.Equals(s.m_token, "false", StringComparison.OrdinalIgnoreCase) &&
                     !string.Equals(s.m_token, "true", StringComparison.OrdinalIgnoreCase));
-                if (!mentionsRealEnum)
+                if (!mentionsVariable)
                 {
                     try { solvedUnique[i] = unique_parsers[i].Evaluate(); }
                     catch { solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!); }
@@ -608,14 +608,14 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
 
                 // If there is more than one such token and no array => return original expression as-is
-                bool isSingleTokenExpr =
+                bool isMultiTokenExpr =
                     symbolsList[i]
                         .Count(s =>
                             s.m_class == GH_ParserTokenClass.Var ||
                             s.m_class == GH_ParserTokenClass.Enum ||
                             s.m_class == GH_ParserTokenClass.Unit) > 1;
 
-                if (isSingleTokenExpr)
+                if (isMultiTokenExpr)
                 {
                     // Only defer for LBrace (array literal); keep old behavior for vars/units/etc.
                     bool isArray = symbolsList[i].Any(s => s.m_class == GH_ParserTokenClass.LBrace);
@@ -628,12 +628,12 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
 
                 // No real variable reference => evaluate now
-                bool mentionsRealEnum = symbolsList[i].Any(s =>
+                bool mentionsVariable = symbolsList[i].Any(s =>
                     s.m_class == GH_ParserTokenClass.Var &&
                     !string.Equals(s.m_token, "false", StringComparison.OrdinalIgnoreCase) &&
                     !string.Equals(s.m_token, "true", StringComparison.OrdinalIgnoreCase));
 
-                if (!mentionsRealEnum)
+                if (!mentionsVariable)
                 {
                     try { solved[i] = parsers[i].Evaluate(); }
                     catch { solved[i] = new GH_Variant(expressions[i]!); }
