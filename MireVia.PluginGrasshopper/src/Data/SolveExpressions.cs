@@ -162,7 +162,6 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
             // Flatten inputs
             var treeVars_flat = treeVars.AllData(false).Cast<GH_String>().Select(x => x?.Value).ToList();
-            var valuesAny_flat = valuesAny;
 
             var uniqueExpressions = new List<string>();
             var uniqueParents = new List<string>();
@@ -201,9 +200,6 @@ namespace MireVia.PluginGrasshopper.Components.Data
                     mapping.Add((path, uniqueIdx));
                 }
             }
-            var uniqueVarArrays = uniqueExpressions;
-            var uniqueParentArrays = uniqueParents;
-            var uniqueRequireVarArrays = uniqueRequireVar;
 
             // Validate variable names
             var varErrors = new List<string>();
@@ -213,7 +209,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                 varErrors.Add("Variable names must be unique: case-insensitive, $->_, '->\"");
 
             // The counts compare all Variables, blank ones included, against all Values.
-            if (treeVars_flat.Count != valuesAny_flat.Count)
+            if (treeVars_flat.Count != valuesAny.Count)
                 varErrors.Add("When provided, Values must have the same number of items as Variables.");
 
             // Any validation error returns every expression as raw text, because a global name
@@ -240,7 +236,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                 .Where(x => x.name != null)
                 .ToDictionary(x => x.name!, x => x.idx, StringComparer.OrdinalIgnoreCase);
 
-            int uCount = uniqueVarArrays.Count;
+            int uCount = uniqueExpressions.Count;
 
             // Solve unique expressions
             var solvedUnique = new GH_Variant[uCount];
@@ -254,16 +250,16 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
             for (int i = 0; i < uCount; i++)
             {
-                if (uniqueVarArrays[i] == null || uniqueVarArrays[i]!.Length == 0)
+                if (uniqueExpressions[i] == null || uniqueExpressions[i]!.Length == 0)
                 {
                     // Only a null expression is deferred to a null output. An empty string stays a
                     // solved "" result.
-                    if (uniqueVarArrays[i] == null) deferredArray.Add(i);
+                    if (uniqueExpressions[i] == null) deferredArray.Add(i);
                     solvedUnique[i] = new GH_Variant("");
                     continue;
                 }
 
-                if (DataHelpers.IsArrayLiteral(uniqueVarArrays[i]!))
+                if (DataHelpers.IsArrayLiteral(uniqueExpressions[i]!))
                 {
                     // A null entry marks an array literal. The resolve loop below skips it because
                     // it has no parser, and the native-output step turns it into JSON item by
@@ -272,9 +268,9 @@ namespace MireVia.PluginGrasshopper.Components.Data
                     continue;
                 }
 
-                processed_expressions[i] = DataHelpers.CleanString(uniqueVarArrays[i]!);
+                processed_expressions[i] = DataHelpers.CleanString(uniqueExpressions[i]!);
 
-                bool req = uniqueRequireVarArrays[i];
+                bool req = uniqueRequireVar[i];
                 if (req)
                 {
                     // This is a substring test on the cleaned text, so "ab" matches a variable
@@ -286,12 +282,12 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
                     if (!any)
                     {
-                        solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!);
+                        solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!);
                         continue;
                     }
                 }
 
-                string? parent = uniqueParentArrays[i];
+                string? parent = uniqueParents[i];
                 if (string.IsNullOrEmpty(parent)) parent = null;
 
                 var parser = new GH_ExpressionParser();
@@ -305,7 +301,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
                 if (!ok)
                 {
-                    solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!);
+                    solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!);
                     continue;
                 }
 
@@ -332,7 +328,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
                 if (req && !hasVarRef)
                 {
-                    solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!);
+                    solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!);
                     continue;
                 }
 
@@ -349,7 +345,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                     bool isArray = unique_symbols[i].Any(s => s.m_class == GH_ParserTokenClass.LBrace);
                     if (!isArray)
                     {
-                        solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!);
+                        solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!);
                         continue;
                     }
                 }
@@ -363,7 +359,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                 if (!mentionsVariable)
                 {
                     try { solvedUnique[i] = unique_parsers[i].Evaluate(); }
-                    catch { solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!); }
+                    catch { solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!); }
                 }
             }
 
@@ -395,7 +391,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                             // A null explicit value is bound as the text NOT_SOLVED, so a
                             // dependent expression evaluates against that marker instead of
                             // failing to bind.
-                            var depVar = new GH_Variant(valuesAny_flat[u2] == null ? NOT_SOLVED : valuesAny_flat[u2]!);
+                            var depVar = new GH_Variant(valuesAny[u2] == null ? NOT_SOLVED : valuesAny[u2]!);
                             try { depVar.Evaluate(); } catch { }
                             unique_parsers[i].AddVariableEx(tok, depVar);
                         }
@@ -403,12 +399,12 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
                     if (dependsOnUndefined)
                     {
-                        solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!);
+                        solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!);
                         continue;
                     }
 
                     try { solvedUnique[i] = unique_parsers[i].Evaluate(); }
-                    catch { solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!); }
+                    catch { solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!); }
                 }
             }
 
@@ -417,7 +413,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
             for (int i = 0; i < treeVars_flat.Count; i++)
             {
                 if (string.IsNullOrWhiteSpace(treeVars_flat[i])) continue;
-                var v = new GH_Variant((valuesAny_flat[i] ?? ""));
+                var v = new GH_Variant((valuesAny[i] ?? ""));
                 try { v.Evaluate(); } catch { }
                 env[treeVars_flat[i]!] = v;
             }
@@ -426,7 +422,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
             var uniqueNative = new List<object?>();
             for (int i = 0; i < uCount; i++)
             {
-                string? expr = uniqueVarArrays[i];
+                string? expr = uniqueExpressions[i];
 
                 // A null expression item always outputs null, even though its slot was filled with
                 // "" for dependency purposes.
@@ -441,7 +437,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                     var chunks = SplitTopLevelArrayItems(expr);
                     var arr = new List<object?>();
 
-                    bool requireVars = uniqueRequireVarArrays[i];
+                    bool requireVars = uniqueRequireVar[i];
 
                     foreach (var chunk in chunks)
                     {
