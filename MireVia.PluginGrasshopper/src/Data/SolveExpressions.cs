@@ -244,7 +244,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
             var unique_symbols = new GH_ParserSymbol[uCount][];
             var processed_expressions = new string[uCount];
 
-            var deferredArray = new HashSet<int>();
+            var nullExpressionIndices = new HashSet<int>();
 
             var varNames = indexByVariable.Keys.ToList();
 
@@ -254,7 +254,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                 {
                     // Only a null expression is deferred to a null output. An empty string stays a
                     // solved "" result.
-                    if (uniqueExpressions[i] == null) deferredArray.Add(i);
+                    if (uniqueExpressions[i] == null) nullExpressionIndices.Add(i);
                     solvedUnique[i] = new GH_Variant("");
                     continue;
                 }
@@ -293,11 +293,11 @@ namespace MireVia.PluginGrasshopper.Components.Data
                 var parser = new GH_ExpressionParser();
                 // The parser runs on the rewritten, cleaned text, but every fallback returns the
                 // original seed text the user typed.
-                var expr2 = GH_ExpressionSyntaxWriter.RewriteAll(processed_expressions[i]!);
+                var rewrittenExpr = GH_ExpressionSyntaxWriter.RewriteAll(processed_expressions[i]!);
 
                 bool ok = false;
                 // A parser exception is treated like a failed parse: the seed text is returned.
-                try { ok = parser.CacheSymbols(expr2); } catch { }
+                try { ok = parser.CacheSymbols(rewrittenExpr); } catch { }
 
                 if (!ok)
                 {
@@ -382,7 +382,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                         {
                             // Any variable token missing from the flat name list makes the whole
                             // expression come back as its original text.
-                            if (!indexByVariable.TryGetValue(tok, out int u2))
+                            if (!indexByVariable.TryGetValue(tok, out int valueIdx))
                             {
                                 dependsOnUndefined = true;
                                 break;
@@ -391,7 +391,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                             // A null explicit value is bound as the text NOT_SOLVED, so a
                             // dependent expression evaluates against that marker instead of
                             // failing to bind.
-                            var depVar = new GH_Variant(valuesAny[u2] == null ? NOT_SOLVED : valuesAny[u2]!);
+                            var depVar = new GH_Variant(valuesAny[valueIdx] == null ? NOT_SOLVED : valuesAny[valueIdx]!);
                             try { depVar.Evaluate(); } catch { }
                             unique_parsers[i].AddVariableEx(tok, depVar);
                         }
@@ -426,7 +426,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
                 // A null expression item always outputs null, even though its slot was filled with
                 // "" for dependency purposes.
-                if (deferredArray.Contains(i))
+                if (nullExpressionIndices.Contains(i))
                 {
                     uniqueNative.Add(null);
                     continue;
@@ -499,7 +499,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
             var varNames = indexByVariable.Keys.ToList();
 
             // Track indices where the expression itself was null
-            var deferredArray = new HashSet<int>(); // null-expression indices
+            var nullExpressionIndices = new HashSet<int>();
 
             // ---- Pass 1: direct evaluation for literals + constant expressions ----
             for (int i = 0; i < count; i++)
@@ -509,10 +509,10 @@ namespace MireVia.PluginGrasshopper.Components.Data
                 // null expression item => output stays null
                 if (expr == null)
                 {
-                    deferredArray.Add(i);
+                    nullExpressionIndices.Add(i);
                     // The null expression still gets an empty variant, so other expressions that
                     // depend on this name resolve to "" instead of waiting forever. Its own output
-                    // is forced to null later through deferredArray.
+                    // is forced to null later through nullExpressionIndices.
                     solved[i] = new GH_Variant(""); // present in arrays but ignored
                     continue;
                 }
@@ -565,10 +565,10 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
 
                 var parser = new GH_ExpressionParser();
-                var expr2 = GH_ExpressionSyntaxWriter.RewriteAll(procExpr[i]!);
+                var rewrittenExpr = GH_ExpressionSyntaxWriter.RewriteAll(procExpr[i]!);
 
                 bool ok = false;
-                try { ok = parser.CacheSymbols(expr2); } catch { }
+                try { ok = parser.CacheSymbols(rewrittenExpr); } catch { }
 
                 if (!ok)
                 {
@@ -792,7 +792,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
             {
                 string? expr = expressions[i];
 
-                if (deferredArray.Contains(i))
+                if (nullExpressionIndices.Contains(i))
                 {
                     results.Add(null); // intentionally unresolved -> Grasshopper will deliver null
                     continue;
@@ -872,8 +872,8 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
             // An index past the end reuses the last item. For example, with a branch of [p, q],
             // index 5 reads q.
-            int ii = (index < branch.Count) ? index : branch.Count - 1; // emulate GetDataList behavior (use last if out of range)
-            var g = branch[ii] as GH_String;
+            int itemIndex = (index < branch.Count) ? index : branch.Count - 1; // emulate GetDataList behavior (use last if out of range)
+            var g = branch[itemIndex] as GH_String;
             return g?.Value;
         }
 
@@ -893,8 +893,8 @@ namespace MireVia.PluginGrasshopper.Components.Data
             if (branch == null || branch.Count == 0) return false;
 
             // Same broadcasting as GetString. A missing tree or branch reads as false.
-            int ii = (index < branch.Count) ? index : branch.Count - 1;
-            var g = branch[ii] as GH_Boolean;
+            int itemIndex = (index < branch.Count) ? index : branch.Count - 1;
+            var g = branch[itemIndex] as GH_Boolean;
             return g?.Value ?? false;
         }
         /// <summary>
