@@ -123,23 +123,23 @@ public class OBSOLETE_260609_FindClosestItem : DiversComponent
         bool isBool = false;
         bool isNum = false;
         bool isStr = false;
-        bool sb = false;
-        double sn = 0;
-        string? ss = null;
+        bool searchBool = false;
+        double searchNumber = 0;
+        string? searchNorm = null;
 
         // Only a real bool takes the boolean path; other values try number first, then text.
         if (searchObj is bool boolValue)
         {
           isBool = true;
-          sb = boolValue;
+          searchBool = boolValue;
         }
         else
         {
-          double? nn = searchObj.TryConvertToDouble();
-          if (nn.HasValue)
+          double? number = searchObj.TryConvertToDouble();
+          if (number.HasValue)
           {
             isNum = true;
-            sn = nn.Value;
+            searchNumber = number.Value;
           }
           else
           {
@@ -147,7 +147,7 @@ public class OBSOLETE_260609_FindClosestItem : DiversComponent
             if (!string.IsNullOrWhiteSpace(str))
             {
               isStr = true;
-              ss = new string([.. str!.Where(c => !char.IsWhiteSpace(c))]).ToLowerInvariant();
+              searchNorm = new string([.. str!.Where(c => !char.IsWhiteSpace(c))]).ToLowerInvariant();
             }
             else
             {
@@ -160,7 +160,7 @@ public class OBSOLETE_260609_FindClosestItem : DiversComponent
 
         // "R" with invariant culture gives a round-trippable key, so distinct doubles never share
         // a cache entry.
-        string searchKey = isBool ? $"B:{(sb ? 1 : 0)}" : isNum ? "N:" + sn.ToString("R", System.Globalization.CultureInfo.InvariantCulture) : "S:" + ss;
+        string searchKey = isBool ? $"B:{(searchBool ? 1 : 0)}" : isNum ? "N:" + searchNumber.ToString("R", System.Globalization.CultureInfo.InvariantCulture) : "S:" + searchNorm;
 
         if (!searchCache.TryGetValue(searchKey, out (List<object?> outputs, List<int> indices, List<bool> identicals) cached))
         {
@@ -174,7 +174,7 @@ public class OBSOLETE_260609_FindClosestItem : DiversComponent
           {
             foreach ((bool value, int idx) in boolEntries)
             {
-              if (value == sb)
+              if (value == searchBool)
               {
                 outputs.Add(value);
                 indices.Add(idx);
@@ -191,7 +191,7 @@ public class OBSOLETE_260609_FindClosestItem : DiversComponent
               double minDistance = double.PositiveInfinity;
               for (int i = 0; i < numberEntries.Count; i++)
               {
-                double distance = Math.Abs(numberEntries[i].value - sn);
+                double distance = Math.Abs(numberEntries[i].value - searchNumber);
                 if (distance < minDistance)
                 {
                   minDistance = distance;
@@ -201,7 +201,7 @@ public class OBSOLETE_260609_FindClosestItem : DiversComponent
               for (int i = 0; i < numberEntries.Count; i++)
               {
                 (double value, int idx) = numberEntries[i];
-                double distance = Math.Abs(value - sn);
+                double distance = Math.Abs(value - searchNumber);
                 if (distance == minDistance)
                 {
                   outputs.Add(value);
@@ -221,7 +221,7 @@ public class OBSOLETE_260609_FindClosestItem : DiversComponent
               for (int i = 0; i < stringEntries.Count; i++)
               {
                 (_, string comparisonStr, _) = stringEntries[i];
-                int d = SemiGlobalDistance(comparisonStr, ss!);
+                int d = SemiGlobalDistance(comparisonStr, searchNorm!);
                 distances[i] = d;
                 if (d < minDistance)
                 {
@@ -241,7 +241,7 @@ public class OBSOLETE_260609_FindClosestItem : DiversComponent
                 indices.Add(idx);
                 // Identical means only the normalized forms match; originals may differ in case or
                 // spaces.
-                identicals.Add(norm == ss);
+                identicals.Add(norm == searchNorm);
               }
             }
           }
@@ -307,8 +307,8 @@ public class OBSOLETE_260609_FindClosestItem : DiversComponent
       for (int j = 1; j <= m; j++)
       {
         int cost = needle[i - 1] == haystack[j - 1] ? 0 : 1;
-        int tie = Math.Min(previous[j] + 1, current[j - 1] + 1); // delete from needle / skip a haystack char
-        current[j] = Math.Min(tie, previous[j - 1] + cost); // substitute / exact match
+        int gapCost = Math.Min(previous[j] + 1, current[j - 1] + 1); // delete from needle / skip a haystack char
+        current[j] = Math.Min(gapCost, previous[j - 1] + cost); // substitute / exact match
       }
       (previous, current) = (current, previous);
     }
