@@ -70,7 +70,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
 				}).ToList();
 
 			// Cache results per normalized search item to avoid redundant Levenshtein computations
-			var cache = new Dictionary<string, (List<object> objs, List<int> idxs, List<bool> ids)>();
+			var cache = new Dictionary<string, (List<object> objs, List<int> idxs, List<bool> identicals)>();
 
 			for (int i = 0; i < searchVals.Count; i++)
 			{
@@ -210,7 +210,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
 				// Add cached results for this search item
 				outputs.AddRange(cached.objs);
 				outputIndices.AddRange(cached.idxs.Select(idx => (int?)idx));
-				outputIdentical.AddRange(cached.ids);
+				outputIdentical.AddRange(cached.identicals);
 			}
 
 			DA.SetDataList(0, outputs);
