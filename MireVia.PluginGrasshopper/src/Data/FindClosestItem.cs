@@ -86,7 +86,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
                 // The output path follows the search tree when object lists are a single branch,
                 // so results line up with the searches.
-                var opPath = flattenObjectLists ? searchItemsTree.Paths[siPath] : objectListsTree.Paths[olPath];
+                var outputPath = flattenObjectLists ? searchItemsTree.Paths[siPath] : objectListsTree.Paths[olPath];
                 var objectsList = objectListsTree.Branches[olPath];
                 var searchItemsList = searchItemsTree.Branches[siPath];
 
@@ -127,7 +127,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                 for (int s = 0; s < searchValues.Count; s++)
                 {
                     var searchTarget = searchValues[s];
-                    var searchPath = opPath.AppendElement(s);
+                    var searchPath = outputPath.AppendElement(s);
 
                     treeItems.EnsurePath(searchPath);
                     treeIndices.EnsurePath(searchPath);
@@ -141,18 +141,18 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
                     // Only a real bool is a bool target; anything that converts to a number counts
                     // as numeric, and anything else as text.
-                    if (searchTarget is bool bo)
+                    if (searchTarget is bool boolValue)
                     {
                         isBoolTarget = true;
-                        targetBool = bo;
+                        targetBool = boolValue;
                     }
                     else
                     {
-                        var numObj = DataHelpers.TryConvertToDouble(searchTarget);
-                        if (numObj.HasValue)
+                        var number = DataHelpers.TryConvertToDouble(searchTarget);
+                        if (number.HasValue)
                         {
                             isNumberTarget = true;
-                            targetNumber = numObj.Value;
+                            targetNumber = number.Value;
                         }
                         else
                         {
