@@ -228,7 +228,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                     }
 
                     int added = 0;
-                    for (int i = 0; i < cached.Item1.Count; i++)
+                    for (int i = 0; i < cached.Items.Count; i++)
                     {
                         if (hasMaxDist)
                         {
@@ -241,21 +241,21 @@ namespace MireVia.PluginGrasshopper.Components.Data
                                 effectiveMaxDist = targetNorm.Length * (1.0 - maxDist);
                             }
                             // Results are sorted, so the first one over the limit ends the loop.
-                            if (cached.Item3[i] > effectiveMaxDist) break;
+                            if (cached.Distances[i] > effectiveMaxDist) break;
                         }
 
-                        treeItems.Add(cached.Item1[i], searchPath);
-                        treeIndices.Add(cached.Item2[i], searchPath);
-                        treeDistances.Add(cached.Item3[i], searchPath);
+                        treeItems.Add(cached.Items[i], searchPath);
+                        treeIndices.Add(cached.Indices[i], searchPath);
+                        treeDistances.Add(cached.Distances[i], searchPath);
                         added++;
                     }
 
                     // When nothing is within the limit, the single best match is still returned.
-                    if (hasMaxDist && added == 0 && cached.Item1.Count > 0)
+                    if (hasMaxDist && added == 0 && cached.Items.Count > 0)
                     {
-                        treeItems.Add(cached.Item1[0], searchPath);
-                        treeIndices.Add(cached.Item2[0], searchPath);
-                        treeDistances.Add(cached.Item3[0], searchPath);
+                        treeItems.Add(cached.Items[0], searchPath);
+                        treeIndices.Add(cached.Indices[0], searchPath);
+                        treeDistances.Add(cached.Distances[0], searchPath);
                     }
                 }
             }
