@@ -206,7 +206,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                         // Scoping only applies when the suffixed name exists. With suffix "A",
                         // token "x" becomes "x_A" only if "x_A" is a declared variable, otherwise
                         // it stays "x".
-                        if (parentSuffix != null && mapVarToIndex.TryGetValue(s.m_token + "_" + parentSuffix, out var parentIdx))
+                        if (parentSuffix != null && mapVarToIndex.TryGetValue(s.m_token + "_" + parentSuffix, out _))
                         {
                             s.m_token = s.m_token + "_" + parentSuffix;
                         }
