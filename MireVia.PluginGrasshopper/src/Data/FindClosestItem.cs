@@ -86,7 +86,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
                 // The output path follows the search tree when object lists are a single branch,
                 // so results line up with the searches.
-                var opPath = flattenObjectLists ? searchItemsTree.Paths[siPath] : objectListsTree.Paths[olPath];
+                var outputPath = flattenObjectLists ? searchItemsTree.Paths[siPath] : objectListsTree.Paths[olPath];
                 var objectsList = objectListsTree.Branches[olPath];
                 var searchItemsList = searchItemsTree.Branches[siPath];
 
@@ -127,7 +127,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                 for (int s = 0; s < searchValues.Count; s++)
                 {
                     var searchTarget = searchValues[s];
-                    var searchPath = opPath.AppendElement(s);
+                    var searchPath = outputPath.AppendElement(s);
 
                     treeItems.EnsurePath(searchPath);
                     treeIndices.EnsurePath(searchPath);
@@ -141,18 +141,18 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
                     // Only a real bool is a bool target; anything that converts to a number counts
                     // as numeric, and anything else as text.
-                    if (searchTarget is bool bo)
+                    if (searchTarget is bool boolValue)
                     {
                         isBoolTarget = true;
-                        targetBool = bo;
+                        targetBool = boolValue;
                     }
                     else
                     {
-                        var numObj = DataHelpers.TryConvertToDouble(searchTarget);
-                        if (numObj.HasValue)
+                        var number = DataHelpers.TryConvertToDouble(searchTarget);
+                        if (number.HasValue)
                         {
                             isNumberTarget = true;
-                            targetNumber = numObj.Value;
+                            targetNumber = number.Value;
                         }
                         else
                         {
@@ -228,7 +228,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                     }
 
                     int added = 0;
-                    for (int i = 0; i < cached.Item1.Count; i++)
+                    for (int i = 0; i < cached.Items.Count; i++)
                     {
                         if (hasMaxDist)
                         {
@@ -241,21 +241,21 @@ namespace MireVia.PluginGrasshopper.Components.Data
                                 effectiveMaxDist = targetNorm.Length * (1.0 - maxDist);
                             }
                             // Results are sorted, so the first one over the limit ends the loop.
-                            if (cached.Item3[i] > effectiveMaxDist) break;
+                            if (cached.Distances[i] > effectiveMaxDist) break;
                         }
 
-                        treeItems.Add(cached.Item1[i], searchPath);
-                        treeIndices.Add(cached.Item2[i], searchPath);
-                        treeDistances.Add(cached.Item3[i], searchPath);
+                        treeItems.Add(cached.Items[i], searchPath);
+                        treeIndices.Add(cached.Indices[i], searchPath);
+                        treeDistances.Add(cached.Distances[i], searchPath);
                         added++;
                     }
 
                     // When nothing is within the limit, the single best match is still returned.
-                    if (hasMaxDist && added == 0 && cached.Item1.Count > 0)
+                    if (hasMaxDist && added == 0 && cached.Items.Count > 0)
                     {
-                        treeItems.Add(cached.Item1[0], searchPath);
-                        treeIndices.Add(cached.Item2[0], searchPath);
-                        treeDistances.Add(cached.Item3[0], searchPath);
+                        treeItems.Add(cached.Items[0], searchPath);
+                        treeIndices.Add(cached.Indices[0], searchPath);
+                        treeDistances.Add(cached.Distances[0], searchPath);
                     }
                 }
             }

@@ -162,7 +162,6 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
             // Flatten inputs
             var treeVars_flat = treeVars.AllData(false).Cast<GH_String>().Select(x => x?.Value).ToList();
-            var valuesAny_flat = valuesAny;
 
             var uniqueExpressions = new List<string>();
             var uniqueParents = new List<string>();
@@ -201,9 +200,6 @@ namespace MireVia.PluginGrasshopper.Components.Data
                     mapping.Add((path, uniqueIdx));
                 }
             }
-            var uniqueVarArrays = uniqueExpressions;
-            var uniqueParentArrays = uniqueParents;
-            var uniqueRequireVarArrays = uniqueRequireVar;
 
             // Validate variable names
             var varErrors = new List<string>();
@@ -213,7 +209,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                 varErrors.Add("Variable names must be unique: case-insensitive, $->_, '->\"");
 
             // The counts compare all Variables, blank ones included, against all Values.
-            if (treeVars_flat.Count != valuesAny_flat.Count)
+            if (treeVars_flat.Count != valuesAny.Count)
                 varErrors.Add("When provided, Values must have the same number of items as Variables.");
 
             // Any validation error returns every expression as raw text, because a global name
@@ -240,7 +236,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                 .Where(x => x.name != null)
                 .ToDictionary(x => x.name!, x => x.idx, StringComparer.OrdinalIgnoreCase);
 
-            int uCount = uniqueVarArrays.Count;
+            int uCount = uniqueExpressions.Count;
 
             // Solve unique expressions
             var solvedUnique = new GH_Variant[uCount];
@@ -248,22 +244,22 @@ namespace MireVia.PluginGrasshopper.Components.Data
             var unique_symbols = new GH_ParserSymbol[uCount][];
             var processed_expressions = new string[uCount];
 
-            var deferredArray = new HashSet<int>();
+            var nullExpressionIndices = new HashSet<int>();
 
             var varNames = indexByVariable.Keys.ToList();
 
             for (int i = 0; i < uCount; i++)
             {
-                if (uniqueVarArrays[i] == null || uniqueVarArrays[i]!.Length == 0)
+                if (uniqueExpressions[i] == null || uniqueExpressions[i]!.Length == 0)
                 {
                     // Only a null expression is deferred to a null output. An empty string stays a
                     // solved "" result.
-                    if (uniqueVarArrays[i] == null) deferredArray.Add(i);
+                    if (uniqueExpressions[i] == null) nullExpressionIndices.Add(i);
                     solvedUnique[i] = new GH_Variant("");
                     continue;
                 }
 
-                if (DataHelpers.IsArrayLiteral(uniqueVarArrays[i]!))
+                if (DataHelpers.IsArrayLiteral(uniqueExpressions[i]!))
                 {
                     // A null entry marks an array literal. The resolve loop below skips it because
                     // it has no parser, and the native-output step turns it into JSON item by
@@ -272,9 +268,9 @@ namespace MireVia.PluginGrasshopper.Components.Data
                     continue;
                 }
 
-                processed_expressions[i] = DataHelpers.CleanString(uniqueVarArrays[i]!);
+                processed_expressions[i] = DataHelpers.CleanString(uniqueExpressions[i]!);
 
-                bool req = uniqueRequireVarArrays[i];
+                bool req = uniqueRequireVar[i];
                 if (req)
                 {
                     // This is a substring test on the cleaned text, so "ab" matches a variable
@@ -286,26 +282,26 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
                     if (!any)
                     {
-                        solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!);
+                        solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!);
                         continue;
                     }
                 }
 
-                string? parent = uniqueParentArrays[i];
+                string? parent = uniqueParents[i];
                 if (string.IsNullOrEmpty(parent)) parent = null;
 
                 var parser = new GH_ExpressionParser();
                 // The parser runs on the rewritten, cleaned text, but every fallback returns the
                 // original seed text the user typed.
-                var expr2 = GH_ExpressionSyntaxWriter.RewriteAll(processed_expressions[i]!);
+                var rewrittenExpr = GH_ExpressionSyntaxWriter.RewriteAll(processed_expressions[i]!);
 
                 bool ok = false;
                 // A parser exception is treated like a failed parse: the seed text is returned.
-                try { ok = parser.CacheSymbols(expr2); } catch { }
+                try { ok = parser.CacheSymbols(rewrittenExpr); } catch { }
 
                 if (!ok)
                 {
-                    solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!);
+                    solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!);
                     continue;
                 }
 
@@ -332,38 +328,38 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
                 if (req && !hasVarRef)
                 {
-                    solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!);
+                    solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!);
                     continue;
                 }
 
                 // This counts Var, Enum and Unit tokens together. With more than one of them, the
                 // text is returned unchanged unless it contains an LBrace, so "a+b" is kept as
                 // typed, while "a" or "2*a" go on to be evaluated.
-                bool isSingleTokenExpr = unique_symbols[i].Count(s =>
+                bool isMultiTokenExpr = unique_symbols[i].Count(s =>
                         s.m_class == GH_ParserTokenClass.Var ||
                         s.m_class == GH_ParserTokenClass.Enum ||
                         s.m_class == GH_ParserTokenClass.Unit) > 1;
 
-                if (isSingleTokenExpr)
+                if (isMultiTokenExpr)
                 {
                     bool isArray = unique_symbols[i].Any(s => s.m_class == GH_ParserTokenClass.LBrace);
                     if (!isArray)
                     {
-                        solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!);
+                        solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!);
                         continue;
                     }
                 }
 
                 // Only expressions with no Var token other than true/false are evaluated here.
                 // Anything that names a variable is left null for the dependency passes.
-                bool mentionsRealEnum = unique_symbols[i].Any(s =>
+                bool mentionsVariable = unique_symbols[i].Any(s =>
                     s.m_class == GH_ParserTokenClass.Var &&
                     !string.Equals(s.m_token, "false", StringComparison.OrdinalIgnoreCase) &&
                     !string.Equals(s.m_token, "true", StringComparison.OrdinalIgnoreCase));
-                if (!mentionsRealEnum)
+                if (!mentionsVariable)
                 {
                     try { solvedUnique[i] = unique_parsers[i].Evaluate(); }
-                    catch { solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!); }
+                    catch { solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!); }
                 }
             }
 
@@ -386,7 +382,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                         {
                             // Any variable token missing from the flat name list makes the whole
                             // expression come back as its original text.
-                            if (!indexByVariable.TryGetValue(tok, out int u2))
+                            if (!indexByVariable.TryGetValue(tok, out int valueIdx))
                             {
                                 dependsOnUndefined = true;
                                 break;
@@ -395,7 +391,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                             // A null explicit value is bound as the text NOT_SOLVED, so a
                             // dependent expression evaluates against that marker instead of
                             // failing to bind.
-                            var depVar = new GH_Variant(valuesAny_flat[u2] == null ? NOT_SOLVED : valuesAny_flat[u2]!);
+                            var depVar = new GH_Variant(valuesAny[valueIdx] == null ? NOT_SOLVED : valuesAny[valueIdx]!);
                             try { depVar.Evaluate(); } catch { }
                             unique_parsers[i].AddVariableEx(tok, depVar);
                         }
@@ -403,12 +399,12 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
                     if (dependsOnUndefined)
                     {
-                        solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!);
+                        solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!);
                         continue;
                     }
 
                     try { solvedUnique[i] = unique_parsers[i].Evaluate(); }
-                    catch { solvedUnique[i] = new GH_Variant(uniqueVarArrays[i]!); }
+                    catch { solvedUnique[i] = new GH_Variant(uniqueExpressions[i]!); }
                 }
             }
 
@@ -417,7 +413,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
             for (int i = 0; i < treeVars_flat.Count; i++)
             {
                 if (string.IsNullOrWhiteSpace(treeVars_flat[i])) continue;
-                var v = new GH_Variant((valuesAny_flat[i] ?? ""));
+                var v = new GH_Variant((valuesAny[i] ?? ""));
                 try { v.Evaluate(); } catch { }
                 env[treeVars_flat[i]!] = v;
             }
@@ -426,11 +422,11 @@ namespace MireVia.PluginGrasshopper.Components.Data
             var uniqueNative = new List<object?>();
             for (int i = 0; i < uCount; i++)
             {
-                string? expr = uniqueVarArrays[i];
+                string? expr = uniqueExpressions[i];
 
                 // A null expression item always outputs null, even though its slot was filled with
                 // "" for dependency purposes.
-                if (deferredArray.Contains(i))
+                if (nullExpressionIndices.Contains(i))
                 {
                     uniqueNative.Add(null);
                     continue;
@@ -441,7 +437,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
                     var chunks = SplitTopLevelArrayItems(expr);
                     var arr = new List<object?>();
 
-                    bool requireVars = uniqueRequireVarArrays[i];
+                    bool requireVars = uniqueRequireVar[i];
 
                     foreach (var chunk in chunks)
                     {
@@ -503,7 +499,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
             var varNames = indexByVariable.Keys.ToList();
 
             // Track indices where the expression itself was null
-            var deferredArray = new HashSet<int>(); // null-expression indices
+            var nullExpressionIndices = new HashSet<int>();
 
             // ---- Pass 1: direct evaluation for literals + constant expressions ----
             for (int i = 0; i < count; i++)
@@ -513,10 +509,10 @@ namespace MireVia.PluginGrasshopper.Components.Data
                 // null expression item => output stays null
                 if (expr == null)
                 {
-                    deferredArray.Add(i);
+                    nullExpressionIndices.Add(i);
                     // The null expression still gets an empty variant, so other expressions that
                     // depend on this name resolve to "" instead of waiting forever. Its own output
-                    // is forced to null later through deferredArray.
+                    // is forced to null later through nullExpressionIndices.
                     solved[i] = new GH_Variant(""); // present in arrays but ignored
                     continue;
                 }
@@ -569,10 +565,10 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
 
                 var parser = new GH_ExpressionParser();
-                var expr2 = GH_ExpressionSyntaxWriter.RewriteAll(procExpr[i]!);
+                var rewrittenExpr = GH_ExpressionSyntaxWriter.RewriteAll(procExpr[i]!);
 
                 bool ok = false;
-                try { ok = parser.CacheSymbols(expr2); } catch { }
+                try { ok = parser.CacheSymbols(rewrittenExpr); } catch { }
 
                 if (!ok)
                 {
@@ -608,14 +604,14 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
 
                 // If there is more than one such token and no array => return original expression as-is
-                bool isSingleTokenExpr =
+                bool isMultiTokenExpr =
                     symbolsList[i]
                         .Count(s =>
                             s.m_class == GH_ParserTokenClass.Var ||
                             s.m_class == GH_ParserTokenClass.Enum ||
                             s.m_class == GH_ParserTokenClass.Unit) > 1;
 
-                if (isSingleTokenExpr)
+                if (isMultiTokenExpr)
                 {
                     // Only defer for LBrace (array literal); keep old behavior for vars/units/etc.
                     bool isArray = symbolsList[i].Any(s => s.m_class == GH_ParserTokenClass.LBrace);
@@ -628,12 +624,12 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
 
                 // No real variable reference => evaluate now
-                bool mentionsRealEnum = symbolsList[i].Any(s =>
+                bool mentionsVariable = symbolsList[i].Any(s =>
                     s.m_class == GH_ParserTokenClass.Var &&
                     !string.Equals(s.m_token, "false", StringComparison.OrdinalIgnoreCase) &&
                     !string.Equals(s.m_token, "true", StringComparison.OrdinalIgnoreCase));
 
-                if (!mentionsRealEnum)
+                if (!mentionsVariable)
                 {
                     try { solved[i] = parsers[i].Evaluate(); }
                     catch { solved[i] = new GH_Variant(expressions[i]!); }
@@ -796,7 +792,7 @@ namespace MireVia.PluginGrasshopper.Components.Data
             {
                 string? expr = expressions[i];
 
-                if (deferredArray.Contains(i))
+                if (nullExpressionIndices.Contains(i))
                 {
                     results.Add(null); // intentionally unresolved -> Grasshopper will deliver null
                     continue;
@@ -876,8 +872,8 @@ namespace MireVia.PluginGrasshopper.Components.Data
 
             // An index past the end reuses the last item. For example, with a branch of [p, q],
             // index 5 reads q.
-            int ii = (index < branch.Count) ? index : branch.Count - 1; // emulate GetDataList behavior (use last if out of range)
-            var g = branch[ii] as GH_String;
+            int itemIndex = (index < branch.Count) ? index : branch.Count - 1; // emulate GetDataList behavior (use last if out of range)
+            var g = branch[itemIndex] as GH_String;
             return g?.Value;
         }
 
@@ -897,8 +893,8 @@ namespace MireVia.PluginGrasshopper.Components.Data
             if (branch == null || branch.Count == 0) return false;
 
             // Same broadcasting as GetString. A missing tree or branch reads as false.
-            int ii = (index < branch.Count) ? index : branch.Count - 1;
-            var g = branch[ii] as GH_Boolean;
+            int itemIndex = (index < branch.Count) ? index : branch.Count - 1;
+            var g = branch[itemIndex] as GH_Boolean;
             return g?.Value ?? false;
         }
         /// <summary>
