@@ -161,11 +161,11 @@ namespace MireVia.PluginGrasshopper.Components.Curves
 
                 // Sections lie in a frame whose X is perpendicular to the rail direction within
                 // the rail plane and whose Y is the rail plane normal.
-                var yAxis = Vector3d.CrossProduct(tanAtStart, refRailPlane.Normal);
-                if (yAxis.IsTiny(tol)) yAxis = refRailPlane.XAxis;
+                var xAxis = Vector3d.CrossProduct(tanAtStart, refRailPlane.Normal);
+                if (xAxis.IsTiny(tol)) xAxis = refRailPlane.XAxis;
 
                 var currSec = DataHelpers.ItemAtOrLast(sections, i).DuplicateCurve();
-                var frameStart = new Plane(railPolyline[i], yAxis, refRailPlane.Normal);
+                var frameStart = new Plane(railPolyline[i], xAxis, refRailPlane.Normal);
                 currSec.Transform(Transform.PlaneToPlane(refSectionPlane, frameStart));
 
                 Plane projectionPlane = frameStart;
@@ -173,13 +173,13 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 {
                     if (isCorner)
                     {
-                        var cornerYAxis = Vector3d.CrossProduct(railPolyline.SegmentAt(i).UnitTangent, refRailPlane.Normal);
+                        var cornerXAxis = Vector3d.CrossProduct(railPolyline.SegmentAt(i).UnitTangent, refRailPlane.Normal);
                         // Adding the incoming and outgoing perpendiculars gives the bisector, and
                         // projecting onto it produces the mitre; opposite directions cancel, so
-                        // yAxis is kept.
-                        var miterY = yAxis + cornerYAxis;
-                        if (miterY.IsTiny(tol)) miterY = yAxis;
-                        projectionPlane = new Plane(railPolyline[i], miterY, refRailPlane.Normal);
+                        // xAxis is kept.
+                        var miterX = xAxis + cornerXAxis;
+                        if (miterX.IsTiny(tol)) miterX = xAxis;
+                        projectionPlane = new Plane(railPolyline[i], miterX, refRailPlane.Normal);
                     }
                     // Open-rail endpoints are not projected, so they keep their square frame.
                     currSec.Transform(Transform.ProjectAlong(projectionPlane, tanAtStart));
