@@ -199,7 +199,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             }
 
             // Connect segments
-            object result = inputCurve;
+            Curve result = inputCurve;
             // Extension lengths use absolute distances because neighbouring segments moved by
             // those amounts can leave gaps of about that size at the joints.
             ConnectSegments(count, builtSegs, isClosed, normalOverride,
@@ -207,7 +207,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 tol, angleTol, outPieces, ref result);
 
             // Output
-            DA.SetData(0, result as Curve);
+            DA.SetData(0, result);
             DA.SetDataList(1, outPieces);
         }
 
@@ -230,7 +230,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
         /// </summary>
         private void ConnectSegments(int count, List<Curve> builtSegs, bool isClosedInput, Vector3d normal,
             Func<int, double> endMag, Func<int, double> startMag, double tolerance, double angleTol,
-            List<Curve> outPieces, ref object result)
+            List<Curve> outPieces, ref Curve result)
         {
             List<Curve> segs = new List<Curve>(builtSegs);
             int n = segs.Count;
