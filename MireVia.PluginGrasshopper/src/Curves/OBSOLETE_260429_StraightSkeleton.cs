@@ -278,8 +278,8 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 joinedPolyline.Add(joinedPolyline.First);
             }
 
-            PolylineCurve inputThing = new(joinedPolyline);
-            CurveBooleanRegions booleanRegions = Curve.CreateBooleanRegions([inputThing], Plane.WorldXY, false, tolerance);
+            PolylineCurve collisionCurve = new(joinedPolyline);
+            CurveBooleanRegions booleanRegions = Curve.CreateBooleanRegions([collisionCurve], Plane.WorldXY, false, tolerance);
             List<PolylineCurve> regionCurves = [];
             for (int i = 0; i < booleanRegions.RegionCount; i++)
             {
@@ -308,9 +308,9 @@ namespace MireVia.PluginGrasshopper.Components.Curves
 
             // Orient the roofloop region's curve so that it starts and ends closest to the point offset a tolerance in the
             // direction of the lengthwise tangent of the first segment
-            var closestParameter = inputThing.ClosestPoint(regionCurves[0].PointAtLength(tolerance), out double seamParameter);
-            inputThing.ChangeClosedCurveSeam(seamParameter);
-            var collisionPoints = FindSelfIntersections(inputThing, tolerance);
+            collisionCurve.ClosestPoint(regionCurves[0].PointAtLength(tolerance), out double seamParameter);
+            collisionCurve.ChangeClosedCurveSeam(seamParameter);
+            var collisionPoints = FindSelfIntersections(collisionCurve, tolerance);
 
             // Single region case
             if (collisionPoints.Count == 0)
