@@ -659,19 +659,19 @@ namespace MireVia.PluginGrasshopper.Components.Curves
         /// </summary>
         private static List<Point3d> FindSelfIntersections(PolylineCurve polylineCurve, double tolerance)
         {
-            List<Point3d> segIndices = [];
-            if (polylineCurve == null) return segIndices;
+            List<Point3d> collisionPoints = [];
+            if (polylineCurve == null) return collisionPoints;
 
             foreach (var ie in Intersection.CurveSelf(polylineCurve, tolerance))
             {
-                segIndices.Add(ie.PointA);
+                collisionPoints.Add(ie.PointA);
             }
-            if (segIndices.Count > 0) return segIndices;
+            if (collisionPoints.Count > 0) return collisionPoints;
 
             // Fallback: Segment-to-segment check (for zero-length artifacts)
             if (!polylineCurve.TryGetPolyline(out Polyline pl))
             {
-                return segIndices;
+                return collisionPoints;
             }
             // pl.Count counts vertices, so the loops below run over the Count-1 segments of the
             // closed polyline.
@@ -688,12 +688,12 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                         // out the shared endpoints of adjacent segments.
                         if ((t0 >= tolerance && t0 <= 1.0 - tolerance) || (t1 >= tolerance && t1 <= 1.0 - tolerance))
                         {
-                            segIndices.Add(segA.PointAt(t0));
+                            collisionPoints.Add(segA.PointAt(t0));
                         }
                     }
                 }
             }
-            return segIndices;
+            return collisionPoints;
         }
     }
 }
