@@ -566,22 +566,22 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             }
 
             // Move each edge along its velocity direction to the earliest collision time
-            List<Point3d> offsetSegments = [];
+            List<Point3d> offsetPoints = [];
             for (int i = 0; i < n; i++)
             {
-                offsetSegments.Add(verticesInfo[i].point + edgeVelocities[i] * earliestCollision);
+                offsetPoints.Add(verticesInfo[i].point + edgeVelocities[i] * earliestCollision);
             }
             // The first point is repeated so that the loop below can form the last edge, from
             // vertex n-1 back to vertex 0.
-            offsetSegments.Add(offsetSegments[0]);
+            offsetPoints.Add(offsetPoints[0]);
 
             // Apply offsets to original segments for next iteration (NOTE ideal for CCW input))
             Line[] offsetLinesArray = [.. segments];
-            for (int i = 0; i < offsetSegments.Count - 1; i++)
+            for (int i = 0; i < offsetPoints.Count - 1; i++)
             {
                 // Offset edges are written back at their original indices. Segments that were
                 // skipped keep their previous line.
-                offsetLinesArray[verticesInfo[i].origIndex] = new Line(offsetSegments[i], offsetSegments[i + 1]);
+                offsetLinesArray[verticesInfo[i].origIndex] = new Line(offsetPoints[i], offsetPoints[i + 1]);
             }
 
             // The original segment indices of segments moving against each other and contracting toward a collision
