@@ -76,7 +76,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             // Prepare output tree for roof contour lines
             DataTree<Polyline> roofContourTree = new();
 
-            // L0) If all angles are zero, return straight copy and guide lines
+            // If all angles are zero, return straight copy and guide lines
             if (angles.All(a => Math.Abs(a) < tolerance))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "All angles are 0. The straight skeleton cannot move; set at least one non-zero angle.");
@@ -86,7 +86,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 return;
             }
 
-            // L0) Notify user when some, but not all, angles are zero (zero disables that slope / inversion in neighbors)
+            // Notify user when some, but not all, angles are zero (zero disables that slope / inversion in neighbors)
             if (angles.Any(a => Math.Abs(a) < tolerance))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Some angles are 0. Their slopes will be disabled and derived from neighbors.");
@@ -96,7 +96,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             if (angles.Any(a => Math.Abs(a) > double.Pi / 2))
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Some angles exceed 90°. This can cause very large speeds and unpredictable results.");
 
-            // L0) Run deterministic simulation and emit results
+            // Run deterministic simulation and emit results
             (List<Polyline> offsetHistory, List<List<Line>> offsetLines) = ComputeOffsetHistory(basePolyline, angles, tolerance);
 
             DA.SetDataList(0, offsetHistory);
@@ -129,7 +129,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 poly.Reverse();
             }
 
-            // L1) Prepare segments and directions
+            // Prepare segments and directions
             Line[] initialSegLines = poly.GetSegments();
             List<Vector3d> initialSegDirs = [.. initialSegLines.Select(s => s.UnitTangent)];
             int segCount = initialSegLines.Length;
