@@ -236,9 +236,9 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             {
                 // If given curve was originally clockwise undo the reversal
                 history.Reverse();
-                foreach (List<Line> offsetLineSegmentCase in allOffsetLines)
+                foreach (List<Line> stepLines in allOffsetLines)
                 {
-                    offsetLineSegmentCase.Reverse();
+                    stepLines.Reverse();
                 }
             }
 
@@ -334,14 +334,14 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 List<Point3d> pointsOffsetLineCollides = [];
                 foreach (var pt in collisionPoints)
                 {
-                    var t2 = offsetLine.ClosestParameter(pt);
-                    if (offsetLine.PointAt(t2).DistanceTo(pt) < tolerance)
+                    var t = offsetLine.ClosestParameter(pt);
+                    if (offsetLine.PointAt(t).DistanceTo(pt) < tolerance)
                     {
                         // A collision parameter whose point lies within tolerance of one already in
                         // the list is not added again, so the split does not produce near-zero
                         // sub-segments.
-                        if (!parameters.Any(p => Math.Abs(p - t2) * offsetLine.Length < tolerance))
-                            parameters.Add(t2);
+                        if (!parameters.Any(p => Math.Abs(p - t) * offsetLine.Length < tolerance))
+                            parameters.Add(t);
                         pointsOffsetLineCollides.Add(pt);
                     }
                 }
@@ -410,7 +410,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             var validCollisionsAgainstPolylines = currentRegions != null && currentRegions.Count > 0;
 
             // If for some reason previously a region evolved...
-            var polylinesCloseParameter = new List<PolylineCurve>();
+            var simplifiedRegionCurves = new List<PolylineCurve>();
             if (validCollisionsAgainstPolylines)
             {
                 foreach (var region in currentRegions)
@@ -419,7 +419,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                     // whole-number curve parameters match real corners in the check below.
                     var simplifiedRegion = region.ToPolyline();
                     simplifiedRegion.ReduceSegments(tolerance);
-                    polylinesCloseParameter.Add(simplifiedRegion.ToPolylineCurve());
+                    simplifiedRegionCurves.Add(simplifiedRegion.ToPolylineCurve());
                 }
             }
 
@@ -434,7 +434,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 bool isValidCollisionPt = false;
                 if (!isValidSegment && (validCollisionsAgainstPolylines))
                 {
-                    foreach (var polylineCurve in polylinesCloseParameter)
+                    foreach (var polylineCurve in simplifiedRegionCurves)
                     {
                         var valid = polylineCurve.ClosestPoint(segments[i].From, out double t, tolerance);
                         // A zero-length segment counts as a vertex only when it sits inside a
