@@ -122,15 +122,15 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 endVals.Add(GetVal(i, distEndList, distStartList));
             }
 
-            List<bool> xformedList = new List<bool>(count);
-            int xformCount = offsetFlags.Count;
+            List<bool> offsetWholeFlags = new List<bool>(count);
+            int flagCount = offsetFlags.Count;
             for (int i = 0; i < count; i++)
             {
                 // Flags broadcast the last value; with no flags at all, no segment gets a
                 // whole-segment offset.
-                if (xformCount == 0) xformedList.Add(false);
-                else if (i < xformCount) xformedList.Add(offsetFlags[i]);
-                else xformedList.Add(offsetFlags[xformCount - 1]);
+                if (flagCount == 0) offsetWholeFlags.Add(false);
+                else if (i < flagCount) offsetWholeFlags.Add(offsetFlags[i]);
+                else offsetWholeFlags.Add(offsetFlags[flagCount - 1]);
             }
 
             // Process each segment: offset/extend/modify endpoints
@@ -173,7 +173,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 Point3d ptE = offsetSource.PointAtEnd + vecE * Math.Abs(de);
 
                 Curve adjSource = offsetSource;
-                if (xformedList[i])
+                if (offsetWholeFlags[i])
                 {
                     // A whole-segment offset uses the mean of the two distances, for example ds=2
                     // and de=4 give 3; the side point stays at least 10*tol off the curve so the
@@ -192,10 +192,10 @@ namespace MireVia.PluginGrasshopper.Components.Curves
 
                 // After the optional offset, the ends are still moved to the per-end points, so
                 // start and end distances may differ along the segment.
-                var ptsRespect = AdjustCurveEnds(adjSource, ptS, tanS, ptE, tanE,
+                var adjustedSeg = AdjustCurveEnds(adjSource, ptS, tanS, ptE, tanE,
                     NurbsCurveEndConditionType.Position) ?? adjSource.DuplicateCurve();
 
-                builtSegs.Add(ptsRespect);
+                builtSegs.Add(adjustedSeg);
             }
 
             // Connect segments
