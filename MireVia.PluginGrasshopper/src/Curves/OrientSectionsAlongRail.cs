@@ -186,7 +186,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 }
 
                 // Points within tol of the rail plane are moved exactly onto it after projection.
-                SnapCurveToPlaneFromEnd(currSec, refRailPlane, tol);
+                SnapCurveToPlane(currSec, refRailPlane, tol);
 
                 oriented.Add(currSec);
                 outPlanes.Add(projectionPlane);
@@ -211,7 +211,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
         /// Only polyline sections are snapped, and points farther than tol from the plane stay
         /// where they are.
         /// </summary>
-        private static void SnapCurveToPlaneFromEnd(Curve crv, Plane plane, double tol)
+        private static void SnapCurveToPlane(Curve crv, Plane plane, double tol)
         {
             if (!(crv is PolylineCurve poly)) return;
             var pts = poly.ToPolyline();
