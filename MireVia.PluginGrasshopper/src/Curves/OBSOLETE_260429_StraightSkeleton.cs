@@ -76,7 +76,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             // Prepare output tree for roof contour lines
             DataTree<Polyline> roofContourTree = new();
 
-            // L0) If all angles are zero, return straight copy and guide lines
+            // If all angles are zero, return straight copy and guide lines
             if (angles.All(a => Math.Abs(a) < tolerance))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "All angles are 0. The straight skeleton cannot move; set at least one non-zero angle.");
@@ -86,7 +86,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 return;
             }
 
-            // L0) Notify user when some, but not all, angles are zero (zero disables that slope / inversion in neighbors)
+            // Notify user when some, but not all, angles are zero (zero disables that slope / inversion in neighbors)
             if (angles.Any(a => Math.Abs(a) < tolerance))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Some angles are 0. Their slopes will be disabled and derived from neighbors.");
@@ -96,7 +96,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             if (angles.Any(a => Math.Abs(a) > double.Pi / 2))
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Some angles exceed 90°. This can cause very large speeds and unpredictable results.");
 
-            // L0) Run deterministic simulation and emit results
+            // Run deterministic simulation and emit results
             (List<Polyline> offsetHistory, List<List<Line>> offsetLines) = ComputeOffsetHistory(basePolyline, angles, tolerance);
 
             DA.SetDataList(0, offsetHistory);
@@ -129,7 +129,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 poly.Reverse();
             }
 
-            // L1) Prepare segments and directions
+            // Prepare segments and directions
             Line[] initialSegLines = poly.GetSegments();
             List<Vector3d> initialSegDirs = [.. initialSegLines.Select(s => s.UnitTangent)];
             int segCount = initialSegLines.Length;
@@ -236,9 +236,9 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             {
                 // If given curve was originally clockwise undo the reversal
                 history.Reverse();
-                foreach (List<Line> offsetLineSegmentCase in allOffsetLines)
+                foreach (List<Line> stepLines in allOffsetLines)
                 {
-                    offsetLineSegmentCase.Reverse();
+                    stepLines.Reverse();
                 }
             }
 
@@ -278,8 +278,8 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 joinedPolyline.Add(joinedPolyline.First);
             }
 
-            PolylineCurve inputThing = new(joinedPolyline);
-            CurveBooleanRegions booleanRegions = Curve.CreateBooleanRegions([inputThing], Plane.WorldXY, false, tolerance);
+            PolylineCurve collisionCurve = new(joinedPolyline);
+            CurveBooleanRegions booleanRegions = Curve.CreateBooleanRegions([collisionCurve], Plane.WorldXY, false, tolerance);
             List<PolylineCurve> regionCurves = [];
             for (int i = 0; i < booleanRegions.RegionCount; i++)
             {
@@ -308,9 +308,9 @@ namespace MireVia.PluginGrasshopper.Components.Curves
 
             // Orient the roofloop region's curve so that it starts and ends closest to the point offset a tolerance in the
             // direction of the lengthwise tangent of the first segment
-            var closestParameter = inputThing.ClosestPoint(regionCurves[0].PointAtLength(tolerance), out double seamParameter);
-            inputThing.ChangeClosedCurveSeam(seamParameter);
-            var collisionPoints = FindSelfIntersections(inputThing, tolerance);
+            collisionCurve.ClosestPoint(regionCurves[0].PointAtLength(tolerance), out double seamParameter);
+            collisionCurve.ChangeClosedCurveSeam(seamParameter);
+            var collisionPoints = FindSelfIntersections(collisionCurve, tolerance);
 
             // Single region case
             if (collisionPoints.Count == 0)
@@ -334,14 +334,14 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 List<Point3d> pointsOffsetLineCollides = [];
                 foreach (var pt in collisionPoints)
                 {
-                    var t2 = offsetLine.ClosestParameter(pt);
-                    if (offsetLine.PointAt(t2).DistanceTo(pt) < tolerance)
+                    var t = offsetLine.ClosestParameter(pt);
+                    if (offsetLine.PointAt(t).DistanceTo(pt) < tolerance)
                     {
                         // A collision parameter whose point lies within tolerance of one already in
                         // the list is not added again, so the split does not produce near-zero
                         // sub-segments.
-                        if (!parameters.Any(p => Math.Abs(p - t2) * offsetLine.Length < tolerance))
-                            parameters.Add(t2);
+                        if (!parameters.Any(p => Math.Abs(p - t) * offsetLine.Length < tolerance))
+                            parameters.Add(t);
                         pointsOffsetLineCollides.Add(pt);
                     }
                 }
@@ -410,7 +410,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             var validCollisionsAgainstPolylines = currentRegions != null && currentRegions.Count > 0;
 
             // If for some reason previously a region evolved...
-            var polylinesCloseParameter = new List<PolylineCurve>();
+            var simplifiedRegionCurves = new List<PolylineCurve>();
             if (validCollisionsAgainstPolylines)
             {
                 foreach (var region in currentRegions)
@@ -419,7 +419,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                     // whole-number curve parameters match real corners in the check below.
                     var simplifiedRegion = region.ToPolyline();
                     simplifiedRegion.ReduceSegments(tolerance);
-                    polylinesCloseParameter.Add(simplifiedRegion.ToPolylineCurve());
+                    simplifiedRegionCurves.Add(simplifiedRegion.ToPolylineCurve());
                 }
             }
 
@@ -434,7 +434,7 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                 bool isValidCollisionPt = false;
                 if (!isValidSegment && (validCollisionsAgainstPolylines))
                 {
-                    foreach (var polylineCurve in polylinesCloseParameter)
+                    foreach (var polylineCurve in simplifiedRegionCurves)
                     {
                         var valid = polylineCurve.ClosestPoint(segments[i].From, out double t, tolerance);
                         // A zero-length segment counts as a vertex only when it sits inside a
@@ -566,22 +566,22 @@ namespace MireVia.PluginGrasshopper.Components.Curves
             }
 
             // Move each edge along its velocity direction to the earliest collision time
-            List<Point3d> offsetSegments = [];
+            List<Point3d> offsetPoints = [];
             for (int i = 0; i < n; i++)
             {
-                offsetSegments.Add(verticesInfo[i].point + edgeVelocities[i] * earliestCollision);
+                offsetPoints.Add(verticesInfo[i].point + edgeVelocities[i] * earliestCollision);
             }
             // The first point is repeated so that the loop below can form the last edge, from
             // vertex n-1 back to vertex 0.
-            offsetSegments.Add(offsetSegments[0]);
+            offsetPoints.Add(offsetPoints[0]);
 
             // Apply offsets to original segments for next iteration (NOTE ideal for CCW input))
             Line[] offsetLinesArray = [.. segments];
-            for (int i = 0; i < offsetSegments.Count - 1; i++)
+            for (int i = 0; i < offsetPoints.Count - 1; i++)
             {
                 // Offset edges are written back at their original indices. Segments that were
                 // skipped keep their previous line.
-                offsetLinesArray[verticesInfo[i].origIndex] = new Line(offsetSegments[i], offsetSegments[i + 1]);
+                offsetLinesArray[verticesInfo[i].origIndex] = new Line(offsetPoints[i], offsetPoints[i + 1]);
             }
 
             // The original segment indices of segments moving against each other and contracting toward a collision
@@ -659,19 +659,19 @@ namespace MireVia.PluginGrasshopper.Components.Curves
         /// </summary>
         private static List<Point3d> FindSelfIntersections(PolylineCurve polylineCurve, double tolerance)
         {
-            List<Point3d> segIndices = [];
-            if (polylineCurve == null) return segIndices;
+            List<Point3d> collisionPoints = [];
+            if (polylineCurve == null) return collisionPoints;
 
             foreach (var ie in Intersection.CurveSelf(polylineCurve, tolerance))
             {
-                segIndices.Add(ie.PointA);
+                collisionPoints.Add(ie.PointA);
             }
-            if (segIndices.Count > 0) return segIndices;
+            if (collisionPoints.Count > 0) return collisionPoints;
 
             // Fallback: Segment-to-segment check (for zero-length artifacts)
             if (!polylineCurve.TryGetPolyline(out Polyline pl))
             {
-                return segIndices;
+                return collisionPoints;
             }
             // pl.Count counts vertices, so the loops below run over the Count-1 segments of the
             // closed polyline.
@@ -688,12 +688,12 @@ namespace MireVia.PluginGrasshopper.Components.Curves
                         // out the shared endpoints of adjacent segments.
                         if ((t0 >= tolerance && t0 <= 1.0 - tolerance) || (t1 >= tolerance && t1 <= 1.0 - tolerance))
                         {
-                            segIndices.Add(segA.PointAt(t0));
+                            collisionPoints.Add(segA.PointAt(t0));
                         }
                     }
                 }
             }
-            return segIndices;
+            return collisionPoints;
         }
     }
 }
